@@ -1,0 +1,8 @@
+namespace Pegasus.Backend.Engines.DataEngine.Exporter;
+
+public enum NucleicAcidUnitsEnum
+{
+    nguL,
+    ugmL,
+    uguL
+}
