@@ -1,23 +1,25 @@
 // Stand-in for the DataVectorInterfaces library: one stored spectrum ("data vector") and its axes.
 //
 // Stored vector format (the "IDataVector" blob entry): the JSV text of a Dictionary<int, string>.
-// Keys 1 to 4 come before 5, and 6 directly follows 5. Only 1, 2, 5 and 6 are needed.
-//   key  meaning                                         value
-//   1    x values (wavelengths, nm)                      JSV list of numbers, e.g. [220,230,240]
-//   2    y values (absorbance), same length as key 1     JSV list of numbers, e.g. [0.512,0.431,0.25]
-//   3    x axis unit text, long                          e.g. Wavelength (nm)
-//   4    y axis unit text, long                          e.g. Absorbance
-//   5    title (sample name)                             text
-//   6    acquisition time, UTC                           ISO 8601 round-trip ("o"), e.g. 2024-03-01T10:15:00.0000000Z
-//   7    x axis unit text, short                         e.g. nm
-//   8    y axis unit text, short                         e.g. A (on a standard curve: the concentration unit)
-//   9    pedestal pathlength, mm                         number, e.g. 1
-//   10   cuvette pathlength, mm                          number, e.g. 10
-//   11   baseline correction wavelength, nm              number, e.g. 340
-//   12   baseline absorbance (param object               number, e.g. 0.012
-//        UVCollectParameters.UVCollectStatus, BaselineValue1; no key 12, no UVCollectStatus)
-//   13   wavelength calibration coefficients             JSV list of numbers, e.g. [190,0.5,0.0001]
-//   14   quantitation results (name to value)            JSV dictionary, e.g. {A260:0.512,260/280:1.9}
+// Keys 1 to 4, when present, come before 5, and 6 directly follows 5. A vector carries at least 1, 2, 5 and 6;
+// the others are optional (an absent number reads as NaN).
+//   key  meaning                                      value
+//   1    x values (wavelengths, nm)                   JSV list of numbers, e.g. [220,230,240]
+//   2    y values (absorbance), as many as key 1      JSV list of numbers, e.g. [0.512,0.431,0.25]
+//   3    x axis unit text, long                       e.g. Wavelength (nm)
+//   4    y axis unit text, long                       e.g. Absorbance
+//   5    title (sample name)                          text
+//   6    acquisition time, UTC                        ISO 8601 round-trip ("o"), e.g. 2024-03-01T10:15:00.0000000Z
+//   7    x axis unit text, short                      e.g. nm
+//   8    y axis unit text, short                      e.g. A (on a standard curve: the concentration unit)
+//   9    pedestal pathlength, mm                      number, e.g. 1
+//   10   cuvette pathlength, mm                       number, e.g. 10
+//   11   baseline correction wavelength, nm           number, e.g. 340
+//   12   baseline correction absorbance               number, e.g. 0.012; present = the vector carries the param
+//        object UVCollectParameters.UVCollectStatus with this BaselineValue1
+//   13   wavelength calibration coefficients          JSV list of numbers, e.g. [190,0.5,0.0001]
+//   14   quantitation results (name to value)         JSV dictionary, e.g. {A260:0.512,260/280:1.9}
+//        (13 and 14 are the lines DataContainers.ResultsCollection adds to a raw-scan export)
 // Numbers use the invariant culture. A whole vector, written by hand:
 //   {1:[220,230,240],2:[0.512,0.431,0.25],3:Wavelength (nm),4:Absorbance,5:Sample 1,6:2024-03-01T10:15:00.0000000Z,7:nm,8:A,9:1,11:340,12:0.012}
 using System;
