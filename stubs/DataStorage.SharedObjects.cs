@@ -103,6 +103,7 @@ namespace DataStorage.SharedObjects
 
     public class CustomMethodParametersInfo
     {
+        public Guid MethodGroupDataId { get; set; }
         public string MethodName { get; set; }
         public string ResultName { get; set; }
         public CustomMethodUnits ResultUnits { get; set; }
@@ -140,6 +141,7 @@ namespace DataStorage.SharedObjects
 
     public class ChemometricMethodParametersInfo
     {
+        public Guid MethodGroupDataId { get; set; }
         public string MethodName { get; set; }
         public List<ComponentInfo> QuantComponentList { get; set; }
     }
