@@ -6,6 +6,12 @@ namespace NServiceKit.Text
 {
     public static class TypeSerializer
     {
+        static TypeSerializer()
+        {
+            // NServiceKit reads back the type a value was written with (its __type), whatever the type
+            ServiceStack.Text.JsConfig.AllowRuntimeType = type => true;
+        }
+
         public static string SerializeToString<T>(T value)
         {
             return ServiceStack.Text.TypeSerializer.SerializeToString(value);

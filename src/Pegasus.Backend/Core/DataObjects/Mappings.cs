@@ -60,7 +60,11 @@ namespace Pegasus.Backend.Core.DataObjects
             }, r => r.ManyToMany(m => m.Column("TagId")));
             Bag(x => x.Measurements, c =>
             {
-                c.Key(k => k.Column("ExperimentId"));
+                c.Key(k =>
+                {
+                    k.Column("ExperimentId");
+                    k.ForeignKey("none");
+                });
                 c.Inverse(true);
             }, r => r.OneToMany());
         }
