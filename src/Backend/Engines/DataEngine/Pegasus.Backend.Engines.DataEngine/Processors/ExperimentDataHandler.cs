@@ -129,7 +129,7 @@ namespace Pegasus.Backend.Engines.DataEngine
         protected virtual List<SignatureEntry> GetSignaturesByExperiment(Guid expirimentIdAsGuid)
         {
             var signatures = _digitalSignatureRepository.FindBy(s =>
-                    s.ParentId == expirimentIdAsGuid && s.Type == EnumSignatureParentType.Experiment)
+                    s.ParentId == expirimentIdAsGuid && s.Type == SignatureType.Experiment)
                 .ToList();
 
             var digitalSigList = new List<SignatureEntry>();
