@@ -94,7 +94,7 @@ namespace Pegasus.Backend.Engines.DataEngine
             {
                 var session = _experimentRepository.OpenSession();
                 experiment = _experimentRepository.GetWithSession(session, expId);
-                List<Tag> tags = experiment.Tags.ToList();
+                List<Tag> tags = experiment.Tags.Select(i => { i.Experiments = null; return i; }).ToList();
                 experiment.Tags = null;
                 List<SignatureEntry> digitalSigList = GetSignaturesByExperiment(experiment.Id);
 
@@ -193,7 +193,7 @@ namespace Pegasus.Backend.Engines.DataEngine
                                                          " where lower(t.Name) like :tagFilter")
                         .SetParameter("tagFilter", "%" + message.TextFilterString.ToLower() + "%")
                         .List<Experiment>();
-                    experiments = experiments.Union(byTags);
+                    experiments = experiments.UnionBy(byTags, x => x.Id);
                 }
 
                 #region fetch and sort with paging
