@@ -94,7 +94,7 @@ namespace Pegasus.Backend.Engines.DataEngine
             {
                 var session = _experimentRepository.OpenSession();
                 experiment = _experimentRepository.GetWithSession(session, expId);
-                List<Tag> tags = experiment.Tags.ToList();
+                List<Tag> tags = experiment.Tags.Select(i => { i.Experiments = null; return i; }).ToList();
                 experiment.Tags = null;
                 List<SignatureEntry> digitalSigList = GetSignaturesByExperiment(experiment.Id);
 
@@ -129,7 +129,7 @@ namespace Pegasus.Backend.Engines.DataEngine
         protected virtual List<SignatureEntry> GetSignaturesByExperiment(Guid expirimentIdAsGuid)
         {
             var signatures = _digitalSignatureRepository.FindBy(s =>
-                    s.ParentId == expirimentIdAsGuid && s.Type == EnumSignatureParentType.Experiment)
+                    s.ParentId == expirimentIdAsGuid && s.Type == SignatureType.Experiment)
                 .ToList();
 
             var digitalSigList = new List<SignatureEntry>();
@@ -193,7 +193,7 @@ namespace Pegasus.Backend.Engines.DataEngine
                                                          " where lower(t.Name) like :tagFilter")
                         .SetParameter("tagFilter", "%" + message.TextFilterString.ToLower() + "%")
                         .List<Experiment>();
-                    experiments = experiments.Union(byTags);
+                    experiments = experiments.UnionBy(byTags, x => x.Id);
                 }
 
                 #region fetch and sort with paging
