@@ -59,7 +59,7 @@ namespace Pegasus.Backend.Engines.DataEngine
 				var processor = blobProcessor();
 				processor.PreProcessMeasurements(this.Measurements);
 
-				if (this.ApplicationMajorType == ApplicationMajorType.Colorimetrics)
+				if (this.ApplicationMajorType == Pegasus.Common.Constants.ApplicationMajorType.Colorimetrics)
 				{
 					// for clorimetrics, we want to put all the processing infomation on the top of the file ${Headers}-${actual data}
 					var allHeaders = new List<string>();
@@ -117,7 +117,7 @@ namespace Pegasus.Backend.Engines.DataEngine
 		public List<string> GetColorimetricsFileNames()
 		{
 			var filenames = new List<string>();
-			if (this.ApplicationMajorType != ApplicationMajorType.Colorimetrics)
+			if (this.ApplicationMajorType != Pegasus.Common.Constants.ApplicationMajorType.Colorimetrics)
 			{
 				return filenames;
 			}
@@ -158,7 +158,7 @@ namespace Pegasus.Backend.Engines.DataEngine
 		{
 			var filenames = new List<string>();
 
-			if (this.ApplicationMajorType == ApplicationMajorType.Colorimetrics)
+			if (this.ApplicationMajorType == Pegasus.Common.Constants.ApplicationMajorType.Colorimetrics)
 			{
 				return this.GetColorimetricsFileNames();
 			}
@@ -206,9 +206,9 @@ namespace Pegasus.Backend.Engines.DataEngine
 			}
 
 			// is this a diagnostics application
-			if (this.ApplicationMajorType == ApplicationMajorType.Diagnostics)
+			if (this.ApplicationMajorType == Pegasus.Common.Constants.ApplicationMajorType.Diagnostics)
 			{
-				if (this.ApplicationType == ApplicationType.DiagnosticsPV)
+				if (this.ApplicationType == Pegasus.Common.Constants.ApplicationType.DiagnosticsPV)
 				{
 					// export 5 results
 					foreach (var vector in this.GetDataVectorForPv(measurement))
@@ -219,7 +219,7 @@ namespace Pegasus.Backend.Engines.DataEngine
 					return resultVectorStrings;
 				}
 
-				if (this.ApplicationType == ApplicationType.DiagnosticsIntensityCheck)
+				if (this.ApplicationType == Pegasus.Common.Constants.ApplicationType.DiagnosticsIntensityCheck)
 				{
 					foreach (var vector in this.GetDataVectorForPvIntensityCheck(measurement))
 					{

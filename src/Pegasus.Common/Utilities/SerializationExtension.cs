@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Text;
+using DataVectorInterfaces;
 using NServiceKit.Text;
 
 namespace Pegasus.Common.Utilities
@@ -33,6 +34,16 @@ namespace Pegasus.Common.Utilities
         public static T DeserializeFromString<T>(this string text)
         {
             return TypeSerializer.DeserializeFromString<T>(text);
+        }
+
+        /// <summary>A stored vector string (see the DataVectorInterfaces stand-in); null for null or empty text.</summary>
+        public static IDataVector DeserializeDVFromString(this string text)
+        {
+            if (string.IsNullOrEmpty(text))
+            {
+                return null;
+            }
+            return new DataVector(TypeSerializer.DeserializeFromString<Dictionary<int, string>>(text));
         }
     }
 }

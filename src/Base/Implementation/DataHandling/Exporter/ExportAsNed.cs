@@ -66,7 +66,7 @@ namespace Pegasus.Backend.Engines.DataEngine
                 Thread.Sleep(500);
                 var digitalSignatures =
                     _digitalSignatureRepository.FindBy(
-                        s => s.ParentId == experiment.Id && s.Type == DigitalSignatureTargetType.Experiment).ToList();
+                        s => s.ParentId == experiment.Id && s.Type == SignatureType.Experiment).ToList();
 
                 var serializedExp = TypeSerializer.SerializeToString(experiment);
                 var serializedTags = TypeSerializer.SerializeToString(tags);

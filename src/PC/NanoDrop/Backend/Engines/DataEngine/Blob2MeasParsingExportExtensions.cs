@@ -2014,7 +2014,7 @@ namespace Pegasus.Backend.Engines.DataEngine
             return equationPartStr;
         }
 
-        public static void GetColorimetricsAnalysisResult(Dictionary<string, object> quantResults, int replicateNum, List<double> concentrationList, List<double> absorbanceList)
+        public static void GetColorimetricsAnalysisResult(this Dictionary<string, object> quantResults, int replicateNum, List<double> concentrationList, List<double> absorbanceList)
         {
             if ((concentrationList == null) || (absorbanceList == null))
             {
