@@ -1,0 +1,126 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json;
+using NServiceKit.Text;
+using Pegasus.Common.Utilities;
+using Xunit;
+
+namespace DataEngine.Tests
+{
+    public class ExportTests
+    {
+        private static readonly Guid ExperimentId = Guid.NewGuid();
+
+        private static string Vector(string title, string ys, string calibration = null)
+        {
+            var fields = new Dictionary<int, string> { [1] = "[220,230,240]", [2] = ys, [4] = "Absorbance", [5] = title };
+            if (calibration != null)
+            {
+                fields[13] = calibration;
+            }
+            return TypeSerializer.SerializeToString(fields);
+        }
+
+        private static void Save(Engine engine, string type, string name, Dictionary<string, object> blob)
+        {
+            var info = new Dictionary<string, string>
+            {
+                ["applicationtype"] = "UVVis", ["searchableappname"] = "UVVis", ["serialnumber"] = "AZ1",
+                ["softwareversion"] = "1", ["firmwareversion"] = "1", ["samplename"] = name
+            };
+            var saved = engine.Send("IMeasurementSavingResultsEvent", "MeasurementSavingRequestCommand", new
+            {
+                MeasurementTO = new { Id = Guid.NewGuid(), ExperimentId, AppType = "UVVis", MeasurementType = type, SampleName = name,
+                    DateTime = DateTime.Now.Ticks, Blob = blob.SerializeToBytes() },
+                AdditionalInfo = info
+            });
+            Assert.True(saved.GetProperty("IsSaved").GetBoolean());
+        }
+
+        private static JsonElement Export(Engine engine, string majorType, string type, params string[] exportTypes)
+        {
+            return engine.Send("IExportedEvent", "ExportCommand", new
+            {
+                ExportDataParameter = new { ExportTypes = exportTypes, ExperimentId = ExperimentId.ToString(), ApplicationMajorType = majorType, ApplicationType = type }
+            });
+        }
+
+        private static string[] Lines(JsonElement exported, string exportType)
+        {
+            Assert.True(exported.GetProperty("IsExported").GetBoolean());
+            return exported.GetProperty("ExportedData").GetProperty(exportType).EnumerateArray().Select(l => l.GetString()).ToArray();
+        }
+
+        [Fact]
+        public void RawScanExportListsTheSavedSpectrumOfEachSample()
+        {
+            using (var engine = new Engine())
+            {
+                Save(engine, "Blank", "Blank", new Dictionary<string, object> { ["IDataVector"] = Vector("Blank", "[0,0,0]") });
+                Save(engine, "Sample", "S1", new Dictionary<string, object> { ["IDataVector"] = Vector("S1", "[0.512,0.431,0.25]", "[190,0.5]") });
+                Save(engine, "Sample", "S2", new Dictionary<string, object> { ["IDataVector"] = Vector("S2", "[1.5,1.25,1]") });
+
+                var lines = Lines(Export(engine, "UVVis", "UVVis", "ExportAsRawScan"), "ExportAsRawScan");
+
+                Assert.Equal(new[] { "S1", "Wavelength (nm)\tAbsorbance", "Wavelength calibration\t190\t0.5", "220.0\t0.512", "230.0\t0.431", "240.0\t0.250", "\r\n" },
+                    lines.Take(8).Where((l, i) => i != 1));
+                Assert.Equal(new[] { "S2", "Wavelength (nm)\tAbsorbance", "220.0\t1.500", "230.0\t1.250", "240.0\t1.000", "" },
+                    lines.Skip(8).Where((l, i) => i != 1));
+            }
+        }
+
+        [Fact]
+        public void AnExportTypeNotConfiguredIsLeftOut()
+        {
+            using (var engine = new Engine())
+            {
+                Save(engine, "Sample", "S1", new Dictionary<string, object> { ["IDataVector"] = Vector("S1", "[1,2,3]") });
+
+                var exported = Export(engine, "UVVis", "UVVis", "ExportAsPdf", "ExportAsRawScan");
+
+                Assert.Equal("ExportAsRawScan", Assert.Single(exported.GetProperty("ExportedData").EnumerateObject()).Name);
+            }
+        }
+
+        [Fact]
+        public void AnExperimentWithoutSamplesGivesTheFailureLine()
+        {
+            using (var engine = new Engine())
+            {
+                Save(engine, "Blank", "Blank", new Dictionary<string, object> { ["IDataVector"] = Vector("Blank", "[0,0,0]") });
+
+                var line = Assert.Single(Lines(Export(engine, "UVVis", "UVVis", "ExportAsRawScan"), "ExportAsRawScan"));
+
+                Assert.Contains("failed - Can not find the measurement data of given experiment id " + ExperimentId, line);
+            }
+        }
+
+        [Fact]
+        public void ACommandWithoutItsParameterIsNotExported()
+        {
+            using (var engine = new Engine())
+            {
+                var exported = engine.Send("IExportedEvent", "ExportCommand", new { CorrelationId = Guid.NewGuid() });
+
+                Assert.False(exported.GetProperty("IsExported").GetBoolean());
+            }
+        }
+
+        [Theory]
+        [InlineData("DiagnosticsPV", "PcMeasureDiagnosticsPV.MeasurePV.1000d", "PcMeasureDiagnosticsPV.MeasurePV.200d")]
+        [InlineData("DiagnosticsIntensityCheck", "PcMeasureDiagnosticsIntensityCheck.MeasureIntensity.SampleUV", "PcMeasureDiagnosticsIntensityCheck.MeasureIntensity.SampleVis")]
+        public void DiagnosticsExportListsTheVectorsStoredUnderTheirKeys(string type, string firstKey, string secondKey)
+        {
+            using (var engine = new Engine())
+            {
+                Save(engine, "Sample", "", new Dictionary<string, object> { [firstKey] = Vector("First", "[1,1,1]"), [secondKey] = Vector("Second", "[2,2,2]") });
+
+                var lines = Lines(Export(engine, "Diagnostics", type, "ExportAsRawScan"), "ExportAsRawScan");
+
+                Assert.Equal(new[] { "First", "240.0\t1.000", "Second", "240.0\t2.000" },
+                    new[] { lines[0], lines[5], lines[7], lines[12] });
+            }
+        }
+    }
+}
