@@ -10,9 +10,9 @@ namespace DataEngine.Tests
 {
     public class ExportTests
     {
-        private static readonly Guid ExperimentId = Guid.NewGuid();
+        internal static readonly Guid ExperimentId = Guid.NewGuid();
 
-        private static string Vector(string title, string ys, string calibration = null)
+        internal static string Vector(string title, string ys, string calibration = null)
         {
             var fields = new Dictionary<int, string> { [1] = "[220,230,240]", [2] = ys, [4] = "Absorbance", [5] = title };
             if (calibration != null)
@@ -22,7 +22,7 @@ namespace DataEngine.Tests
             return TypeSerializer.SerializeToString(fields);
         }
 
-        private static void Save(Engine engine, string type, string name, Dictionary<string, object> blob)
+        internal static void Save(Engine engine, string type, string name, Dictionary<string, object> blob)
         {
             var info = new Dictionary<string, string>
             {
@@ -38,7 +38,7 @@ namespace DataEngine.Tests
             Assert.True(saved.GetProperty("IsSaved").GetBoolean());
         }
 
-        private static JsonElement Export(Engine engine, string majorType, string type, params string[] exportTypes)
+        internal static JsonElement Export(Engine engine, string majorType, string type, params string[] exportTypes)
         {
             return engine.Send("IExportedEvent", "ExportCommand", new
             {
@@ -46,7 +46,7 @@ namespace DataEngine.Tests
             });
         }
 
-        private static string[] Lines(JsonElement exported, string exportType)
+        internal static string[] Lines(JsonElement exported, string exportType)
         {
             Assert.True(exported.GetProperty("IsExported").GetBoolean());
             return exported.GetProperty("ExportedData").GetProperty(exportType).EnumerateArray().Select(l => l.GetString()).ToArray();
