@@ -58,6 +58,12 @@ namespace DataEngine.Tests
             return TypeSerializer.DeserializeFromString<Dictionary<string, string>>(Encoding.UTF8.GetString(measurement.GetProperty("Blob").GetBytesFromBase64()));
         }
 
+        private static int MeasurementCount(Engine engine, string experimentName = "NucleicAcid")
+        {
+            return engine.Send("IExperimentsQueryEvent", "ExperimentsQueryCommand", new { TextFilterString = experimentName, PageSize = 10 })
+                .GetProperty("ExperimentList")[0].GetProperty("MeasurementCount").GetInt32();
+        }
+
         private static Engine WithBlankAndTwoSamples()
         {
             var engine = new Engine();
@@ -118,6 +124,7 @@ namespace DataEngine.Tests
         {
             using (var engine = WithBlankAndTwoSamples())
             {
+                Assert.Equal(2, MeasurementCount(engine));
                 var s1 = Query(engine, ExperimentId).Single(m => m.GetProperty("SampleName").GetString() == "S1").GetProperty("Id").GetGuid();
 
                 var renamed = engine.Send("ISampleNameUpdateEvent", "SampleNameUpdateCommand", new { Id = s1, SampleName = "Liver" });
@@ -129,6 +136,7 @@ namespace DataEngine.Tests
                 Assert.True(deleted.GetProperty("IsDone").GetBoolean());
                 Assert.DoesNotContain(Query(engine, ExperimentId), m => m.GetProperty("Id").GetGuid() == s1);
                 Assert.Equal(2, Query(engine, ExperimentId).Count);
+                Assert.Equal(1, MeasurementCount(engine));
             }
         }
 
@@ -184,6 +192,61 @@ namespace DataEngine.Tests
                 var blob = BlobOf(Query(engine, ExperimentId).Single(m => m.GetProperty("Id").GetGuid() == ids[0]));
                 Assert.Contains("Protein", blob["DeconResult"]);
                 Assert.Contains("DeconvolutionResult", blob["AlertMetaDataList"]);
+            }
+        }
+
+        private static object Measurement(Guid experimentId, string name)
+        {
+            var saving = Saving(experimentId, name);
+            return new { CorrelationId = Guid.NewGuid(), MeasurementTO = saving.GetType().GetProperty("MeasurementTO").GetValue(saving) };
+        }
+
+        [Fact]
+        public void AnImportedExperimentIsCreatedWithItsTagsMeasurementsAndSignatures()
+        {
+            using (var engine = new Engine())
+            {
+                var id = Guid.NewGuid();
+                var events = engine.Send(Engine.Line("ExperimentImportCommand", new
+                {
+                    experiment = new { ExperimentId = id.ToString(), ExperimentName = "Imported", ApplicationType = "NucleicAcid", ApplicationSubType = "dsDNA",
+                        MeasurementCount = 2, UserName = "bo", StartTime = new DateTime(2024, 5, 1), FirstMeasurementTime = new DateTime(2024, 5, 1) },
+                    tagCmd = new { ExperimentId = id, NewExperimentName = "Imported", Tags = new[] { "liver" }, MeasurementCount = 2,
+                        FirstMeasurementTime = new DateTime(2024, 5, 1) },
+                    MeasurementCmds = new[] { Measurement(id, "S1"), Measurement(id, "S2") },
+                    SignatureImportCmds = new[] { new { ParentId = id, SignatureId = Guid.NewGuid(), Signer = "bo", Reason = "Approved", SignedTime = new DateTime(2024, 5, 2) } }
+                }));
+
+                Assert.Equal(new[] { "IExperimentCreationCommand", "IDatabaseUpdateEvent", "IExperimentImportEvent", "IExperimentNameTagsUpdateCommand",
+                    "IExperimentNameTagsUpdateEvent", "IMeasurementImportEvent", "IMeasurementImportEvent", "ISignatureImportCommand", "IExperimentSignedEvent" },
+                    events.Select(e => e.Type));
+                Assert.True(events.Last().Json.GetProperty("IsSucceeded").GetBoolean());
+                var experiment = engine.Send("IExperimentsQueryEvent", "ExperimentsQueryCommand", new { TextFilterString = "liver", PageSize = 10 })
+                    .GetProperty("ExperimentList")[0];
+                Assert.Equal("Imported", experiment.GetProperty("ExperimentName").GetString());
+                Assert.Equal(new[] { "S1", "S2" }, Query(engine, id).Select(m => m.GetProperty("SampleName").GetString()).OrderBy(n => n));
+            }
+        }
+
+        [Fact]
+        public void AnExportedExperimentsMeasurementsAndSignaturesAreStored()
+        {
+            using (var engine = WithBlankAndTwoSamples())
+            {
+                var other = Guid.NewGuid();
+                var events = engine.Send(Engine.Line("ExperimentExportCommand", new
+                {
+                    ExperimentId,
+                    MeasurementExportCmds = new[] { Measurement(ExperimentId, "S3") },
+                    SignatureExportCmds = new[] { new { ParentId = ExperimentId, SignatureId = Guid.NewGuid(), Signer = "bo", Reason = "Copy", SignedTime = new DateTime(2024, 5, 2) },
+                        new { ParentId = other, SignatureId = Guid.NewGuid(), Signer = "bo", Reason = "Copy", SignedTime = new DateTime(2024, 5, 2) } }
+                }));
+
+                Assert.Equal(new[] { "IExperimentExportEvent", "IMeasurementExportEvent", "ISignatureExportCommand", "IExperimentSignedEvent",
+                    "ISignatureExportCommand", "IExperimentExportEvent" }, events.Select(e => e.Type));
+                Assert.True(events[3].Json.GetProperty("IsSucceeded").GetBoolean());
+                Assert.False(events[5].Json.GetProperty("IsSucceeded").GetBoolean());
+                Assert.Equal(4, Query(engine, ExperimentId).Count);
             }
         }
     }
