@@ -7,7 +7,10 @@ namespace Pegasus.Backend.Engines.DataEngine
         public static void Main(string[] args)
         {
             string databaseFile = args.Length > 0 ? args[0] : "dataengine.db";
-            using (var host = new DataEngineHost(databaseFile, Console.Out, Console.Error))
+            // standard output holds only the events: anything else written to the console goes to standard error
+            var events = Console.Out;
+            Console.SetOut(Console.Error);
+            using (var host = new DataEngineHost(databaseFile, events, Console.Error))
             {
                 string line;
                 while ((line = Console.ReadLine()) != null)
