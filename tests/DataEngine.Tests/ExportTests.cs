@@ -22,7 +22,7 @@ namespace DataEngine.Tests
             return TypeSerializer.SerializeToString(fields);
         }
 
-        internal static void Save(Engine engine, string type, string name, Dictionary<string, object> blob)
+        internal static void Save(Engine engine, string type, string name, Dictionary<string, object> blob, string appType = "UVVis")
         {
             var info = new Dictionary<string, string>
             {
@@ -31,7 +31,7 @@ namespace DataEngine.Tests
             };
             var saved = engine.Send("IMeasurementSavingResultsEvent", "MeasurementSavingRequestCommand", new
             {
-                MeasurementTO = new { Id = Guid.NewGuid(), ExperimentId, AppType = "UVVis", MeasurementType = type, SampleName = name,
+                MeasurementTO = new { Id = Guid.NewGuid(), ExperimentId, AppType = appType, MeasurementType = type, SampleName = name,
                     DateTime = DateTime.Now.Ticks, Blob = blob.SerializeToBytes() },
                 AdditionalInfo = info
             });
