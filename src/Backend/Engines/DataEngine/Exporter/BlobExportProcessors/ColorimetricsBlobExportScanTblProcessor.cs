@@ -77,7 +77,7 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
             int nBlockIndex = 0;
             lastStdData.QuantResults.GetColorimetricsAnalysisResult(1, concentration, absorbance);
             var StdGroup = _colorimetricsDataList.Where(x => x.IsStandard).GroupBy(y => y.StandardIndex);
-            if (lastStdData.CurveType == ColorimetricsCurveType.Linear.ToString())
+            if (lastStdData.CurveType == ColorimetricsCurveType.Custom.ToString())
             {
                 //Remove not finish data
                 foreach (var g in StdGroup)
