@@ -22,20 +22,22 @@ namespace DataEngine.Tests
             return TypeSerializer.SerializeToString(fields);
         }
 
-        internal static void Save(Engine engine, string type, string name, Dictionary<string, object> blob)
+        internal static Guid Save(Engine engine, string type, string name, Dictionary<string, object> blob, string appTypeSearchable = null, Guid blankId = default)
         {
             var info = new Dictionary<string, string>
             {
                 ["applicationtype"] = "UVVis", ["searchableappname"] = "UVVis", ["serialnumber"] = "AZ1",
                 ["softwareversion"] = "1", ["firmwareversion"] = "1", ["samplename"] = name
             };
+            var id = Guid.NewGuid();
             var saved = engine.Send("IMeasurementSavingResultsEvent", "MeasurementSavingRequestCommand", new
             {
-                MeasurementTO = new { Id = Guid.NewGuid(), ExperimentId, AppType = "UVVis", MeasurementType = type, SampleName = name,
+                MeasurementTO = new { Id = id, ExperimentId, AppType = "UVVis", AppTypeSearchable = appTypeSearchable, BlankId = blankId, MeasurementType = type, SampleName = name,
                     DateTime = DateTime.Now.Ticks, Blob = blob.SerializeToBytes() },
                 AdditionalInfo = info
             });
             Assert.True(saved.GetProperty("IsSaved").GetBoolean());
+            return id;
         }
 
         internal static JsonElement Export(Engine engine, string majorType, string type, params string[] exportTypes)
