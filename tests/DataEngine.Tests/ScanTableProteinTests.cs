@@ -54,12 +54,12 @@ namespace DataEngine.Tests
                         Results = new Dictionary<string, object> { ["ProteinConcentration"] = 0.67, ["ProteinConfidenceLevel"] = 95.5,
                             ["NucleicAcidConcentration"] = 0.0523, ["NucleicAcidConfidenceLevel"] = "90" } } }
                 } });
-                Save(engine, "Sample", "S1", s1, "ProteinA280^ProteinA280");
+                Save(engine, "Sample", "S1", s1, appType: "ProteinA280^ProteinA280");
                 Save(engine, "Sample", "S2", Blob("S2", "[260,280,340]", "[1.1,2.2,0.0]",
                     new Dictionary<string, string> { ["applicationtype"] = "ProteinA280", ["sampletype"] = "OtherProteinE1", ["beampath"] = "Cuvette",
                         ["usebaselinecorrection"] = "False", ["extcoef"] = "12.5", ["DynamicColumns"] = columns },
                     new Dictionary<string, string> { ["Protein A280"] = "1.76", ["Protein A280Unit"] = "mg/mL", ["260/280"] = "0.5", ["A280"] = "2.2" }),
-                    "ProteinA280^ProteinA280");
+                    appType: "ProteinA280^ProteinA280");
 
                 var (header, rows) = Table(engine, "ProteinA280", "ProteinA280");
 
@@ -83,12 +83,12 @@ namespace DataEngine.Tests
                 Save(engine, "Sample", "S1", Blob("S1", "[205,280,340]", "[2.05,0.31,0.02]",
                     new Dictionary<string, string> { ["applicationtype"] = "ProteinA205", ["sampletype"] = "ProteinA205Method31", ["beampath"] = "Pedestal",
                         ["usebaselinecorrection"] = "True", ["baselinept1"] = "340", ["DynamicColumns"] = columns },
-                    new Dictionary<string, string> { ["Protein A205"] = "0.661", ["A205"] = "2.05", ["A280"] = "0.31" }, (12, "0.02")), "ProteinA205^ProteinA205");
+                    new Dictionary<string, string> { ["Protein A205"] = "0.661", ["A205"] = "2.05", ["A280"] = "0.31" }, (12, "0.02")), appType: "ProteinA205^ProteinA205");
                 Save(engine, "Sample", "S2", Blob("S2", "[205,280,340]", "[1.5,0.2,0.0]",
                     new Dictionary<string, string> { ["applicationtype"] = "ProteinA205", ["sampletype"] = "ProteinA205MethodOther", ["beampath"] = "Pedestal",
                         ["usebaselinecorrection"] = "False", ["extcoef"] = "31.5", ["DynamicColumns"] = columns },
                     "<PARAM Name=\"Results\"><GROUP Name=\"Protein\"><ITEM Name=\"Protein A205\" Type=\"double\">0.476</ITEM>"
-                    + "<ITEM Name=\"A205\" Type=\"double\">1.5</ITEM><ITEM Name=\"A280\" Type=\"double\">0.2</ITEM></GROUP></PARAM>"), "ProteinA205^ProteinA205");
+                    + "<ITEM Name=\"A205\" Type=\"double\">1.5</ITEM><ITEM Name=\"A280\" Type=\"double\">0.2</ITEM></GROUP></PARAM>"), appType: "ProteinA205^ProteinA205");
 
                 var (header, rows) = Table(engine, "ProteinA205", "ProteinA205");
 
@@ -174,7 +174,7 @@ namespace DataEngine.Tests
         {
             using (var engine = new Engine())
             {
-                Save(engine, "Sample", "S1", new Dictionary<string, object> { ["WorkflowArgs"] = "{applicationtype:" + type + ",sampletype:Bsa}" }, type + "^" + type);
+                Save(engine, "Sample", "S1", new Dictionary<string, object> { ["WorkflowArgs"] = "{applicationtype:" + type + ",sampletype:Bsa}" }, appType: type + "^" + type);
 
                 var line = Assert.Single(Lines(Export(engine, type, type, "ExportAsRawScanTbl"), "ExportAsRawScanTbl"));
 
