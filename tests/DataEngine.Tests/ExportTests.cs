@@ -55,6 +55,36 @@ namespace DataEngine.Tests
             return exported.GetProperty("ExportedData").GetProperty(exportType).EnumerateArray().Select(l => l.GetString()).ToArray();
         }
 
+        /// <summary>A sample blob as the instrument stores it: spectrum (with the given extra vector keys), workflow arguments,
+        /// quant results when given (a JSV dictionary, or the PARAM XML text).</summary>
+        internal static Dictionary<string, object> Blob(string name, string xs, string ys, Dictionary<string, string> args, object quant,
+            params (int Key, string Value)[] vector)
+        {
+            var fields = new Dictionary<int, string> { [1] = xs, [2] = ys, [3] = "Wavelength (nm)", [4] = "Absorbance", [5] = name, [6] = "2024-03-01T10:15:00.0000000Z" };
+            foreach (var (key, value) in vector)
+            {
+                fields[key] = value;
+            }
+            args["samplename"] = name;
+            var blob = new Dictionary<string, object>
+            {
+                ["IDataVector"] = TypeSerializer.SerializeToString(fields),
+                ["WorkflowArgs"] = TypeSerializer.SerializeToString(args)
+            };
+            if (quant != null)
+            {
+                blob["quant"] = quant as string ?? TypeSerializer.SerializeToString((Dictionary<string, string>)quant);
+            }
+            return blob;
+        }
+
+        /// <summary>The scan table's header lines and its rows without their date column.</summary>
+        internal static (string[] Header, string[][] Rows) Table(Engine engine, string majorType, string type)
+        {
+            var lines = Lines(Export(engine, majorType, type, "ExportAsRawScanTbl"), "ExportAsRawScanTbl");
+            return (lines.Take(3).ToArray(), lines.Skip(3).Select(l => l.Split('\t').Skip(1).ToArray()).ToArray());
+        }
+
         [Fact]
         public void RawScanExportListsTheSavedSpectrumOfEachSample()
         {

@@ -10,39 +10,13 @@ namespace DataEngine.Tests
     /// <summary>Scan-table export (ExportAsRawScanTbl) of nucleic-acid and UV-Vis experiments.</summary>
     public class ScanTableNucleicAcidTests
     {
-        /// <summary>A sample blob as the instrument stores it: spectrum at 230/260/280/340 nm (with the given extra vector keys),
-        /// workflow arguments and, when given, the quant results.</summary>
-        private static Dictionary<string, object> Blob(string name, string ys, Dictionary<string, string> args, Dictionary<string, string> quant,
-            params (int Key, string Value)[] vector)
-        {
-            var fields = new Dictionary<int, string> { [1] = "[230,260,280,340]", [2] = ys, [3] = "Wavelength (nm)", [4] = "Absorbance", [5] = name, [6] = "2024-03-01T10:15:00.0000000Z" };
-            foreach (var (key, value) in vector)
-            {
-                fields[key] = value;
-            }
-            args["samplename"] = name;
-            var blob = new Dictionary<string, object> { ["IDataVector"] = TypeSerializer.SerializeToString(fields), ["WorkflowArgs"] = TypeSerializer.SerializeToString(args) };
-            if (quant != null)
-            {
-                blob["quant"] = TypeSerializer.SerializeToString(quant);
-            }
-            return blob;
-        }
-
-        /// <summary>The export's header lines and its rows without their date column.</summary>
-        private static (string[] Header, string[][] Rows) Table(Engine engine, string majorType, string type)
-        {
-            var lines = Lines(Export(engine, majorType, type, "ExportAsRawScanTbl"), "ExportAsRawScanTbl");
-            return (lines.Take(3).ToArray(), lines.Skip(3).Select(l => l.Split('\t').Skip(1).ToArray()).ToArray());
-        }
-
         [Fact]
         public void DsDnaRowsCarryTheQuantTheBaselineTheDeconvolutionAndTheSpectrum()
         {
             using (var engine = new Engine())
             {
                 var columns = "[260/280,260/230,A260,A280,Nucleic AcidFactor,Baseline,Location,PathLength,Contaminants,Corrected]";
-                var s1 = Blob("S1", "[0.512,1.012,0.532,0.012]",
+                var s1 = Blob("S1", "[230,260,280,340]", "[0.512,1.012,0.532,0.012]",
                     new Dictionary<string, string> { ["applicationtype"] = "dsDNA", ["beampath"] = "Pedestal", ["usebaselinecorrection"] = "True",
                         ["baselinept1"] = "340", ["nucleicacidlist"] = "[260,280]", ["DynamicColumns"] = columns },
                     new Dictionary<string, string> { ["Nucleic Acid"] = "50.0", ["Nucleic AcidUnit"] = "ng/uL", ["260/280"] = "1.923", ["260/230"] = "2.0",
@@ -56,7 +30,7 @@ namespace DataEngine.Tests
                             ["ProteinConfidenceLevel"] = "90", ["GuanadineHClConcentration"] = 1.5, ["GuanadineConfidenceLevel"] = "80" } } }
                 } });
                 Save(engine, "Sample", "S1", s1);
-                Save(engine, "Sample", "S2", Blob("S2", "[0.3,0.6,0.3,0.0]",
+                Save(engine, "Sample", "S2", Blob("S2", "[230,260,280,340]", "[0.3,0.6,0.3,0.0]",
                     new Dictionary<string, string> { ["applicationtype"] = "dsDNA", ["beampath"] = "Cuvette", ["usebaselinecorrection"] = "False", ["DynamicColumns"] = columns },
                     new Dictionary<string, string> { ["Nucleic Acid"] = "30.0", ["Nucleic AcidUnit"] = "ng/uL", ["260/280"] = "2.0", ["260/230"] = "1.8",
                         ["A260"] = "0.6", ["A280"] = "0.3", ["Nucleic AcidFactor"] = "50" }));
@@ -79,10 +53,10 @@ namespace DataEngine.Tests
         {
             using (var engine = new Engine())
             {
-                Save(engine, "Sample", "S1", Blob("S1", "[0.25,0.5,0.125,0.01]",
+                Save(engine, "Sample", "S1", Blob("S1", "[230,260,280,340]", "[0.25,0.5,0.125,0.01]",
                     new Dictionary<string, string> { ["applicationtype"] = "UVVis", ["uvvislist"] = "[260,280]",
                         ["measurementsettings"] = "{autopathlength:True,BaselinePt1:340,Beampath:Pedestal}" }, null, (9, "0.5"), (11, "340"), (12, "0.01")));
-                Save(engine, "Sample", "S2", Blob("S2", "[1.5,1.25,1,0.75]",
+                Save(engine, "Sample", "S2", Blob("S2", "[230,260,280,340]", "[1.5,1.25,1,0.75]",
                     new Dictionary<string, string> { ["applicationtype"] = "UVVis", ["uvvislist"] = "[260]",
                         ["measurementsettings"] = "{autopathlength:False,Beampath:Cuvette}" }, null, (10, "10")));
 

@@ -10,32 +10,6 @@ namespace DataEngine.Tests
     /// <summary>Scan-table export (ExportAsRawScanTbl) of protein A280/A205, proteins and labels, and microarray experiments.</summary>
     public class ScanTableProteinTests
     {
-        /// <summary>A sample blob as the instrument stores it: spectrum (with the given extra vector keys), workflow arguments,
-        /// quant results (a JSV dictionary, or the PARAM XML text).</summary>
-        private static Dictionary<string, object> Blob(string name, string xs, string ys, Dictionary<string, string> args, object quant,
-            params (int Key, string Value)[] vector)
-        {
-            var fields = new Dictionary<int, string> { [1] = xs, [2] = ys, [3] = "Wavelength (nm)", [4] = "Absorbance", [5] = name, [6] = "2024-03-01T10:15:00.0000000Z" };
-            foreach (var (key, value) in vector)
-            {
-                fields[key] = value;
-            }
-            args["samplename"] = name;
-            return new Dictionary<string, object>
-            {
-                ["IDataVector"] = TypeSerializer.SerializeToString(fields),
-                ["WorkflowArgs"] = TypeSerializer.SerializeToString(args),
-                ["quant"] = quant as string ?? TypeSerializer.SerializeToString((Dictionary<string, string>)quant)
-            };
-        }
-
-        /// <summary>The export's header lines and its rows without their date column.</summary>
-        private static (string[] Header, string[][] Rows) Table(Engine engine, string majorType, string type)
-        {
-            var lines = Lines(Export(engine, majorType, type, "ExportAsRawScanTbl"), "ExportAsRawScanTbl");
-            return (lines.Take(3).ToArray(), lines.Skip(3).Select(l => l.Split('\t').Skip(1).ToArray()).ToArray());
-        }
-
         [Fact]
         public void ProteinA280RowsCarryTheQuantTheBaselineAndTheDeconvolution()
         {
