@@ -18,12 +18,6 @@ namespace Pegasus.Common.Constants
     public enum ColorimetricsCurveType
     {
         Linear,
-        SecondOrderPoly,
-        ThirdOrderPoly,
-        SecondOrderPolyThruZero,
-        LinearThruZero,
-        ThirdOrderPolyThruZero,
-        Interpolation,
         Custom
     }
 }
