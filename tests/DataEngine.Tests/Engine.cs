@@ -50,6 +50,18 @@ namespace DataEngine.Tests
             return Send(Line(className, command)).Last(e => e.Type == eventType).Json;
         }
 
+        /// <summary>Runs SQL on the database file and returns its first value.</summary>
+        public object Sql(string sql)
+        {
+            using (var connection = new SqliteConnection("Data Source=" + DatabaseFile))
+            {
+                connection.Open();
+                var command = connection.CreateCommand();
+                command.CommandText = sql;
+                return command.ExecuteScalar();
+            }
+        }
+
         public void Restart()
         {
             _host.Dispose();

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Text;
 using System.Text.Json;
-using Microsoft.Data.Sqlite;
 using Xunit;
 
 namespace DataEngine.Tests
@@ -67,21 +66,9 @@ namespace DataEngine.Tests
                 .GetProperty("MeasurementResults").EnumerateArray().ToArray();
         }
 
-        /// <summary>Runs SQL on the engine's database file (signatures are stored this way: the signing handler is not built yet).</summary>
-        private static object Sql(Engine engine, string sql)
-        {
-            using (var connection = new SqliteConnection("Data Source=" + engine.DatabaseFile))
-            {
-                connection.Open();
-                var command = connection.CreateCommand();
-                command.CommandText = sql;
-                return command.ExecuteScalar();
-            }
-        }
-
         private static void AddSignature(Engine engine, Guid experimentId)
         {
-            Sql(engine, $"insert into DigitalSignature values ('{Guid.NewGuid()}', '{experimentId}', 0, 'bob', 'approved', '2024-05-09 12:00:00', x'01')");
+            engine.Sql($"insert into DigitalSignature values ('{Guid.NewGuid()}', '{experimentId}', 0, 'bob', 'approved', '2024-05-09 12:00:00', x'01')");
         }
 
         [Fact]
@@ -174,7 +161,7 @@ namespace DataEngine.Tests
                 Assert.Equal(5, alpha.GetProperty("MeasurementCount").GetInt32());
                 Assert.Equal(new DateTime(2024, 5, 4, 11, 0, 0), alpha.GetProperty("EndTime").GetDateTime());
                 Assert.Equal("Alpha run", Measurements(engine, A)[0].GetProperty("ExperimentName").GetString());
-                Assert.Equal(1L, Sql(engine, "select count(*) from Tag where Name = 'liver'"));
+                Assert.Equal(1L, engine.Sql("select count(*) from Tag where Name = 'liver'"));
             }
         }
 
@@ -194,7 +181,7 @@ namespace DataEngine.Tests
                 Assert.Equal("Gamma of 1", Query(engine, new { PageSize = 10 }));
                 Assert.Empty(Measurements(engine, A));
                 Assert.Empty(Measurements(engine, B));
-                Assert.Equal(0L, Sql(engine, "select count(*) from DigitalSignature"));
+                Assert.Equal(0L, engine.Sql("select count(*) from DigitalSignature"));
             }
         }
 

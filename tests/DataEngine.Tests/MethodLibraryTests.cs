@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Text.Json;
-using Microsoft.Data.Sqlite;
 using Xunit;
 
 namespace DataEngine.Tests
@@ -63,20 +62,12 @@ namespace DataEngine.Tests
             {
                 Guid a = Guid.NewGuid(), b = Guid.NewGuid();
                 engine.Send(Engine.Line("AddOrUpdateCustomMethodCommand", Method(a, "ann")), Engine.Line("AddOrUpdateCustomMethodCommand", Method(b, "bob")));
-                using (var connection = new SqliteConnection("Data Source=" + engine.DatabaseFile))
-                {
-                    connection.Open();
-                    var insert = connection.CreateCommand();
-                    insert.CommandText = "INSERT INTO DigitalSignature (Id, ParentId, Type, Signer, Reason, SignedTime, Signature) VALUES "
-                        + $"('{Guid.NewGuid()}', '{a}', 1, 'ann', 'ok', '2026-01-02 00:00:00', X'01'), ('{Guid.NewGuid()}', '{b}', 1, 'bob', 'ok', '2026-01-02 00:00:00', X'02')";
-                    insert.ExecuteNonQuery();
+                engine.Sql("INSERT INTO DigitalSignature (Id, ParentId, Type, Signer, Reason, SignedTime, Signature) VALUES "
+                    + $"('{Guid.NewGuid()}', '{a}', 1, 'ann', 'ok', '2026-01-02 00:00:00', X'01'), ('{Guid.NewGuid()}', '{b}', 1, 'bob', 'ok', '2026-01-02 00:00:00', X'02')");
 
-                    engine.Send(Engine.Line("DeleteCustomMethodCommand", new { MethodId = a }));
+                engine.Send(Engine.Line("DeleteCustomMethodCommand", new { MethodId = a }));
 
-                    var parents = connection.CreateCommand();
-                    parents.CommandText = "SELECT group_concat(ParentId) FROM DigitalSignature";
-                    Assert.Equal(b.ToString(), parents.ExecuteScalar());
-                }
+                Assert.Equal(b.ToString(), engine.Sql("SELECT group_concat(ParentId) FROM DigitalSignature"));
             }
         }
 
