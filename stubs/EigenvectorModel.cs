@@ -1,7 +1,11 @@
 // Stand-in for the Eigenvector Research model runtime (a third-party chemometrics model interpreter that
-// cannot be had). It evaluates linear models only, read from a text model file: each line
-// "<variable> <b1> <b2> ... <bn>" adds one column to that output variable (e.g. yhat, T2, Q), the dot
-// product of the input row with b. Lines starting with # are skipped.
+// cannot be had). It applies a linear latent-variable model (PLS/PCR kind) read from a text model file,
+// one vector a line, numbers in the invariant culture, lines starting with # skipped:
+//   regression <b1> ... <bn>      one line per predicted value: yhat_j = x . b_j
+//   loadings <p1> ... <pn>        one line per latent variable: score t_k = x . p_k
+//   scorevariances <v1> ... <vk>  the variance of each score: T2 = sum t_k^2 / v_k
+// Q is the squared residual of the input row off the model: Q = sum_i (x_i - sum_k t_k p_k,i)^2.
+// The results are the variables yhat (1 x predictions), T2 and Q (1 x 1).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -62,14 +66,14 @@ namespace Pegasus.Backend.ThirdParty.EigenvectorModel
                 {
                     continue;
                 }
-                if (!model.TryGetValue(parts[0], out List<double[]> columns))
+                if (!model.TryGetValue(parts[0], out List<double[]> vectors))
                 {
-                    columns = new List<double[]>();
-                    model.Add(parts[0], columns);
+                    vectors = new List<double[]>();
+                    model.Add(parts[0], vectors);
                 }
-                columns.Add(parts.Skip(1).Select(p => double.Parse(p, NumberStyles.Float, CultureInfo.InvariantCulture)).ToArray());
+                vectors.Add(parts.Skip(1).Select(p => double.Parse(p, NumberStyles.Float, CultureInfo.InvariantCulture)).ToArray());
             }
-            inputDataSize = model.Values.SelectMany(columns => columns).Select(b => b.Length).DefaultIfEmpty(0).Max();
+            inputDataSize = Vectors("regression")[0].Length;
         }
 
         public int inputDataSize { get; }
@@ -84,21 +88,46 @@ namespace Pegasus.Backend.ThirdParty.EigenvectorModel
             {
                 throw new InvalidOperationException("The model expects an input row of " + inputDataSize + " values.");
             }
-            var variables = new Dictionary<string, Matrix>();
-            foreach (KeyValuePair<string, List<double[]>> variable in model)
+            double[] x = Enumerable.Range(0, inputDataSize).Select(i => inputdata[0, i]).ToArray();
+            List<double[]> regression = Vectors("regression");
+            List<double[]> loadings = Vectors("loadings");
+            double[] scoreVariances = Vectors("scorevariances")[0];
+
+            var yhat = new Matrix(1, regression.Count);
+            for (int j = 0; j < regression.Count; j++)
             {
-                var output = new Matrix(1, variable.Value.Count);
-                for (int j = 0; j < variable.Value.Count; j++)
-                {
-                    double[] b = variable.Value[j];
-                    for (int i = 0; i < b.Length; i++)
-                    {
-                        output[0, j] += b[i] * inputdata[0, i];
-                    }
-                }
-                variables.Add(variable.Key, output);
+                yhat[0, j] = Dot(x, regression[j]);
             }
-            results = new ModelResults(variables);
+            double[] scores = loadings.Select(p => Dot(x, p)).ToArray();
+            var t2 = new Matrix(1, 1);
+            for (int k = 0; k < scores.Length; k++)
+            {
+                t2[0, 0] += scores[k] * scores[k] / scoreVariances[k];
+            }
+            var q = new Matrix(1, 1);
+            for (int i = 0; i < x.Length; i++)
+            {
+                double residual = x[i] - Enumerable.Range(0, scores.Length).Sum(k => scores[k] * loadings[k][i]);
+                q[0, 0] += residual * residual;
+            }
+            results = new ModelResults(new Dictionary<string, Matrix> { ["yhat"] = yhat, ["T2"] = t2, ["Q"] = q });
+        }
+
+        private List<double[]> Vectors(string name)
+        {
+            return model.TryGetValue(name, out List<double[]> vectors)
+                ? vectors
+                : throw new InvalidDataException("The model file has no " + name + " line.");
+        }
+
+        private static double Dot(double[] x, double[] b)
+        {
+            double sum = 0;
+            for (int i = 0; i < x.Length; i++)
+            {
+                sum += x[i] * b[i];
+            }
+            return sum;
         }
     }
 }
