@@ -78,10 +78,10 @@ namespace DataEngine.Tests
             return blob;
         }
 
-        /// <summary>The scan table's header lines and its rows without their date column.</summary>
-        internal static (string[] Header, string[][] Rows) Table(Engine engine, string majorType, string type)
+        /// <summary>The scan table's (or report's) header lines and its rows without their date column.</summary>
+        internal static (string[] Header, string[][] Rows) Table(Engine engine, string majorType, string type, string exportType = "ExportAsRawScanTbl")
         {
-            var lines = Lines(Export(engine, majorType, type, "ExportAsRawScanTbl"), "ExportAsRawScanTbl");
+            var lines = Lines(Export(engine, majorType, type, exportType), exportType);
             return (lines.Take(3).ToArray(), lines.Skip(3).Select(l => l.Split('\t').Skip(1).ToArray()).ToArray());
         }
 

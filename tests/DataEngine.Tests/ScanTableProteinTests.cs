@@ -53,16 +53,7 @@ namespace DataEngine.Tests
         {
             using (var engine = new Engine())
             {
-                var columns = "[A205,A280,ProteinType,ExtCoeff,Baseline,Location,PathLength,MonitorWavelength]";
-                Save(engine, "Sample", "S1", Blob("S1", "[205,280,340]", "[2.05,0.31,0.02]",
-                    new Dictionary<string, string> { ["applicationtype"] = "ProteinA205", ["sampletype"] = "ProteinA205Method31", ["beampath"] = "Pedestal",
-                        ["usebaselinecorrection"] = "True", ["baselinept1"] = "340", ["DynamicColumns"] = columns },
-                    new Dictionary<string, string> { ["Protein A205"] = "0.661", ["A205"] = "2.05", ["A280"] = "0.31" }, (12, "0.02")), appType: "ProteinA205^ProteinA205");
-                Save(engine, "Sample", "S2", Blob("S2", "[205,280,340]", "[1.5,0.2,0.0]",
-                    new Dictionary<string, string> { ["applicationtype"] = "ProteinA205", ["sampletype"] = "ProteinA205MethodOther", ["beampath"] = "Pedestal",
-                        ["usebaselinecorrection"] = "False", ["extcoef"] = "31.5", ["DynamicColumns"] = columns },
-                    "<PARAM Name=\"Results\"><GROUP Name=\"Protein\"><ITEM Name=\"Protein A205\" Type=\"double\">0.476</ITEM>"
-                    + "<ITEM Name=\"A205\" Type=\"double\">1.5</ITEM><ITEM Name=\"A280\" Type=\"double\">0.2</ITEM></GROUP></PARAM>"), appType: "ProteinA205^ProteinA205");
+                ReportDataNucleicProteinTests.SaveProteinA205Samples(engine);
 
                 var (header, rows) = Table(engine, "ProteinA205", "ProteinA205");
 
@@ -111,20 +102,7 @@ namespace DataEngine.Tests
         {
             using (var engine = new Engine())
             {
-                var columns = "[A260,A280,260/280,dye1,Dye1Concentration,Dye1Absorbance,dye2,Dye2Concentration,Dye2Absorbance,Nucleic AcidFactor,AnalysisCorrection,Location,PathLength,MonitorWavelength]";
-                Dictionary<string, string> Quant(string conc, string a260, string a280, string ratio, string cy3, string cy3Abs, string cy5, string cy5Abs) => new Dictionary<string, string>
-                {
-                    ["Nucleic Acid"] = conc, ["Nucleic AcidUnit"] = "ng/uL", ["A260"] = a260, ["A280"] = a280, ["260/280"] = ratio, ["Nucleic AcidFactor"] = "50",
-                    ["Dye 1Name"] = "Cy3 (pmol/uL)", ["Dye 1Unit"] = "pmol/uL", ["Dye 1"] = cy3, ["Dye 1 Abs"] = cy3Abs,
-                    ["Dye 2Name"] = "Cy5 (pmol/uL)", ["Dye 2Unit"] = "pmol/uL", ["Dye 2"] = cy5, ["Dye 2 Abs"] = cy5Abs, ["AnalysisWL"] = "0.011"
-                };
-                Save(engine, "Sample", "S1", Blob("S1", "[260,280,550,650,750]", "[10.246,5.364,0.629,0.523,0.011]",
-                    new Dictionary<string, string> { ["applicationtype"] = "MicroArray", ["beampath"] = "Pedestal", ["useanalyticalwavelength"] = "True",
-                        ["analyticalwavelength"] = "750", ["DynamicColumns"] = columns }, Quant("512.3", "10.246", "5.364", "1.91", "4.12", "0.618", "2.05", "0.512")));
-                Save(engine, "Sample", "S2", Blob("S2", "[260,280,550,650,750]", "[5.122,2.7,0.341,0.286,0.011]",
-                    new Dictionary<string, string> { ["applicationtype"] = "MicroArray", ["beampath"] = "Cuvette", ["useanalyticalwavelength"] = "True",
-                        ["analyticalwavelength"] = "750", ["nucleicacidlist"] = "[550,650]", ["DynamicColumns"] = columns },
-                    Quant("256.1", "5.122", "2.7", "1.9", "2.2", "0.33", "1.1", "0.276")));
+                ReportDataNucleicProteinTests.SaveMicroarraySamples(engine);
 
                 var (header, rows) = Table(engine, "MicroArray", "MicroArray");
 
