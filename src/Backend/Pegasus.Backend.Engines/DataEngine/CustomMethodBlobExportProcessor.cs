@@ -112,8 +112,8 @@ namespace Pegasus.Backend.Engines.DataEngine
                         xpoints.GetData(out double[] xs);
                         yPoints.GetData(out double[] ys);
 
-                        analysisResult = Math.Round(xs[xs.Length-1], 3, MidpointRounding.AwayFromZero).ToString();
-                        analysisWavelength = ys[ys.Length - 1];
+                        analysisResult = Math.Round(ys[ys.Length-1], 3, MidpointRounding.AwayFromZero).ToString();
+                        analysisWavelength = xs[xs.Length - 1];
                     }
                 }
             else if (resultInfo.IsSample)
