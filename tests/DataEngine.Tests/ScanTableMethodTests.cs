@@ -12,23 +12,23 @@ namespace DataEngine.Tests
     /// <summary>ExportAsRawScanTbl of the colorimetric proteins, the custom methods and the chemometric methods.</summary>
     public class ScanTableMethodTests
     {
-        private static string Jsv(params (string Key, string Value)[] entries)
+        internal static string Jsv(params (string Key, string Value)[] entries)
         {
             return TypeSerializer.SerializeToString(entries.ToDictionary(e => e.Key, e => e.Value));
         }
 
         /// <summary>The ExportTests vector (220, 230, 240 nm) carrying its baseline correction absorbance (key 12).</summary>
-        private static string Vector(string title, string ys, string baselineAbs)
+        internal static string Vector(string title, string ys, string baselineAbs)
         {
             return ExportTests.Vector(title, ys).TrimEnd('}') + ",12:" + baselineAbs + "}";
         }
 
-        private static Dictionary<string, object> Blob(string vector, string workflowArgs, string resultsKey, string results)
+        internal static Dictionary<string, object> Blob(string vector, string workflowArgs, string resultsKey, string results)
         {
             return new Dictionary<string, object> { ["IDataVector"] = vector, ["WorkflowArgs"] = workflowArgs, [resultsKey] = results };
         }
 
-        private static Guid SaveBlank(Engine engine)
+        internal static Guid SaveBlank(Engine engine)
         {
             return ExportTests.Save(engine, "Blank", "Blank", new Dictionary<string, object> { ["IDataVector"] = ExportTests.Vector("Blank", "[0,0,0]") });
         }
@@ -41,24 +41,30 @@ namespace DataEngine.Tests
             return string.Join("\t", cells.Skip(1));
         }
 
+        /// <summary>A blank, two replicates of one standard (the second finishes it) and two samples with the BCA quant results.</summary>
+        internal static void SaveColorimetric(Engine engine, string type, string fitType = "Linear")
+        {
+            (string, string)[] common = { ("applicationtype", "Colorimetrics"), ("numreplicates", "2"), ("fittype", fitType), ("baselinept1", "340"),
+                ("colorimetricslist", "[230]"), ("DynamicColumns", "[Baseline,Location,MonitorWavelength,Equation]") };
+            string Args(params (string, string)[] own) => Jsv(common.Concat(own).ToArray());
+            string Standard(string replicate) => Args(("IsStandardSample", "True"), ("StandardId", "0"), ("currentloadreplicateindex", replicate));
+            var blank = SaveBlank(engine);
+            ExportTests.Save(engine, "Sample", "Std1", Blob(Vector("Std1", "[0.5,0.44,0.4]", "0.01"), Standard("1"),
+                "quant", Jsv(("absconcpairs", "{2:[250],3:[0.44]}"))), type, blank);
+            ExportTests.Save(engine, "Sample", "Std1", Blob(Vector("Std1", "[0.52,0.46,0.41]", "0.01"), Standard("2"),
+                "quant", Jsv(("absconcpairs", "{2:[250,250],3:[0.44,0.46]}"), ("CorrectionPolynomial", "[0.1,0.0014]"))), type, blank);
+            ExportTests.Save(engine, "Sample", "S1", Blob(Vector("S1", "[0.62,0.55,0.5]", "0.02"), Args(("IsStandardSample", "False")),
+                "quant", Jsv(("ProteinBCA", "312.5"), ("ProteinBCAUnit", "µg/mL"), ("A562", "0.55"))), type, blank);
+            ExportTests.Save(engine, "Sample", "S2", Blob(Vector("S2", "[0.3,0.25,0.2]", "0.03"), Args(("IsStandardSample", "False")),
+                "quant", Jsv(("ProteinBCA", "107.25"), ("ProteinBCAUnit", "µg/mL"), ("A562", "0.25"))), type, blank);
+        }
+
         [Fact]
         public void ColorimetricTableListsTheFinishedStandardAndEachSampleWithItsSpectrum()
         {
             using (var engine = new Engine())
             {
-                (string, string)[] common = { ("applicationtype", "Colorimetrics"), ("numreplicates", "2"), ("fittype", "Linear"), ("baselinept1", "340"),
-                    ("colorimetricslist", "[230]"), ("DynamicColumns", "[Baseline,Location,MonitorWavelength,Equation]") };
-                string Args(params (string, string)[] own) => Jsv(common.Concat(own).ToArray());
-                string Standard(string replicate) => Args(("IsStandardSample", "True"), ("StandardId", "0"), ("currentloadreplicateindex", replicate));
-                var blank = SaveBlank(engine);
-                ExportTests.Save(engine, "Sample", "Std1", Blob(Vector("Std1", "[0.5,0.44,0.4]", "0.01"), Standard("1"),
-                    "quant", Jsv(("absconcpairs", "{2:[250],3:[0.44]}"))), "ProteinBCA", blank);
-                ExportTests.Save(engine, "Sample", "Std1", Blob(Vector("Std1", "[0.52,0.46,0.41]", "0.01"), Standard("2"),
-                    "quant", Jsv(("absconcpairs", "{2:[250,250],3:[0.44,0.46]}"), ("CorrectionPolynomial", "[0.1,0.0014]"))), "ProteinBCA", blank);
-                ExportTests.Save(engine, "Sample", "S1", Blob(Vector("S1", "[0.62,0.55,0.5]", "0.02"), Args(("IsStandardSample", "False")),
-                    "quant", Jsv(("ProteinBCA", "312.5"), ("ProteinBCAUnit", "µg/mL"), ("A562", "0.55"))), "ProteinBCA", blank);
-                ExportTests.Save(engine, "Sample", "S2", Blob(Vector("S2", "[0.3,0.25,0.2]", "0.03"), Args(("IsStandardSample", "False")),
-                    "quant", Jsv(("ProteinBCA", "107.25"), ("ProteinBCAUnit", "µg/mL"), ("A562", "0.25"))), "ProteinBCA", blank);
+                SaveColorimetric(engine, "ProteinBCA");
 
                 var lines = ExportTests.Lines(ExportTests.Export(engine, "Colorimetrics", "ProteinBCA", "ExportAsRawScanTbl"), "ExportAsRawScanTbl");
 
@@ -74,6 +80,23 @@ namespace DataEngine.Tests
             }
         }
 
+        /// <summary>A blank, a standard (its curve: x abs, y conc) and a sample of the custom method Nitrate (230 nm, µg/mL).</summary>
+        internal static void SaveCustomStandards(Engine engine, bool baselineCorrection)
+        {
+            var method = TypeSerializer.SerializeToString(new CustomMethodParametersInfo
+            {
+                MethodName = "Nitrate", ResultName = "Nitrate", ResultUnits = CustomMethodUnits.MicrogramPerMilliliter, AnalysisWavelength = 230,
+                BaselineCorrection = baselineCorrection, BaselineWavelength = 340, IsStandardCurveMethod = true, CurveType = CurveType.Linear
+            });
+            string Args(string isStandard) => Jsv(("applicationtype", "Customs"), ("IsStandardSample", isStandard), ("usebaselinecorrection", baselineCorrection.ToString()),
+                ("baselinept1", "340"), ("MethodParams", Jsv(("CustomMethod_Params", method))));
+            var blank = SaveBlank(engine);
+            ExportTests.Save(engine, "Sample", "Std1", Blob(Vector("Std1", "[0.5,0.45,0.4]", "0.012"), Args("True"),
+                "AnalysisResult", Jsv(("absconcpairs", "{1:[0.2,0.45],2:[10,25],5:Standard curve,8:µg/mL}"))), null, blank);
+            ExportTests.Save(engine, "Sample", "S1", Blob(Vector("S1", "[0.6,0.55,0.5]", "0.015"), Args("False"),
+                "AnalysisResult", Jsv(("ConcentrationRaw", "31.25"), ("ConcentrationUnit", "µg/mL"), ("AnalysisWL", "0.55"))), null, blank);
+        }
+
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
@@ -81,19 +104,8 @@ namespace DataEngine.Tests
         {
             using (var engine = new Engine())
             {
-                var method = TypeSerializer.SerializeToString(new CustomMethodParametersInfo
-                {
-                    MethodName = "Nitrate", ResultName = "Nitrate", ResultUnits = CustomMethodUnits.MicrogramPerMilliliter, AnalysisWavelength = 230,
-                    BaselineCorrection = baselineCorrection, BaselineWavelength = 340, IsStandardCurveMethod = true, CurveType = CurveType.Linear
-                });
-                string Args(string isStandard) => Jsv(("applicationtype", "Customs"), ("IsStandardSample", isStandard), ("usebaselinecorrection", baselineCorrection.ToString()),
-                    ("baselinept1", "340"), ("MethodParams", Jsv(("CustomMethod_Params", method))));
                 var savedFrom = DateTime.Now;
-                var blank = SaveBlank(engine);
-                ExportTests.Save(engine, "Sample", "Std1", Blob(Vector("Std1", "[0.5,0.45,0.4]", "0.012"), Args("True"),
-                    "AnalysisResult", Jsv(("absconcpairs", "{1:[0.2,0.45],2:[10,25],5:Standard curve,8:µg/mL}"))), null, blank);
-                ExportTests.Save(engine, "Sample", "S1", Blob(Vector("S1", "[0.6,0.55,0.5]", "0.015"), Args("False"),
-                    "AnalysisResult", Jsv(("ConcentrationRaw", "31.25"), ("ConcentrationUnit", "µg/mL"), ("AnalysisWL", "0.55"))), null, blank);
+                SaveCustomStandards(engine, baselineCorrection);
 
                 var lines = ExportTests.Lines(ExportTests.Export(engine, "Customs", "CustomMethodWithStandards", "ExportAsRawScanTbl"), "ExportAsRawScanTbl");
 
@@ -111,29 +123,35 @@ namespace DataEngine.Tests
             }
         }
 
+        /// <summary>A blank and two samples of the chemometric method Sugars (Glucose to 2 decimals, Fructose to 3).</summary>
+        internal static void SaveChemometric(Engine engine)
+        {
+            var method = TypeSerializer.SerializeToString(new ChemometricMethodParametersInfo
+            {
+                MethodName = "Sugars",
+                QuantComponentList = new List<ComponentInfo> { new ComponentInfo { ComponentName = "Glucose", DecimalPoints = 2 }, new ComponentInfo { ComponentName = "Fructose", DecimalPoints = 3 } }
+            });
+            var args = Jsv(("applicationtype", "Chemometrics"), ("MethodParams", Jsv(("ChemometricMethod_Params", method))));
+            string Quant(double glucose, double fructose)
+            {
+                var results = new SpectrumResults("Results", "Sugars", "Chemometrics");
+                var components = results.AddNewGroup("Components", "Components");
+                results.AddItemToGroup(components, "Glucose", "Glucose", "Concentration", glucose, 0);
+                results.AddItemToGroup(components, "Fructose", "Fructose", "Concentration", fructose, 1);
+                return results.SaveObject(new XmlDocument()).OuterXml;
+            }
+            var blank = SaveBlank(engine);
+            ExportTests.Save(engine, "Sample", "S1", Blob(ExportTests.Vector("S1", "[0.6,0.55,0.5]"), args, "quant", Quant(1.2345, 0.54321)), null, blank);
+            ExportTests.Save(engine, "Sample", "S2", Blob(ExportTests.Vector("S2", "[0.3,0.2,0.1]"), args, "quant", Quant(2.5, 0.1)), null, blank);
+        }
+
         [Fact]
         public void ChemometricTableListsEachComponentResultWithItsDecimals()
         {
             using (var engine = new Engine())
             {
-                var method = TypeSerializer.SerializeToString(new ChemometricMethodParametersInfo
-                {
-                    MethodName = "Sugars",
-                    QuantComponentList = new List<ComponentInfo> { new ComponentInfo { ComponentName = "Glucose", DecimalPoints = 2 }, new ComponentInfo { ComponentName = "Fructose", DecimalPoints = 3 } }
-                });
-                var args = Jsv(("applicationtype", "Chemometrics"), ("MethodParams", Jsv(("ChemometricMethod_Params", method))));
-                string Quant(double glucose, double fructose)
-                {
-                    var results = new SpectrumResults("Results", "Sugars", "Chemometrics");
-                    var components = results.AddNewGroup("Components", "Components");
-                    results.AddItemToGroup(components, "Glucose", "Glucose", "Concentration", glucose, 0);
-                    results.AddItemToGroup(components, "Fructose", "Fructose", "Concentration", fructose, 1);
-                    return results.SaveObject(new XmlDocument()).OuterXml;
-                }
                 var savedFrom = DateTime.Now;
-                var blank = SaveBlank(engine);
-                ExportTests.Save(engine, "Sample", "S1", Blob(ExportTests.Vector("S1", "[0.6,0.55,0.5]"), args, "quant", Quant(1.2345, 0.54321)), null, blank);
-                ExportTests.Save(engine, "Sample", "S2", Blob(ExportTests.Vector("S2", "[0.3,0.2,0.1]"), args, "quant", Quant(2.5, 0.1)), null, blank);
+                SaveChemometric(engine);
 
                 var lines = ExportTests.Lines(ExportTests.Export(engine, "Chemometrics", "Chemometrics", "ExportAsRawScanTbl"), "ExportAsRawScanTbl");
 

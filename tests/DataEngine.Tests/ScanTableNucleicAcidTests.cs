@@ -48,17 +48,23 @@ namespace DataEngine.Tests
             }
         }
 
+        /// <summary>Two UV-Vis samples: S1 monitoring 260 and 280 nm with auto pathlength and baseline correction on the pedestal, S2 260 nm in a cuvette.</summary>
+        internal static void SaveUvVis(Engine engine)
+        {
+            Save(engine, "Sample", "S1", Blob("S1", "[230,260,280,340]", "[0.25,0.5,0.125,0.01]",
+                new Dictionary<string, string> { ["applicationtype"] = "UVVis", ["uvvislist"] = "[260,280]",
+                    ["measurementsettings"] = "{autopathlength:True,BaselinePt1:340,Beampath:Pedestal}" }, null, (9, "0.5"), (11, "340"), (12, "0.01")));
+            Save(engine, "Sample", "S2", Blob("S2", "[230,260,280,340]", "[1.5,1.25,1,0.75]",
+                new Dictionary<string, string> { ["applicationtype"] = "UVVis", ["uvvislist"] = "[260]",
+                    ["measurementsettings"] = "{autopathlength:False,Beampath:Cuvette}" }, null, (10, "10")));
+        }
+
         [Fact]
         public void UvVisRowsCarryTheStoredSpectrumWithBaselineCorrectionOnOrOff()
         {
             using (var engine = new Engine())
             {
-                Save(engine, "Sample", "S1", Blob("S1", "[230,260,280,340]", "[0.25,0.5,0.125,0.01]",
-                    new Dictionary<string, string> { ["applicationtype"] = "UVVis", ["uvvislist"] = "[260,280]",
-                        ["measurementsettings"] = "{autopathlength:True,BaselinePt1:340,Beampath:Pedestal}" }, null, (9, "0.5"), (11, "340"), (12, "0.01")));
-                Save(engine, "Sample", "S2", Blob("S2", "[230,260,280,340]", "[1.5,1.25,1,0.75]",
-                    new Dictionary<string, string> { ["applicationtype"] = "UVVis", ["uvvislist"] = "[260]",
-                        ["measurementsettings"] = "{autopathlength:False,Beampath:Cuvette}" }, null, (10, "10")));
+                SaveUvVis(engine);
 
                 var (header, rows) = Table(engine, "UVVis", "UVVis");
 
