@@ -23,7 +23,7 @@ namespace DataEngine.Tests
         }
 
         internal static Guid Save(Engine engine, string type, string name, Dictionary<string, object> blob, string appTypeSearchable = null, Guid blankId = default,
-            string appType = "UVVis")
+            string appType = "UVVis", float concentration = 0)
         {
             var info = new Dictionary<string, string>
             {
@@ -34,7 +34,7 @@ namespace DataEngine.Tests
             var saved = engine.Send("IMeasurementSavingResultsEvent", "MeasurementSavingRequestCommand", new
             {
                 MeasurementTO = new { Id = id, ExperimentId, AppType = appType, AppTypeSearchable = appTypeSearchable, BlankId = blankId, MeasurementType = type, SampleName = name,
-                    DateTime = DateTime.Now.Ticks, Blob = blob.SerializeToBytes() },
+                    DateTime = DateTime.Now.Ticks, Concentration = concentration, Blob = blob.SerializeToBytes() },
                 AdditionalInfo = info
             });
             Assert.True(saved.GetProperty("IsSaved").GetBoolean());

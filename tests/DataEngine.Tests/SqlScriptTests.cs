@@ -9,6 +9,7 @@ using NServiceKit.Text;
 using Pegasus.Common.Contracts.AnalysisEngine;
 using Xunit;
 using static DataEngine.Tests.ExportTests;
+using static DataEngine.Tests.ScanTableMethodTests;
 
 namespace DataEngine.Tests
 {
@@ -34,18 +35,10 @@ namespace DataEngine.Tests
 
         private static readonly string Empty = Guid.Empty.ToString();
 
-        private static string Jsv(params (string Key, string Value)[] entries)
-        {
-            return TypeSerializer.SerializeToString(entries.ToDictionary(e => e.Key, e => e.Value));
-        }
-
-        /// <summary>Saves the measurement (ExportTests.Save) with its concentration.</summary>
         private static Guid Save(Engine engine, string type, string name, Dictionary<string, object> blob, string appType, string searchable, Guid blank = default,
             float concentration = 0)
         {
-            var id = ExportTests.Save(engine, type, name, blob, searchable, blank, appType);
-            engine.Sql(FormattableString.Invariant($"UPDATE Measurement SET Concentration = {concentration} WHERE Id = '{id}'"));
-            return id;
+            return ExportTests.Save(engine, type, name, blob, searchable, blank, appType, concentration);
         }
 
         private static Guid SaveBlank(Engine engine, string appType, string searchable)
