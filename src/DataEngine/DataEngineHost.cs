@@ -25,7 +25,7 @@ namespace Pegasus.Backend.Engines.DataEngine
             _errors = errors;
             _module = new DataEngineModule(_container);
             _sessionFactory = Database.CreateSessionFactory(databaseFile, _module.DatabaseMappingAssemblies);
-            _bus = new InProcessBus(output);
+            _bus = new InProcessBus(output, errors);
             _container.RegisterInstance(_sessionFactory);
             _container.RegisterType(typeof(IRepository<>), typeof(NHibernateRepository<>));
             _container.RegisterInstance(_bus);

@@ -92,5 +92,17 @@ namespace DataEngine.Tests
                 Assert.Equal("ISystemSettingQueryReturnEvent", Assert.Single(events).Type);
             }
         }
+
+        [Fact]
+        public void AHandlerThatThrowsIsReportedAndTheNextLineIsAnswered()
+        {
+            using (var engine = new Engine())
+            {
+                var events = engine.Send("QueryExpForExportCommand {\"ExperimentID\":\"not-a-guid\"}", "SystemSettingQueryCommand {}");
+
+                Assert.Contains("The handler of 'QueryExpForExportCommand' failed: Unrecognized Guid format.", engine.Errors.ToString());
+                Assert.Equal("ISystemSettingQueryReturnEvent", Assert.Single(events).Type);
+            }
+        }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.Json;
 using System.Threading.Tasks;
 
@@ -9,16 +10,19 @@ namespace Pegasus.Common.MessagingInterfaces
 {
     /// <summary>
     /// The in-process bus: a published message is written to the output as one line
-    /// "&lt;TypeName&gt; &lt;JSON&gt;" and delivered to every local handler of its type.
+    /// "&lt;TypeName&gt; &lt;JSON&gt;" and delivered to every local handler of its type. A handler that
+    /// throws is reported on the error writer; the other handlers and the publisher go on.
     /// </summary>
     public class InProcessBus : IPublishEndpoint
     {
         private readonly Dictionary<Type, List<Func<object, Task>>> _handlers = new Dictionary<Type, List<Func<object, Task>>>();
         private readonly TextWriter _output;
+        private readonly TextWriter _errors;
 
-        public InProcessBus(TextWriter output)
+        public InProcessBus(TextWriter output, TextWriter errors)
         {
             _output = output;
+            _errors = errors;
         }
 
         public void Subscribe(Type messageType, Func<object, Task> handler)
@@ -57,7 +61,14 @@ namespace Pegasus.Common.MessagingInterfaces
             {
                 foreach (var handler in list.ToList())
                 {
-                    await handler(message);
+                    try
+                    {
+                        await handler(message);
+                    }
+                    catch (Exception e)
+                    {
+                        _errors.WriteLine($"The handler of '{message.GetType().Name}' failed: {((e as TargetInvocationException)?.InnerException ?? e).Message}");
+                    }
                 }
             }
         }
