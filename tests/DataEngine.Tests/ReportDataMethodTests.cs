@@ -45,7 +45,7 @@ namespace DataEngine.Tests
                 {
                     "Application:\t" + application,
                     "Serial number:\tAZ1",
-                    $"Sample ID\tUsername\tNumber of Replicate\tAverage {abs}\t#1 {abs}\t#2 {abs}\t#3 {abs}\t{unit}\tBaseline\tLocation\t230 nm\tEquation",
+                    $"Sample ID\tUsername\tNumber of Replicate\tAverage {abs}\t#1 {abs}\t#2 {abs}\t#3 {abs}\t{unit}\t{abs}\tBaseline\tLocation\t230 nm\tEquation",
                     "Std1\tann\t2\t0.45\t0.44\t0.46\t\t250\t\t0.01 abs @ 340.00nm\tPedestal\t\tY = 0.00140X + 0.10000",
                     $"S1\tann\t2\t\t\t\t\t{s1}\t0.02 abs @ 340.00nm\tPedestal\t0.550\t",
                     $"S2\tann\t2\t\t\t\t\t{s2}\t0.03 abs @ 340.00nm\tPedestal\t0.250\t",

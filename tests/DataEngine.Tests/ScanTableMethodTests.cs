@@ -72,11 +72,12 @@ namespace DataEngine.Tests
                 {
                     "Application:\tProtein BCA",
                     "Serial number:\t",
-                    "Sample ID\tUsername\tNumber of Replicate\tAverage A562\t#1 A562\t#2 A562\t#3 A562\tµg/mL\tBaseline\tLocation\t230 nm\tEquation\t220.0\t230.0\t240.0",
+                    "Sample ID\tUsername\tNumber of Replicate\tAverage A562\t#1 A562\t#2 A562\t#3 A562\tµg/mL\tA562\tBaseline\tLocation\t230 nm\tEquation\t220.0\t230.0\t240.0",
                     "Std1\t\t2\t0.45\t0.44\t0.46\t\t250\t\t0.01 abs @ 340.00nm\tPedestal\t\tY = 0.00140X + 0.10000\t0.520\t0.460\t0.410",
                     "S1\t\t2\t\t\t\t\t312.500\t0.55\t0.02 abs @ 340.00nm\tPedestal\t0.550\t\t0.620\t0.550\t0.500",
                     "S2\t\t2\t\t\t\t\t107.250\t0.25\t0.03 abs @ 340.00nm\tPedestal\t0.250\t\t0.300\t0.250\t0.200",
                 }, lines);
+                Assert.All(lines.Skip(3), line => Assert.Equal(lines[2].Split('\t').Length, line.Split('\t').Length));
             }
         }
 

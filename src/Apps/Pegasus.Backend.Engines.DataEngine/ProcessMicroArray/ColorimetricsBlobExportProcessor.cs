@@ -166,7 +166,8 @@ namespace Pegasus.Backend.Engines.DataEngine
                 Separator + "#1 " + proteinWavelengthStr +
                 Separator + "#2 " + proteinWavelengthStr +
                 Separator + "#3 " + proteinWavelengthStr +
-                Separator + colorimetricsBlobInfo.ProteinUnit);
+                Separator + colorimetricsBlobInfo.ProteinUnit +
+                Separator + proteinWavelengthStr);
 
             if (MonitorDataList != null)
             {

@@ -162,7 +162,7 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
                      "Average " + proteinWavelengthStr + Separator +
                      "#1 " + proteinWavelengthStr + Separator +
                      "#2 " + proteinWavelengthStr + Separator +
-                     "#3 " + proteinWavelengthStr + Separator + lastMeasurement.ProteinUnit);
+                     "#3 " + proteinWavelengthStr + Separator + lastMeasurement.ProteinUnit + Separator + proteinWavelengthStr);
 
             if (MonitorDataList != null)
             {
