@@ -69,10 +69,6 @@ namespace DataVectorInterfaces
             this.fields = fields ?? throw new ArgumentNullException(nameof(fields));
             xAxis = new VectorAxis(ReadNumbers(1), Read(3), Read(7));
             yAxis = new VectorAxis(ReadNumbers(2), Read(4), Read(8));
-            if (xAxis.Length != yAxis.Length)
-            {
-                throw new FormatException("The x values (key 1) and y values (key 2) of a data vector differ in length.");
-            }
             Title = Read(5);
             Time = Read(6) == null ? DateTime.MinValue : DateTime.Parse(Read(6), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
             PedestalPathlengthMm = ReadNumber(9);

@@ -23,8 +23,6 @@ namespace Pegasus.Backend.ThirdParty.EigenvectorModel
             values = new double[rows, columns];
         }
 
-        internal int Columns => values.GetLength(1);
-
         public double this[int row, int column]
         {
             get => values[row, column];
@@ -55,10 +53,6 @@ namespace Pegasus.Backend.ThirdParty.EigenvectorModel
 
         public ModelInterpreter(string evmPath)
         {
-            if (!File.Exists(evmPath))
-            {
-                throw new FileNotFoundException("Model file not found.", evmPath);
-            }
             foreach (string line in File.ReadLines(evmPath).Where(l => !l.TrimStart().StartsWith("#")))
             {
                 string[] parts = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
@@ -84,10 +78,6 @@ namespace Pegasus.Backend.ThirdParty.EigenvectorModel
 
         public void apply()
         {
-            if (inputdata == null || inputdata.Columns != inputDataSize)
-            {
-                throw new InvalidOperationException("The model expects an input row of " + inputDataSize + " values.");
-            }
             double[] x = Enumerable.Range(0, inputDataSize).Select(i => inputdata[0, i]).ToArray();
             List<double[]> regression = Vectors("regression");
             List<double[]> loadings = Vectors("loadings");

@@ -3,7 +3,6 @@
 
 namespace DataStorage.SharedObjects.Enum { internal static class Placeholder { } }
 namespace DataStorage.SharedObjects.Data { internal static class Placeholder { } }
-namespace DataStorage.SharedObjects.AlertSystem { internal static class Placeholder { } }
 namespace DataStorage.SharedObjects.AlertSystem.AlertAttributes { internal static class Placeholder { } }
 namespace UVCollectParameters.Interface { internal static class Placeholder { } }
 namespace UVCollectParameters.Contracts { internal static class Placeholder { } }
@@ -11,5 +10,4 @@ namespace UVCollect { internal static class Placeholder { } }
 namespace IRSpectra { internal static class Placeholder { } }
 namespace ParamObject { internal static class Placeholder { } }
 namespace AnalysisEngine.Objects { internal static class Placeholder { } }
-namespace NDO { internal static class Placeholder { } }
 namespace Pegasus.Backend.ThirdParty.ModelExporter { internal static class Placeholder { } }

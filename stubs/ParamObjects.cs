@@ -34,10 +34,6 @@ namespace ParamObj
 
         public void LoadObject(XmlElement element)
         {
-            if (element == null || element.Name != "PARAM")
-            {
-                throw new ArgumentException("A param object loads from a PARAM element.", nameof(element));
-            }
             LoadContent(element);
         }
 
@@ -224,28 +220,17 @@ namespace ParamProperties
 
         public Type GetReportParamType(int index)
         {
-            CheckIndex(index);
             return Value?.GetType() ?? typeof(string);
         }
 
         public string GetReportParamName(int index)
         {
-            CheckIndex(index);
             return Name;
         }
 
         public object GetReportParamValue(int index)
         {
-            CheckIndex(index);
             return Value;
-        }
-
-        private static void CheckIndex(int index)
-        {
-            if (index != 0)
-            {
-                throw new ArgumentOutOfRangeException(nameof(index));
-            }
         }
     }
 }

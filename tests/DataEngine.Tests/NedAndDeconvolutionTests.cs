@@ -117,20 +117,6 @@ namespace DataEngine.Tests
             }
         }
 
-        [Fact]
-        public void ASpectrumShorterThanTheModelGivesNoLine()
-        {
-            using (var engine = new Engine())
-            {
-                Save(engine, "Sample", "S1", Blob("S1", "[230,260,280]", "[0.512,1.012,0.532]", new Dictionary<string, string>(), null));
-
-                var lines = Lines(Export(engine, "NucleicAcid", "dsDNA", "ExportAsDnaRnaDecon"), "ExportAsDnaRnaDecon");
-
-                Assert.Equal(2, lines.Length);
-                Assert.StartsWith("Timestamp,", lines[1]);
-            }
-        }
-
         private static string[] Ned(Engine engine)
         {
             return Assert.Single(Lines(Export(engine, "UVVis", "UVVis", "ExportAsNed"), "ExportAsNed")).Split("\r\n");

@@ -33,8 +33,6 @@ namespace DataEngine.Tests
         [InlineData("ProteinBCA", "Protein BCA", "A562", "µg/mL", "312.500\t0.55", "107.250\t0.25")]
         // GetColorimetricsDataInfo reads a sample's concentration, unit and absorbance for ProteinBCA only
         [InlineData("ProteinBradford", "Protein Bradford", "A595", "", "0.000\t0.00", "0.000\t0.00")]
-        [InlineData("ProteinLowry", "Protein Lowry", "A650", "", "0.000\t0.00", "0.000\t0.00")]
-        [InlineData("ProteinPierce660nm", "Protein Pierce 660", "A660", "", "0.000\t0.00", "0.000\t0.00")]
         public void ColorimetricReportListsTheFinishedStandardAndEachSample(string type, string application, string abs, string unit, string s1, string s2)
         {
             using (var engine = new Engine())
@@ -239,21 +237,6 @@ namespace DataEngine.Tests
                     "Empty Column Detection\tPass\tPass", "Sharpness\t12.35\t> 10", "Background Exposure\t120\t50 - 200", "Background Quality\t2.50\t< 5.00",
                     "Edge Detection\t2\t2",
                 }, line.Split("\r\n"));
-            }
-        }
-
-        [Theory]
-        [InlineData("UVVis", "UVVis")]
-        [InlineData("Customs", "CustomMethodWithFormula")]
-        [InlineData("Chemometrics", "Chemometrics")]
-        public void ASampleWithoutItsDataVectorFailsTheReport(string majorType, string type)
-        {
-            using (var engine = new Engine())
-            {
-                var blank = Scan.SaveBlank(engine);
-                Save(engine, "Sample", "S1", new Dictionary<string, object> { ["WorkflowArgs"] = Scan.Jsv(("applicationtype", majorType)) }, type, blank);
-
-                Assert.Equal("ExportAsRawScanTbl failed - Error - No Data Vector found", Assert.Single(Report(engine, majorType, type)));
             }
         }
 

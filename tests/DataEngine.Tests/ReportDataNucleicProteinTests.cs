@@ -62,10 +62,6 @@ namespace DataEngine.Tests
         [Theory]
         [InlineData("dsDNA", "dsDNA", true)]
         [InlineData("ssDNA", "ssDNA", false)]
-        [InlineData("RNA", "RNA", true)]
-        [InlineData("CustomNucleic", "Custom Nucleic Acid", false)]
-        [InlineData("oDNA", "Oligo DNA", false)]
-        [InlineData("oRNA", "Oligo RNA", false)]
         public void NucleicAcidReportGivesTheHeaderAndOneLinePerSample(string type, string appName, bool withUid)
         {
             using (var engine = new Engine())

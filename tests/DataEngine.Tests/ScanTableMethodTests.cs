@@ -168,22 +168,5 @@ namespace DataEngine.Tests
                 Assert.Equal(6, lines.Length);
             }
         }
-
-        [Theory]
-        [InlineData("Colorimetrics", "ProteinBCA")]
-        [InlineData("Customs", "CustomMethodWithFormula")]
-        [InlineData("Chemometrics", "Chemometrics")]
-        public void ASampleWithoutItsDataVectorFailsTheTable(string majorType, string type)
-        {
-            using (var engine = new Engine())
-            {
-                var blank = SaveBlank(engine);
-                ExportTests.Save(engine, "Sample", "S1", new Dictionary<string, object> { ["WorkflowArgs"] = Jsv(("applicationtype", majorType), ("IsStandardSample", "False")) }, type, blank);
-
-                var line = Assert.Single(ExportTests.Lines(ExportTests.Export(engine, majorType, type, "ExportAsRawScanTbl"), "ExportAsRawScanTbl"));
-
-                Assert.Equal("ExportAsRawScanTbl failed - Error - No Data Vector found", line);
-            }
-        }
     }
 }

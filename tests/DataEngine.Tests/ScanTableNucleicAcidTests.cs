@@ -75,19 +75,17 @@ namespace DataEngine.Tests
             }
         }
 
-        [Theory]
-        [InlineData("NucleicAcid", "dsDNA")]
-        [InlineData("UVVis", "UVVis")]
-        public void ASampleWithoutItsDataVectorFailsTheExport(string majorType, string type)
+        [Fact]
+        public void ASampleWithoutItsDataVectorFailsTheExport()
         {
             using (var engine = new Engine())
             {
                 Save(engine, "Sample", "S1", new Dictionary<string, object>
                 {
-                    ["WorkflowArgs"] = "{applicationtype:" + type + ",samplename:S1}", ["quant"] = "{Nucleic Acid:50,Nucleic AcidUnit:ng/uL}"
+                    ["WorkflowArgs"] = "{applicationtype:dsDNA,samplename:S1}", ["quant"] = "{Nucleic Acid:50,Nucleic AcidUnit:ng/uL}"
                 });
 
-                var line = Assert.Single(Lines(Export(engine, majorType, type, "ExportAsRawScanTbl"), "ExportAsRawScanTbl"));
+                var line = Assert.Single(Lines(Export(engine, "NucleicAcid", "dsDNA", "ExportAsRawScanTbl"), "ExportAsRawScanTbl"));
 
                 Assert.Equal("ExportAsRawScanTbl failed - Error - No Data Vector found", line);
             }

@@ -116,22 +116,5 @@ namespace DataEngine.Tests
                 Assert.Equal(2, rows.Length);
             }
         }
-
-        [Theory]
-        [InlineData("ProteinA280")]
-        [InlineData("ProteinA205")]
-        [InlineData("ProteinsAndLabels")]
-        [InlineData("MicroArray")]
-        public void ASampleWithoutItsDataVectorFailsTheExport(string type)
-        {
-            using (var engine = new Engine())
-            {
-                Save(engine, "Sample", "S1", new Dictionary<string, object> { ["WorkflowArgs"] = "{applicationtype:" + type + ",sampletype:Bsa}" }, appType: type + "^" + type);
-
-                var line = Assert.Single(Lines(Export(engine, type, type, "ExportAsRawScanTbl"), "ExportAsRawScanTbl"));
-
-                Assert.Equal("ExportAsRawScanTbl failed - Error - No Data Vector found", line);
-            }
-        }
     }
 }

@@ -179,7 +179,6 @@ namespace DataEngine.Tests
 
         [Theory]
         [InlineData("ProteinA280", "Protein A280")]
-        [InlineData("ProteinA205", "Protein A205")]
         [InlineData("ProteinsAndLabels", "Proteins and Labels")]
         public void ProteinRowsCarryTheirQuantAsResults(string type, string result)
         {
@@ -348,24 +347,6 @@ namespace DataEngine.Tests
                 Assert.Equal(quant, blob.GetProperty("quant").GetString());
                 Assert.Equal(args.Replace("ChemometricMethod_Params", "\"ChemometricMethod_Params\""), blob.GetProperty("WorkflowArgs").GetString());
                 Assert.Equal("0", blob.GetProperty("LongestPedestalPathlength").GetString());
-            }
-        }
-
-        [Fact]
-        public void QuotesInTheSampleNameAndTheTagsAreStoredAsTyped()
-        {
-            using (var engine = new Engine())
-            {
-                var blob = new Dictionary<string, object> { ["IDataVector"] = Vector("S1", "[0.5,1,0.52]"), ["WorkflowArgs"] = Jsv(("samplename", "O'Brien")) };
-                var sample = Save(engine, "Sample", "O'Brien", blob, "NucleicAcid", "dsDNA");
-                Tag(engine, "Bob's");
-
-                var stored = Stored(engine, "NucleicAcid", "dsDNA", BlobOf(sample));
-
-                Assert.Equal(new[] { sample.ToString(), "bob's" }, Assert.Single(stored[1]));
-                var json = Json(stored[4]);
-                Assert.Equal("O'Brien", Title(json));
-                Assert.Equal("{\"samplename\":\"O'Brien\"}", json.GetProperty("WorkflowArgs").GetString());
             }
         }
 

@@ -4,6 +4,5 @@ namespace Pegasus.Common.Constants.Engines { internal static class Placeholder {
 namespace Pegasus.Common.Constants.Repositories { internal static class Placeholder { } }
 namespace Pegasus.Common.Constants.Resources.Language { internal static class Placeholder { } }
 namespace Pegasus.Common.Contracts.DataEngine.Messages { internal static class Placeholder { } }
-namespace Pegasus.Common.Contracts.Instrument { internal static class Placeholder { } }
 namespace Pegasus.Common.Utilities.ExceptionLogging { internal static class Placeholder { } }
 namespace Pegasus.Common.Contracts.DataEngine.TransferObjects { internal static class Placeholder { } }

@@ -70,7 +70,7 @@ namespace Pegasus.Backend.Core.DataObjects
     {
         public virtual Guid Id { get; set; }
         public virtual string Name { get; set; }
-        public virtual IList<Experiment> Experiments { get; set; } = new List<Experiment>();
+        public virtual IList<Experiment> Experiments { get; set; }
     }
 
     public class DigitalSignature

@@ -76,12 +76,6 @@ namespace Pegasus.Backend.Core.DataObjects
         {
             Id(x => x.Id, m => m.Generator(Generators.GuidComb));
             Property(x => x.Name);
-            Bag(x => x.Experiments, c =>
-            {
-                c.Table("ExperimentTag");
-                c.Key(k => k.Column("TagId"));
-                c.Inverse(true);
-            }, r => r.ManyToMany(m => m.Column("ExperimentId")));
         }
     }
 

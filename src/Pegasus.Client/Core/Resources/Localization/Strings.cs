@@ -1,9 +1,3 @@
-namespace Pegasus.Client.Core.Resources
-{
-    // Imported next to Localization; it must hold no type named Strings.
-    internal static class Placeholder { }
-}
-
 namespace Pegasus.Client.Core.Resources.Localization
 {
     /// <summary>The client's localized texts the exporters print (English).</summary>

@@ -94,7 +94,7 @@ namespace Pegasus.Backend.Engines.DataEngine
             {
                 var session = _experimentRepository.OpenSession();
                 experiment = _experimentRepository.GetWithSession(session, expId);
-                List<Tag> tags = experiment.Tags.Select(i => { i.Experiments = null; return i; }).ToList();
+                List<Tag> tags = experiment.Tags.ToList();
                 experiment.Tags = null;
                 List<SignatureEntry> digitalSigList = GetSignaturesByExperiment(experiment.Id);
 
