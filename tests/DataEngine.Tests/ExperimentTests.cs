@@ -104,13 +104,14 @@ namespace DataEngine.Tests
         }
 
         [Fact]
-        public void TextFilterMatchesNameOrTagOnce()
+        public void TextFilterMatchesNameOrTagOnceWithinTheOtherFilters()
         {
             using (var engine = new Engine())
             {
                 Setup(engine);
 
                 Assert.Equal("Beta of 1", Query(engine, new { TextFilterString = "LIVER", PageSize = 10 }));
+                Assert.Equal(" of 0", Query(engine, new { TextFilterString = "liver", ApplicationFilter = "NucleicAcid", PageSize = 10 }));
                 Assert.Equal("Gamma of 1", Query(engine, new { TextFilterString = "gam", PageSize = 10 }));
                 Assert.Equal("Beta,Alpha of 2", Query(engine, new { TextFilterString = "alpha", PageSize = 10 }));
                 Update(engine, A, "Alpha", 1, 1, "alpha");

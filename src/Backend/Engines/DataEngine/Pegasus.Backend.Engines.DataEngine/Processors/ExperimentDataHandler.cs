@@ -92,7 +92,7 @@ namespace Pegasus.Backend.Engines.DataEngine
             string signaturesXml = string.Empty;
             try
             {
-                var session = _experimentRepository.OpenSession();
+                using var session = _experimentRepository.OpenSession();
                 experiment = _experimentRepository.GetWithSession(session, expId);
                 List<Tag> tags = experiment.Tags.ToList();
                 experiment.Tags = null;
@@ -105,8 +105,10 @@ namespace Pegasus.Backend.Engines.DataEngine
                 #endregion
                 
             }
-            catch (Exception)
-            { }
+            catch (Exception ex)
+            {
+                _logger.LogError($"Failed to query experiment for export [{message.ExperimentID}]. CorrelationId: {message.CorrelationId}, Error: {ex.Message}");
+            }
 
             var resultEvent = new QueryExpForExportEvent
             {
@@ -183,9 +185,10 @@ namespace Pegasus.Backend.Engines.DataEngine
                     }
                 }
 
-                var session = _experimentRepository.OpenSession();
+                using var session = _experimentRepository.OpenSession();
                 if (!String.IsNullOrEmpty(message.TextFilterString) && !string.IsNullOrWhiteSpace(message.TextFilterString))
                 {
+                    var filtered = experiments;
                     experiments = experiments.Where(x => (!String.IsNullOrEmpty(x.ExperimentName)) &&
                                                          x.ExperimentName.ToLower()
                                                              .Contains(message.TextFilterString.ToLower()));
@@ -193,7 +196,7 @@ namespace Pegasus.Backend.Engines.DataEngine
                                                          " where lower(t.Name) like :tagFilter")
                         .SetParameter("tagFilter", "%" + message.TextFilterString.ToLower() + "%")
                         .List<Experiment>();
-                    experiments = experiments.UnionBy(byTags, x => x.Id);
+                    experiments = experiments.UnionBy(filtered.Where(x => byTags.Any(t => t.Id == x.Id)), x => x.Id);
                 }
 
                 #region fetch and sort with paging
@@ -329,7 +332,7 @@ namespace Pegasus.Backend.Engines.DataEngine
                     }
                 }
 
-                var missingTags = inputTagsLowerNames.Where(t => !filteredExistingTags.ContainsKey(t)).ToList();
+                var missingTags = inputTagsLowerNames.Where(t => !filteredExistingTags.ContainsKey(t)).Distinct().ToList();
 
                 using (var session = _experimentRepository.OpenSession())
                 {
@@ -387,6 +390,11 @@ namespace Pegasus.Backend.Engines.DataEngine
             }
             catch (Exception ex)
             {
+                await _publisher.Publish<IExperimentNameTagsUpdateEvent>(new ExperimentNameTagsUpdateEvent
+                {
+                    CorrelationId = message.CorrelationId,
+                    IsDone = false
+                });
                 _logger.LogError($"Failed to update experiment's name and tags [{message.NewExperimentName}]. CorrelationId: {message.CorrelationId}, Error: {ex.Message}");
             }
         }
@@ -492,6 +500,11 @@ namespace Pegasus.Backend.Engines.DataEngine
             }
             catch (Exception ex)
             {
+                await _publisher.Publish<IExperimentsDeleteEvent>(new ExperimentsDeleteEvent
+                {
+                    CorrelationId = message.CorrelationId,
+                    IsDone = false
+                });
                 _logger.LogError($"Failed to delete experiments [{message.ExperimentIds}]. CorrelationId: {message.CorrelationId}, Error: {ex.Message}");
             }
         }
