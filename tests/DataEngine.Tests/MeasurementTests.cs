@@ -120,6 +120,25 @@ namespace DataEngine.Tests
         }
 
         [Fact]
+        public void ASampleWithoutAdditionalInfoAndAStandardBesideABlankWithoutWorkflowArgsAreSaved()
+        {
+            using (var engine = new Engine())
+            {
+                const string custom = "CustomMethodWithStandards^Custom";
+                engine.Send(Engine.Line("MeasurementSavingRequestCommand",
+                    new { MeasurementTO = new { Id = Guid.NewGuid(), ExperimentId, AppType = custom, MeasurementType = "Blank" }, AdditionalInfo = new { } }));
+                var standard = engine.Send("IMeasurementSavingResultsEvent", "MeasurementSavingRequestCommand", Saving(ExperimentId, "Std", appType: custom,
+                    workflowArgs: new Dictionary<string, string> { ["IsStandardSample"] = "True", ["StandardId"] = "std-1" }));
+                var bare = engine.Send("IMeasurementSavingResultsEvent", "MeasurementSavingRequestCommand",
+                    new { MeasurementTO = new { Id = Guid.NewGuid(), ExperimentId, AppType = custom, MeasurementType = "Sample" } });
+
+                Assert.True(standard.GetProperty("IsSaved").GetBoolean());
+                Assert.True(bare.GetProperty("IsSaved").GetBoolean());
+                Assert.Equal(3, Query(engine, ExperimentId).Count);
+            }
+        }
+
+        [Fact]
         public void SamplesAreRenamedAndDeleted()
         {
             using (var engine = WithBlankAndTwoSamples())

@@ -142,7 +142,7 @@ namespace DataEngine.Tests
         }
 
         [Fact]
-        public void MicroArraysAreAddedAndDeletedByIdOnly()
+        public void MicroArraysAreAddedUpdatedByIdAndDeleted()
         {
             using (var engine = new Engine())
             {
@@ -150,11 +150,15 @@ namespace DataEngine.Tests
                 var added = engine.Send(Engine.Line("AddOrUpdateMicroArrayCommand", new { microarrayData = new { MicroArrayId = a, Name = "A" } }),
                     Engine.Line("AddOrUpdateMicroArrayCommand", new { microarrayData = new { MicroArrayId = b, Name = "B" } }));
                 Assert.Equal(2, added.Count(e => e.Type == "IAddOrUpdateMicroArrayEvent"));
-                // the handler stores only the id, so an update of a stored microarray adds nothing
-                engine.Send(Engine.Line("AddOrUpdateMicroArrayCommand", new { microarrayData = new { MicroArrayId = a, Name = "A" } }));
+                engine.Send("IAddOrUpdateMicroArrayEvent", "AddOrUpdateMicroArrayCommand", new { microarrayData = new { MicroArrayId = a, Name = "A 2", ExtCoeff = 1.5, MolWeight = 260 } });
 
                 var query = engine.Send("IMicroArrayQueryResponseEvent", "MicroArrayQueryCommand", new { });
                 Assert.Equal(new[] { a, b }.Select(x => x.ToString()).OrderBy(x => x), Ids(query, "MicroArraies", "MicroArrayId"));
+                var arrays = query.GetProperty("MicroArraies").EnumerateArray().ToDictionary(m => m.GetProperty("MicroArrayId").GetString());
+                Assert.Equal("B", arrays[b.ToString()].GetProperty("Name").GetString());
+                Assert.Equal("A 2", arrays[a.ToString()].GetProperty("Name").GetString());
+                Assert.Equal(1.5, arrays[a.ToString()].GetProperty("ExtCoeff").GetDouble());
+                Assert.Equal(260, arrays[a.ToString()].GetProperty("MolWeight").GetDouble());
 
                 var deleted = engine.Send("IMicroArrayQueryResponseEvent", "DeleteMicroArrayCommand", new { MicroArrayId = b });
                 Assert.True(deleted.GetProperty("IsReloadAfterDeleting").GetBoolean());

@@ -327,7 +327,7 @@ namespace Pegasus.Backend.Engines.DataEngine
                             }
                             var exp = measurementSession.Get<Experiment>(message.ExperimentId);
                             if (exp == null)
-                                return;
+                                continue;
                             exp.MeasurementCount--;
                             measurementSession.Update(exp);
                             tx.Commit();
@@ -674,7 +674,7 @@ namespace Pegasus.Backend.Engines.DataEngine
                 // only applies to CustomMethodWithStandards(CWS) measurements
 
                 var additionalInfo = message.AdditionalInfo;
-                var isStandardSample = bool.Parse(additionalInfo["IsStandardSample"]);
+                var isStandardSample = additionalInfo != null && additionalInfo.ContainsKey("IsStandardSample") && bool.Parse(additionalInfo["IsStandardSample"]);
                 if (isStandardSample == true)
                 {
                     // only applies to standard samples
@@ -684,7 +684,7 @@ namespace Pegasus.Backend.Engines.DataEngine
                     // Loop measurements in the experiment to try to find the standard measurement with the same standard id
                     foreach (var m in session.Query<Measurement>().Where(m => m.ExperimentId == message.MeasurementTO.ExperimentId).ToList())
                     {
-                        var workflowArgs = TypeSerializer.DeserializeFromString<Dictionary<string, string>>(m.BlobDictionary["WorkflowArgs"].ToString());
+                        var workflowArgs = TypeSerializer.DeserializeFromString<Dictionary<string, string>>(m.BlobDictionary.GetValueOrDefault("WorkflowArgs", "{}").ToString());
                         if (workflowArgs.ContainsKey("StandardId") == true)
                         {
                             // Is the standard sample
@@ -791,7 +791,7 @@ namespace Pegasus.Backend.Engines.DataEngine
                 var measurement = DataConverter.CreateFrom(message.MeasurementTO);
                 measurement.UserName = message.UserName;
                 string fieldNode;
-                if (message.MeasurementTO.MeasurementType == "Sample" && message.AdditionalInfo.TryGetValue("samplename", out fieldNode))
+                if (message.MeasurementTO.MeasurementType == "Sample" && message.AdditionalInfo != null && message.AdditionalInfo.TryGetValue("samplename", out fieldNode))
                     measurement.SampleName = fieldNode;
 
                 var measurementSession = _measurementRepository.OpenSession();
@@ -928,7 +928,7 @@ namespace Pegasus.Backend.Engines.DataEngine
             }
             catch (Exception exception)
             {
-                await _publisher.Publish<IMeasurementSavingResultsEvent>(new MeasurementSavingResultsEvent
+                await _publisher.Publish<IMeasurementImportEvent>(new MeasurementImportEvent
                 {
                     CorrelationId = message.CorrelationId,
                     IsSaved = false
@@ -1002,7 +1002,7 @@ namespace Pegasus.Backend.Engines.DataEngine
             }
             catch (Exception exception)
             {
-                await _publisher.Publish<IMeasurementSavingResultsEvent>(new MeasurementSavingResultsEvent
+                await _publisher.Publish<IMeasurementExportEvent>(new MeasurementExportEvent
                 {
                     CorrelationId = message.CorrelationId,
                     IsSaved = false
@@ -1041,7 +1041,7 @@ namespace Pegasus.Backend.Engines.DataEngine
                     _measurementRepository.AddOrUpdate(measurement);
                 }
 
-                if (message.AlertMetaDataList.Count > 0)
+                if (measurements.Any() && message.AlertMetaDataList.Count > 0)
                 {
                     var measurement = measurements.First();
                     _publisher?.Publish<IAnalysisAlertEvent>(new AnalysisAlertEvent
@@ -1098,11 +1098,14 @@ namespace Pegasus.Backend.Engines.DataEngine
                 microarry.Id = message.microarrayData.MicroArrayId;
                 var mArray = _microarrayRepository.Get(message.microarrayData.MicroArrayId);
 
-                if (!_microarrayRepository.GetAll().Where(p => p.Name == message.microarrayData.Name).Any(m => m.Equals(mArray)))
+                if (mArray == null)
                 {
                     _microarrayRepository.Add(new Pegasus.Backend.Core.DataObjects.MicroArray()
                     {
-                        Id = message.microarrayData.MicroArrayId
+                        Id = message.microarrayData.MicroArrayId,
+                        Name = message.microarrayData.Name,
+                        Coefficient = message.microarrayData.ExtCoeff,
+                        WaveLength = message.microarrayData.MolWeight
                     });
                 }
                 else
@@ -1116,6 +1119,9 @@ namespace Pegasus.Backend.Engines.DataEngine
                     info.ExtCoeff1000 = message.microarrayData.ExtCoeff1000;
                     info.Description = message.microarrayData.Description;
 
+                    microarry.Name = info.Name;
+                    microarry.Coefficient = info.ExtCoeff;
+                    microarry.WaveLength = info.MolWeight;
                     _microarrayRepository.AddOrUpdate(microarry);
                 }
 
