@@ -212,17 +212,19 @@ namespace DataEngine.Tests
                     measurement("Sample", "{IsStandardSample:False}", "True"));
 
                 var result = engine.Send("IColorimetricsStandardExperimentSetupResultEvent", "ColorimetricsStandardExperimentSetupCommand",
-                    new { AdditionalInfo = info, ExperimentId = experiment, StandardExperimentId = standards, UserName = "ann" });
+                    new { CorrelationId = standards, AdditionalInfo = info, ExperimentId = experiment, StandardExperimentId = standards, UserName = "ann" });
 
                 Assert.True(result.GetProperty("IsSucceeded").GetBoolean());
+                Assert.Equal(standards.ToString(), result.GetProperty("CorrelationId").GetString());
                 var copy = Assert.Single(result.GetProperty("StandardMeasurments").EnumerateArray());
                 Assert.Equal(experiment.ToString(), copy.GetProperty("ExperimentId").GetString());
                 Assert.Equal("Colorimetrics^BCA", copy.GetProperty("AppType").GetString());
                 var stored = engine.Send("IMeasurementQueryEvent", "MeasurementQueryCommand", new { ExperimentId = experiment });
                 Assert.Equal(copy.GetProperty("Id").GetString(), Assert.Single(stored.GetProperty("MeasurementResults").EnumerateArray()).GetProperty("Id").GetString());
 
-                var failed = engine.Send("IColorimetricsStandardExperimentSetupResultEvent", "ColorimetricsStandardExperimentSetupCommand", new { ExperimentId = experiment });
+                var failed = engine.Send("IColorimetricsStandardExperimentSetupResultEvent", "ColorimetricsStandardExperimentSetupCommand", new { CorrelationId = experiment, ExperimentId = experiment });
                 Assert.False(failed.GetProperty("IsSucceeded").GetBoolean());
+                Assert.Equal(experiment.ToString(), failed.GetProperty("CorrelationId").GetString());
                 Assert.Equal("message.AdditionalInfo is null or empty", failed.GetProperty("ErrorMessage").GetString());
             }
         }

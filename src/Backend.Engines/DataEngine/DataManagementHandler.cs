@@ -1908,7 +1908,7 @@ namespace Pegasus.Backend.Engines.DataEngine
             _logger.LogInformation("Receive ColorimetricsStandardExperimentSetupCommand,try to setup new experiment and copy standards measurements to new experiments.");
             try
             {
-                var result = new ColorimetricsStandardExperimentSetupResultEvent();
+                var result = new ColorimetricsStandardExperimentSetupResultEvent { CorrelationId = message.CorrelationId };
                 var standards = new List<MeasurementTO>();
                 string UserName = string.Empty;
                 if (message.AdditionalInfo != null && message.AdditionalInfo.Count > 0)
@@ -2014,6 +2014,7 @@ namespace Pegasus.Backend.Engines.DataEngine
             {
                 await _publisher.Publish<IColorimetricsStandardExperimentSetupResultEvent>(new ColorimetricsStandardExperimentSetupResultEvent
                 {
+                    CorrelationId = message.CorrelationId,
                     IsSucceeded = false,
                     ErrorMessage = ex.ToString()
                 });

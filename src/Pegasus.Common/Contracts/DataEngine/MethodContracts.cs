@@ -247,6 +247,7 @@ namespace Pegasus.Common.Contracts.DataEngine
 
     public interface IColorimetricsStandardExperimentSetupCommand
     {
+        Guid CorrelationId { get; }
         Dictionary<string, string> AdditionalInfo { get; }
         Guid ExperimentId { get; }
         Guid StandardExperimentId { get; }
@@ -255,6 +256,7 @@ namespace Pegasus.Common.Contracts.DataEngine
 
     public class ColorimetricsStandardExperimentSetupCommand : IColorimetricsStandardExperimentSetupCommand
     {
+        public Guid CorrelationId { get; set; }
         public Dictionary<string, string> AdditionalInfo { get; set; }
         public Guid ExperimentId { get; set; }
         public Guid StandardExperimentId { get; set; }
@@ -404,6 +406,7 @@ namespace Pegasus.Common.Contracts.DataEngine
 
     public class ColorimetricsStandardExperimentSetupResultEvent : IColorimetricsStandardExperimentSetupResultEvent
     {
+        public Guid CorrelationId { get; set; }
         public bool IsSucceeded { get; set; }
         public List<MeasurementTO> StandardMeasurments { get; set; }
         public string ErrorMessage { get; set; }
