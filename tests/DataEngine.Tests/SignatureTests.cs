@@ -65,11 +65,14 @@ namespace DataEngine.Tests
                 var ids = new[] { Guid.NewGuid(), Guid.NewGuid() };
                 SaveSample(engine, ids[0]);
                 SaveSample(engine, ids[1]);
+                engine.Send(Engine.Line("ExperimentNameTagsUpdateCommand", new { ExperimentId = ids[0], NewExperimentName = "Run", Tags = new[] { "liver" } }));
 
                 var signed = engine.Send("IExperimentsSignedEvent", "ExperimentsSignCommand", new { RecordIds = ids, Signer = "ann", Reason = "Batch" });
 
                 Assert.True(signed.GetProperty("IsSucceeded").GetBoolean());
                 Assert.All(ids, id => Assert.Equal("Valid", Status(Verify(engine, "Experiment", id))));
+                Assert.Equal(1L, engine.Sql("select count(*) from ExperimentTag"));
+                Assert.Equal(0L, engine.Sql("select count(*) from Measurement where instr(Blob, 'DynamicColumns') = 0"));
             }
         }
 
@@ -107,12 +110,14 @@ namespace DataEngine.Tests
                 var custom = engine.Send("ICustomMethodSignedEvent", "CustomMethodSignCommand", sign);
                 var protein = engine.Send("IProteinMethodSignedEvent", "ProteinMethodSignCommand", sign);
                 var dye = engine.Send("IDyeMethodSignedEvent", "DyeMethodSignCommand", sign);
+                var batch = engine.Send("IExperimentsSignedEvent", "ExperimentsSignCommand", new { RecordIds = new[] { sign.RecordId }, Signer = "ann" });
 
                 Assert.False(experiment.GetProperty("IsSucceeded").GetBoolean());
                 Assert.Equal("Can NOT find the given experiment.", experiment.GetProperty("ErrorMessage").GetString());
                 Assert.Equal("Can not find the given custom method.", custom.GetProperty("ErrorMessage").GetString());
                 Assert.Equal("Can NOT find the given protein method.", protein.GetProperty("ErrorMessage").GetString());
                 Assert.Equal("Can NOT find the given dye method.", dye.GetProperty("ErrorMessage").GetString());
+                Assert.False(batch.GetProperty("IsSucceeded").GetBoolean());
             }
         }
 

@@ -122,7 +122,7 @@ namespace Pegasus.Backend.Engines.DataEngine
 				{
 					using (var transaction = session.BeginTransaction())
 					{
-						var experiments = message.RecordIds.Select(r => _experimentRepository.GetWithSession(session, r)).ToList();
+						var experiments = message.RecordIds.Select(r => _experimentRepository.GetWithSession(session, r) ?? throw new InvalidOperationException("Can NOT find the given experiment.")).ToList();
 						if (experiments.Any())
 						{
 							foreach (var exp in experiments)
@@ -140,6 +140,9 @@ namespace Pegasus.Backend.Engines.DataEngine
 									Signature = exp.ComputeHash()
 								};
 
+								// The experiment was changed for the hash only: keep it and its measurements out of the commit.
+								session.Evict(exp);
+								exp.Measurements.ToList().ForEach(session.Evict);
 								session.SaveOrUpdate(signature);
 							}
 
@@ -160,11 +163,10 @@ namespace Pegasus.Backend.Engines.DataEngine
 			catch (Exception ex)
 			{
 				_logger.LogError("Failed to load experiment. ExperimentId: {ExperimentId}, Error: {ErrorMessage}", message.RecordIds, ex.Message);
-				_publisher.Publish<IExperimentSignedEvent>(new ExperimentSignedEvent
+				_publisher.Publish<IExperimentsSignedEvent>(new ExperimentsSignedEvent
 				{
 					IsSucceeded = false,
-					CorrelationId = message.CorrelationId,
-					ErrorMessage = ex.Message
+					CorrelationId = message.CorrelationId
 				});
 			}
 
