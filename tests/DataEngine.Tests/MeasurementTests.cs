@@ -218,7 +218,7 @@ namespace DataEngine.Tests
                 }));
 
                 Assert.Equal(new[] { "IExperimentCreationCommand", "IDatabaseUpdateEvent", "IExperimentImportEvent", "IExperimentNameTagsUpdateCommand",
-                    "IExperimentNameTagsUpdateEvent", "IMeasurementImportEvent", "IMeasurementImportEvent", "ISignatureImportCommand", "IExperimentSignedEvent" },
+                    "IExperimentNameTagsUpdateEvent", "IMeasurementImportEvent", "IMeasurementImportEvent", "ISignatureImportCommand", "IExperimentImportEvent" },
                     events.Select(e => e.Type));
                 Assert.True(events.Last().Json.GetProperty("IsSucceeded").GetBoolean());
                 var experiment = engine.Send("IExperimentsQueryEvent", "ExperimentsQueryCommand", new { TextFilterString = "liver", PageSize = 10 })
@@ -242,7 +242,7 @@ namespace DataEngine.Tests
                         new { ParentId = other, SignatureId = Guid.NewGuid(), Signer = "bo", Reason = "Copy", SignedTime = new DateTime(2024, 5, 2) } }
                 }));
 
-                Assert.Equal(new[] { "IExperimentExportEvent", "IMeasurementExportEvent", "ISignatureExportCommand", "IExperimentSignedEvent",
+                Assert.Equal(new[] { "IExperimentExportEvent", "IMeasurementExportEvent", "ISignatureExportCommand", "IExperimentExportEvent",
                     "ISignatureExportCommand", "IExperimentExportEvent" }, events.Select(e => e.Type));
                 Assert.True(events[3].Json.GetProperty("IsSucceeded").GetBoolean());
                 Assert.False(events[5].Json.GetProperty("IsSucceeded").GetBoolean());

@@ -230,14 +230,14 @@ namespace DataEngine.Tests
                 SaveSample(engine, experimentId);
                 var signatureIds = new[] { Guid.NewGuid(), Guid.NewGuid() };
 
-                var imported = engine.Send("IExperimentSignedEvent", "SignatureImportCommand",
+                var imported = engine.Send("IExperimentImportEvent", "SignatureImportCommand",
                     new { ParentId = experimentId, SignatureId = signatureIds[0], Signer = "bob", Reason = "Imported", SignedTime = new DateTime(2024, 6, 1) });
-                var exported = engine.Send("IExperimentSignedEvent", "SignatureExportCommand",
+                var exported = engine.Send("IExperimentExportEvent", "SignatureExportCommand",
                     new { ParentId = experimentId, SignatureId = signatureIds[1], Signer = "eve", Reason = "Exported", SignedTime = new DateTime(2024, 6, 2) });
 
                 Assert.True(imported.GetProperty("IsSucceeded").GetBoolean() && exported.GetProperty("IsSucceeded").GetBoolean());
-                Assert.Equal(signatureIds[0], imported.GetProperty("EventId").GetGuid());
-                Assert.Equal(signatureIds[1], exported.GetProperty("EventId").GetGuid());
+                Assert.Equal(experimentId, imported.GetProperty("ExperimentId").GetGuid());
+                Assert.Equal(experimentId, exported.GetProperty("ExperimentId").GetGuid());
                 var signatures = Verify(engine, "Experiment", experimentId).GetProperty("ElectronicSignature").GetProperty("Signatures");
                 Assert.Equal(new[] { "bob", "eve" }, signatures.EnumerateArray().Select(s => s.GetProperty("Signer").GetString()).OrderBy(s => s));
                 Assert.All(signatures.EnumerateArray(), s => Assert.True(s.GetProperty("IsValid").GetBoolean()));

@@ -195,15 +195,12 @@ namespace Pegasus.Backend.Engines.DataEngine
 
 					_signatureRepository.Add(signature);
 
-					_publisher.Publish<IExperimentSignedEvent>(new ExperimentSignedEvent
+					_publisher.Publish<IExperimentExportEvent>(new ExperimentExportEvent
 					{
+						IsSaved = true,
 						IsSucceeded = true,
 						CorrelationId = message.CorrelationId,
-						RecordId = signature.ParentId,
-						EventId = signature.Id,
-						Signature = SignatureHelper.ComputeHash(exp),
-						SignedTime = signature.SignedTime,
-						Reason = signature.Reason
+						ExperimentId = signature.ParentId
 					});
 				}
 				else
@@ -255,15 +252,12 @@ namespace Pegasus.Backend.Engines.DataEngine
 
 					_signatureRepository.Add(signature);
 
-					_publisher.Publish<IExperimentSignedEvent>(new ExperimentSignedEvent
+					_publisher.Publish<IExperimentImportEvent>(new ExperimentImportEvent
 					{
+						IsSaved = true,
 						IsSucceeded = true,
 						CorrelationId = message.CorrelationId,
-						RecordId = signature.ParentId,
-						EventId = signature.Id,
-						Signature = exp.ComputeHash(),
-						SignedTime = signature.SignedTime,
-						Reason = signature.Reason
+						ExperimentId = signature.ParentId
 					});
 				}
 				else
