@@ -171,6 +171,24 @@ namespace DataEngine.Tests
         }
 
         [Fact]
+        public void CustomMethodSignatureImportAnswersWithTheImportedEventAlsoWithoutSignaturesOrOnFailure()
+        {
+            using (var engine = new Engine())
+            {
+                engine.Send(Engine.Line("AddOrUpdateCustomMethodCommand", new { Method = CustomMethod }));
+                engine.Send(Engine.Line("CustomMethodSignCommand", new { RecordId = CustomMethodId, Signer = "ann" }));
+
+                var none = engine.Send("ICustomMethodSignatureImportedEvent", "CustomMethodSignatureImportCommand", new { RecordId = CustomMethodId });
+                var unknown = engine.Send("ICustomMethodSignatureImportedEvent", "CustomMethodSignatureImportCommand", new { RecordId = Guid.NewGuid(), Signatures = new object[0] });
+                var failed = engine.Send("ICustomMethodSignatureImportedEvent", "CustomMethodSignatureImportCommand", new { RecordId = CustomMethodId, Signatures = new object[] { null } });
+
+                Assert.True(none.GetProperty("IsSucceeded").GetBoolean());
+                Assert.Equal("ann", Assert.Single(none.GetProperty("Signatures").EnumerateArray()).GetProperty("Signer").GetString());
+                Assert.False(unknown.GetProperty("IsSucceeded").GetBoolean() || failed.GetProperty("IsSucceeded").GetBoolean());
+            }
+        }
+
+        [Fact]
         public void ImportingCustomMethodIsVerifiedAgainstItsSignature()
         {
             using (var engine = new Engine())

@@ -474,18 +474,17 @@ namespace Pegasus.Backend.Engines.DataEngine
 																 .ToList();
 				if (customMethods.Count < 1)
 				{
-					_publisher.Publish<ICustomMethodSignedEvent>(new CustomMethodSignedEvent
+					_publisher.Publish<ICustomMethodSignatureImportedEvent>(new CustomMethodSignatureImportedEvent
 					{
 						IsSucceeded = false,
 						RecordId = message.RecordId,
-						CorrelationId = message.CorrelationId,
-						ErrorMessage = "Can not find the given custom method."
+						CorrelationId = message.CorrelationId
 					});
 
 					return Task.CompletedTask;
 				}
 
-				var signatures = message.Signatures.Select(i => new DigitalSignature
+				var signatures = (message.Signatures ?? new List<SignatureEntry>()).Select(i => new DigitalSignature
 				{
 					Id = Guid.NewGuid(),
 					ParentId = message.RecordId,
@@ -499,7 +498,7 @@ namespace Pegasus.Backend.Engines.DataEngine
 				signatures.ForEach(i => _signatureRepository.Add(i));
 
 				var entries = GetHistorySignatureEntries(customMethods[0]);
-				var lastSignature = signatures.OrderBy(i => i.SignedTime).Last();
+				var lastSignature = signatures.OrderBy(i => i.SignedTime).LastOrDefault() ?? new DigitalSignature();
 
 				_publisher.Publish<ICustomMethodSignatureImportedEvent>(new CustomMethodSignatureImportedEvent
 				{
@@ -516,12 +515,11 @@ namespace Pegasus.Backend.Engines.DataEngine
 			catch (Exception ex)
 			{
 				_logger.LogError("Failed to load Custom method. ID: {CustomMethodId}, Error: {ErrorMessage}", message.RecordId, ex.Message);
-				_publisher.Publish<ICustomMethodSignedEvent>(new CustomMethodSignedEvent
+				_publisher.Publish<ICustomMethodSignatureImportedEvent>(new CustomMethodSignatureImportedEvent
 				{
 					IsSucceeded = false,
 					RecordId = message.RecordId,
-					CorrelationId = message.CorrelationId,
-					ErrorMessage = ex.Message
+					CorrelationId = message.CorrelationId
 				});
 			}
 			return Task.CompletedTask;
