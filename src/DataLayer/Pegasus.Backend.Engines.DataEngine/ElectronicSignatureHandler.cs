@@ -59,7 +59,7 @@ namespace Pegasus.Backend.Engines.DataEngine
 		{
 			try
 			{
-				var session = _experimentRepository.OpenSession();
+				using var session = _experimentRepository.OpenSession();
 				var exp = _experimentRepository.GetWithSession(session, message.RecordId);
 				if (exp != null)
 				{
@@ -177,7 +177,7 @@ namespace Pegasus.Backend.Engines.DataEngine
 		{
 			try
 			{
-				var session = _experimentRepository.OpenSession();
+				using var session = _experimentRepository.OpenSession();
 				var exp = _experimentRepository.GetWithSession(session, message.ParentId);
 				if (exp != null)
 				{
@@ -234,7 +234,7 @@ namespace Pegasus.Backend.Engines.DataEngine
 		{
 			try
 			{
-				var session = _experimentRepository.OpenSession();
+				using var session = _experimentRepository.OpenSession();
 				var exp = _experimentRepository.GetWithSession(session, message.ParentId);
 				if (exp != null)
 				{
@@ -290,7 +290,7 @@ namespace Pegasus.Backend.Engines.DataEngine
 		{
 			try
 			{
-				var session = _experimentRepository.OpenSession();
+				using var session = _experimentRepository.OpenSession();
 
 				var experiment = _experimentRepository.GetWithSession(session, message.RecordId);
 				if (experiment == null)
