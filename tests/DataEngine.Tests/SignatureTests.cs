@@ -65,11 +65,14 @@ namespace DataEngine.Tests
                 var ids = new[] { Guid.NewGuid(), Guid.NewGuid() };
                 SaveSample(engine, ids[0]);
                 SaveSample(engine, ids[1]);
+                engine.Send(Engine.Line("ExperimentNameTagsUpdateCommand", new { ExperimentId = ids[0], NewExperimentName = "Run", Tags = new[] { "liver" } }));
 
                 var signed = engine.Send("IExperimentsSignedEvent", "ExperimentsSignCommand", new { RecordIds = ids, Signer = "ann", Reason = "Batch" });
 
                 Assert.True(signed.GetProperty("IsSucceeded").GetBoolean());
                 Assert.All(ids, id => Assert.Equal("Valid", Status(Verify(engine, "Experiment", id))));
+                Assert.Equal(1L, engine.Sql("select count(*) from ExperimentTag"));
+                Assert.Equal(0L, engine.Sql("select count(*) from Measurement where instr(Blob, 'DynamicColumns') = 0"));
             }
         }
 
@@ -107,12 +110,14 @@ namespace DataEngine.Tests
                 var custom = engine.Send("ICustomMethodSignedEvent", "CustomMethodSignCommand", sign);
                 var protein = engine.Send("IProteinMethodSignedEvent", "ProteinMethodSignCommand", sign);
                 var dye = engine.Send("IDyeMethodSignedEvent", "DyeMethodSignCommand", sign);
+                var batch = engine.Send("IExperimentsSignedEvent", "ExperimentsSignCommand", new { RecordIds = new[] { sign.RecordId }, Signer = "ann" });
 
                 Assert.False(experiment.GetProperty("IsSucceeded").GetBoolean());
                 Assert.Equal("Can NOT find the given experiment.", experiment.GetProperty("ErrorMessage").GetString());
                 Assert.Equal("Can not find the given custom method.", custom.GetProperty("ErrorMessage").GetString());
                 Assert.Equal("Can NOT find the given protein method.", protein.GetProperty("ErrorMessage").GetString());
                 Assert.Equal("Can NOT find the given dye method.", dye.GetProperty("ErrorMessage").GetString());
+                Assert.False(batch.GetProperty("IsSucceeded").GetBoolean());
             }
         }
 
@@ -162,6 +167,24 @@ namespace DataEngine.Tests
                 Assert.Equal(3, valid.Count);
                 Assert.True(valid["ann"] && valid["bob"]);
                 Assert.False(valid["eve"]);
+            }
+        }
+
+        [Fact]
+        public void CustomMethodSignatureImportAnswersWithTheImportedEventAlsoWithoutSignaturesOrOnFailure()
+        {
+            using (var engine = new Engine())
+            {
+                engine.Send(Engine.Line("AddOrUpdateCustomMethodCommand", new { Method = CustomMethod }));
+                engine.Send(Engine.Line("CustomMethodSignCommand", new { RecordId = CustomMethodId, Signer = "ann" }));
+
+                var none = engine.Send("ICustomMethodSignatureImportedEvent", "CustomMethodSignatureImportCommand", new { RecordId = CustomMethodId });
+                var unknown = engine.Send("ICustomMethodSignatureImportedEvent", "CustomMethodSignatureImportCommand", new { RecordId = Guid.NewGuid(), Signatures = new object[0] });
+                var failed = engine.Send("ICustomMethodSignatureImportedEvent", "CustomMethodSignatureImportCommand", new { RecordId = CustomMethodId, Signatures = new object[] { null } });
+
+                Assert.True(none.GetProperty("IsSucceeded").GetBoolean());
+                Assert.Equal("ann", Assert.Single(none.GetProperty("Signatures").EnumerateArray()).GetProperty("Signer").GetString());
+                Assert.False(unknown.GetProperty("IsSucceeded").GetBoolean() || failed.GetProperty("IsSucceeded").GetBoolean());
             }
         }
 
@@ -225,14 +248,14 @@ namespace DataEngine.Tests
                 SaveSample(engine, experimentId);
                 var signatureIds = new[] { Guid.NewGuid(), Guid.NewGuid() };
 
-                var imported = engine.Send("IExperimentSignedEvent", "SignatureImportCommand",
+                var imported = engine.Send("IExperimentImportEvent", "SignatureImportCommand",
                     new { ParentId = experimentId, SignatureId = signatureIds[0], Signer = "bob", Reason = "Imported", SignedTime = new DateTime(2024, 6, 1) });
-                var exported = engine.Send("IExperimentSignedEvent", "SignatureExportCommand",
+                var exported = engine.Send("IExperimentExportEvent", "SignatureExportCommand",
                     new { ParentId = experimentId, SignatureId = signatureIds[1], Signer = "eve", Reason = "Exported", SignedTime = new DateTime(2024, 6, 2) });
 
                 Assert.True(imported.GetProperty("IsSucceeded").GetBoolean() && exported.GetProperty("IsSucceeded").GetBoolean());
-                Assert.Equal(signatureIds[0], imported.GetProperty("EventId").GetGuid());
-                Assert.Equal(signatureIds[1], exported.GetProperty("EventId").GetGuid());
+                Assert.Equal(experimentId, imported.GetProperty("ExperimentId").GetGuid());
+                Assert.Equal(experimentId, exported.GetProperty("ExperimentId").GetGuid());
                 var signatures = Verify(engine, "Experiment", experimentId).GetProperty("ElectronicSignature").GetProperty("Signatures");
                 Assert.Equal(new[] { "bob", "eve" }, signatures.EnumerateArray().Select(s => s.GetProperty("Signer").GetString()).OrderBy(s => s));
                 Assert.All(signatures.EnumerateArray(), s => Assert.True(s.GetProperty("IsValid").GetBoolean()));

@@ -59,7 +59,7 @@ namespace Pegasus.Backend.Engines.DataEngine
 		{
 			try
 			{
-				var session = _experimentRepository.OpenSession();
+				using var session = _experimentRepository.OpenSession();
 				var exp = _experimentRepository.GetWithSession(session, message.RecordId);
 				if (exp != null)
 				{
@@ -122,7 +122,7 @@ namespace Pegasus.Backend.Engines.DataEngine
 				{
 					using (var transaction = session.BeginTransaction())
 					{
-						var experiments = message.RecordIds.Select(r => _experimentRepository.GetWithSession(session, r)).ToList();
+						var experiments = message.RecordIds.Select(r => _experimentRepository.GetWithSession(session, r) ?? throw new InvalidOperationException("Can NOT find the given experiment.")).ToList();
 						if (experiments.Any())
 						{
 							foreach (var exp in experiments)
@@ -140,6 +140,9 @@ namespace Pegasus.Backend.Engines.DataEngine
 									Signature = exp.ComputeHash()
 								};
 
+								// The experiment was changed for the hash only: keep it and its measurements out of the commit.
+								session.Evict(exp);
+								exp.Measurements.ToList().ForEach(session.Evict);
 								session.SaveOrUpdate(signature);
 							}
 
@@ -160,11 +163,10 @@ namespace Pegasus.Backend.Engines.DataEngine
 			catch (Exception ex)
 			{
 				_logger.LogError("Failed to load experiment. ExperimentId: {ExperimentId}, Error: {ErrorMessage}", message.RecordIds, ex.Message);
-				_publisher.Publish<IExperimentSignedEvent>(new ExperimentSignedEvent
+				_publisher.Publish<IExperimentsSignedEvent>(new ExperimentsSignedEvent
 				{
 					IsSucceeded = false,
-					CorrelationId = message.CorrelationId,
-					ErrorMessage = ex.Message
+					CorrelationId = message.CorrelationId
 				});
 			}
 
@@ -175,7 +177,7 @@ namespace Pegasus.Backend.Engines.DataEngine
 		{
 			try
 			{
-				var session = _experimentRepository.OpenSession();
+				using var session = _experimentRepository.OpenSession();
 				var exp = _experimentRepository.GetWithSession(session, message.ParentId);
 				if (exp != null)
 				{
@@ -193,15 +195,12 @@ namespace Pegasus.Backend.Engines.DataEngine
 
 					_signatureRepository.Add(signature);
 
-					_publisher.Publish<IExperimentSignedEvent>(new ExperimentSignedEvent
+					_publisher.Publish<IExperimentExportEvent>(new ExperimentExportEvent
 					{
+						IsSaved = true,
 						IsSucceeded = true,
 						CorrelationId = message.CorrelationId,
-						RecordId = signature.ParentId,
-						EventId = signature.Id,
-						Signature = SignatureHelper.ComputeHash(exp),
-						SignedTime = signature.SignedTime,
-						Reason = signature.Reason
+						ExperimentId = signature.ParentId
 					});
 				}
 				else
@@ -235,7 +234,7 @@ namespace Pegasus.Backend.Engines.DataEngine
 		{
 			try
 			{
-				var session = _experimentRepository.OpenSession();
+				using var session = _experimentRepository.OpenSession();
 				var exp = _experimentRepository.GetWithSession(session, message.ParentId);
 				if (exp != null)
 				{
@@ -253,15 +252,12 @@ namespace Pegasus.Backend.Engines.DataEngine
 
 					_signatureRepository.Add(signature);
 
-					_publisher.Publish<IExperimentSignedEvent>(new ExperimentSignedEvent
+					_publisher.Publish<IExperimentImportEvent>(new ExperimentImportEvent
 					{
+						IsSaved = true,
 						IsSucceeded = true,
 						CorrelationId = message.CorrelationId,
-						RecordId = signature.ParentId,
-						EventId = signature.Id,
-						Signature = exp.ComputeHash(),
-						SignedTime = signature.SignedTime,
-						Reason = signature.Reason
+						ExperimentId = signature.ParentId
 					});
 				}
 				else
@@ -294,7 +290,7 @@ namespace Pegasus.Backend.Engines.DataEngine
 		{
 			try
 			{
-				var session = _experimentRepository.OpenSession();
+				using var session = _experimentRepository.OpenSession();
 
 				var experiment = _experimentRepository.GetWithSession(session, message.RecordId);
 				if (experiment == null)
@@ -478,18 +474,17 @@ namespace Pegasus.Backend.Engines.DataEngine
 																 .ToList();
 				if (customMethods.Count < 1)
 				{
-					_publisher.Publish<ICustomMethodSignedEvent>(new CustomMethodSignedEvent
+					_publisher.Publish<ICustomMethodSignatureImportedEvent>(new CustomMethodSignatureImportedEvent
 					{
 						IsSucceeded = false,
 						RecordId = message.RecordId,
-						CorrelationId = message.CorrelationId,
-						ErrorMessage = "Can not find the given custom method."
+						CorrelationId = message.CorrelationId
 					});
 
 					return Task.CompletedTask;
 				}
 
-				var signatures = message.Signatures.Select(i => new DigitalSignature
+				var signatures = (message.Signatures ?? new List<SignatureEntry>()).Select(i => new DigitalSignature
 				{
 					Id = Guid.NewGuid(),
 					ParentId = message.RecordId,
@@ -503,7 +498,7 @@ namespace Pegasus.Backend.Engines.DataEngine
 				signatures.ForEach(i => _signatureRepository.Add(i));
 
 				var entries = GetHistorySignatureEntries(customMethods[0]);
-				var lastSignature = signatures.OrderBy(i => i.SignedTime).Last();
+				var lastSignature = signatures.OrderBy(i => i.SignedTime).LastOrDefault() ?? new DigitalSignature();
 
 				_publisher.Publish<ICustomMethodSignatureImportedEvent>(new CustomMethodSignatureImportedEvent
 				{
@@ -520,12 +515,11 @@ namespace Pegasus.Backend.Engines.DataEngine
 			catch (Exception ex)
 			{
 				_logger.LogError("Failed to load Custom method. ID: {CustomMethodId}, Error: {ErrorMessage}", message.RecordId, ex.Message);
-				_publisher.Publish<ICustomMethodSignedEvent>(new CustomMethodSignedEvent
+				_publisher.Publish<ICustomMethodSignatureImportedEvent>(new CustomMethodSignatureImportedEvent
 				{
 					IsSucceeded = false,
 					RecordId = message.RecordId,
-					CorrelationId = message.CorrelationId,
-					ErrorMessage = ex.Message
+					CorrelationId = message.CorrelationId
 				});
 			}
 			return Task.CompletedTask;
