@@ -210,7 +210,7 @@ namespace Pegasus.Backend.Engines.DataEngine
 
                 #region Add Wavelength
 
-                if (blobInfo.Wavelength != null && blobInfo.Wavelength.Count() > 0)
+                if (MonitorDataList.Contains("MonitorWavelength") && blobInfo.Wavelength != null && blobInfo.Wavelength.Count() > 0)
                 {
                     foreach (var t in blobInfo.Wavelength)
                     {

@@ -174,19 +174,26 @@ namespace Pegasus.Backend.Engines.DataEngine
                 }
             }
 
-            stringBuilder.Append(
-                $"{Separator}{analysisResult}{Separator}{analysisWavelength:F3}");
+            if (!string.IsNullOrEmpty(resultInfo.MethodParametersInfo.ResultName))
+            {
+                stringBuilder.Append($"{Separator}{analysisResult}");
+            }
+            if (resultInfo.MethodParametersInfo.AnalysisEquation != null || resultInfo.MethodParametersInfo.AnalysisWavelength >= 190)
+            {
+                stringBuilder.Append($"{Separator}{analysisWavelength:F3}");
+            }
             
             //formular
             if (resultInfo.MethodParametersInfo.FormulaList != null)
             {
                 foreach (EquationInfo info in resultInfo.MethodParametersInfo.FormulaList)
                 {
+                    stringBuilder.Append(Separator);
                     if (analysisSpectrum.TryGetValue(info.EquationName, out var formula))
                     {
                         if (double.TryParse(formula?.ToString(), out var result))
                         {
-                            stringBuilder.Append($"{Separator}{result:F3}");
+                            stringBuilder.Append($"{result:F3}");
                         }
                     }
                 }

@@ -61,7 +61,7 @@ namespace Pegasus.Backend.Engines.DataEngine
             stringBuilder.Append(" " + Separator + path1 + Separator + path2 + Separator + path3 + Separator + path4 + Separator + path5 + Separator);
             stringBuilder.Append(endlineStr);
             
-            foreach (var pvResult in _pvResultsInfoList)
+            foreach (var pvResult in _pvResultsInfoList ?? new List<PvResultsInfo>())
             {
                 if (pvResult != null)
                 {

@@ -202,7 +202,7 @@ namespace Pegasus.Backend.Engines.DataEngine
             stringBuilder.Append("Pathlength used");
 
             var uvvisDataInfo = measurement.GetUvVisDataInfo();
-            for(int i = 0; i < uvvisDataInfo.UvViswavelength.Count; i++)
+            for(int i = 0; i < uvvisDataInfo.UvViswavelength?.Count; i++)
             {
                 stringBuilder.Append($"{Separator}{uvvisDataInfo.UvViswavelength[i]} nm");
             }

@@ -64,7 +64,7 @@ namespace Pegasus.Backend.Engines.DataEngine
                     for (int i = 0; i < measurements.Count - 1; i++)
                     {
                         var blobData = measurements[i].BlobDictionary;
-                        if (blobDictionary.ContainsKey("WorkflowArgs"))
+                        if (blobData.ContainsKey("WorkflowArgs"))
                         {
                             var blobArgs = blobData["WorkflowArgs"];
                             var blobDict =
@@ -193,7 +193,7 @@ namespace Pegasus.Backend.Engines.DataEngine
 
                 if (this.MonitorDataList.Contains("ExtCoeff"))
                 {
-                    if (dataInfo.SampleType.Equals("31") || dataInfo.SampleType.Equals("Scopes"))
+                    if ("31".Equals(dataInfo.SampleType) || "Scopes".Equals(dataInfo.SampleType))
                     {
                         strBuilder.Append(this.Separator + string.Empty);
                     }
@@ -226,17 +226,20 @@ namespace Pegasus.Backend.Engines.DataEngine
                 }
             }
 
-            foreach (var wavelength in dataInfo.Wavelength)
+            if (this.MonitorDataList != null && this.MonitorDataList.Contains("MonitorWavelength") && dataInfo.Wavelength != null)
             {
-                if (wavelength != 0)
+                foreach (var wavelength in dataInfo.Wavelength)
                 {
-                    double value;
-                    VectorTools.ExtractElement(dataVector, wavelength, out value);
-                    strBuilder.Append(string.Format("{0}{1:F3}", this.Separator, value));
-                }
-                else
-                {
-                    strBuilder.Append(this.Separator ?? "");
+                    if (wavelength != 0)
+                    {
+                        double value;
+                        VectorTools.ExtractElement(dataVector, wavelength, out value);
+                        strBuilder.Append(string.Format("{0}{1:F3}", this.Separator, value));
+                    }
+                    else
+                    {
+                        strBuilder.Append(this.Separator ?? "");
+                    }
                 }
             }
 

@@ -62,7 +62,7 @@ namespace Pegasus.Backend.Engines.DataEngine
                     for (int i = 0; i < measurements.Count - 1; i++)
                     {
                         var blobData = measurements[i].BlobDictionary;
-                        if (blobDictionary.ContainsKey("WorkflowArgs"))
+                        if (blobData.ContainsKey("WorkflowArgs"))
                         {
                             var blobArgs = blobData["WorkflowArgs"];
                             var blobDict =
@@ -264,7 +264,7 @@ namespace Pegasus.Backend.Engines.DataEngine
                     strBuilder.Append(this.Separator + mw);
                 }
 
-                if (dataInfo.Wavelength != null)
+                if (this.MonitorDataList.Contains("MonitorWavelength") && dataInfo.Wavelength != null)
                 {
                     foreach (var wavelength in dataInfo.Wavelength)
                     {

@@ -60,7 +60,7 @@ namespace Pegasus.Backend.Engines.DataEngine
                     for (int i = 0; i < measurements.Count - 1; i++)
                     {
                         var blobData = measurements[i].BlobDictionary;
-                        if (blobDictionary.ContainsKey("WorkflowArgs"))
+                        if (blobData.ContainsKey("WorkflowArgs"))
                         {
                             var blobArgs = blobData["WorkflowArgs"];
                             var blobDict =
@@ -283,7 +283,7 @@ namespace Pegasus.Backend.Engines.DataEngine
 
                 if (this.MonitorDataList.Contains("ExtCoeff"))
                 {
-                    if (dataInfo.SampleType.Equals("OtherProteinEmw"))
+                    if ("OtherProteinEmw".Equals(dataInfo.SampleType))
                     {
                         strBuilder.Append(this.Separator + string.Empty);
                     }
@@ -295,7 +295,7 @@ namespace Pegasus.Backend.Engines.DataEngine
 
                 if (this.MonitorDataList.Contains("e1000", StringComparer.OrdinalIgnoreCase))
                 {
-                    if (dataInfo.SampleType.Equals("1 Abs = 1mg / mL"))
+                    if ("1 Abs = 1mg / mL".Equals(dataInfo.SampleType))
                     {
                         strBuilder.Append(this.Separator + string.Empty);
                     }
@@ -308,7 +308,7 @@ namespace Pegasus.Backend.Engines.DataEngine
 
                 if (this.MonitorDataList.Contains("mw", StringComparer.OrdinalIgnoreCase))
                 {
-                    if (dataInfo.SampleType.Equals("1 Abs = 1mg / mL"))
+                    if ("1 Abs = 1mg / mL".Equals(dataInfo.SampleType))
                     {
                         strBuilder.Append(this.Separator + string.Empty);
                     }
@@ -324,17 +324,20 @@ namespace Pegasus.Backend.Engines.DataEngine
                     strBuilder.Append(this.Separator + dataInfo.SlopingDyeCorrection);
                 }
 
-                foreach (var wavelength in dataInfo.Wavelength)
+                if (this.MonitorDataList.Contains("MonitorWavelength") && dataInfo.Wavelength != null)
                 {
-                    if (wavelength != 0)
+                    foreach (var wavelength in dataInfo.Wavelength)
                     {
-                        double value;
-                        VectorTools.ExtractElement(dataVector, wavelength, out value);
-                        strBuilder.Append(string.Format("{0}{1:F3}", this.Separator, value));
-                    }
-                    else
-                    {
-                        strBuilder.Append(this.Separator ?? "");
+                        if (wavelength != 0)
+                        {
+                            double value;
+                            VectorTools.ExtractElement(dataVector, wavelength, out value);
+                            strBuilder.Append(string.Format("{0}{1:F3}", this.Separator, value));
+                        }
+                        else
+                        {
+                            strBuilder.Append(this.Separator ?? "");
+                        }
                     }
                 }
             }

@@ -64,7 +64,7 @@ namespace Pegasus.Backend.Engines.DataEngine
                     workflowArgs.TryGetValue("serialnumber", out serialNumber);
                     workflowArgs.TryGetValue("firmwareversion", out firmwareVersion);
 
-                    if (workflowArgs["beampath"].ToString().Equals("Cuvette"))
+                    if (workflowArgs.TryGetValue("beampath", out var beampath) && beampath.Equals("Cuvette"))
                     {
                         cuvette = "true";
                     }
@@ -129,17 +129,17 @@ namespace Pegasus.Backend.Engines.DataEngine
 
             sb.Append(NDO.Resources.NDOStrings.strUVStatus);
             sb.Append(Separator);
-            sb.Append(uvStatus.Equals("pass", StringComparison.OrdinalIgnoreCase) ? NDO.Resources.NDOStrings.ResourceManager.GetString("strPass", ResourceCulture) : NDO.Resources.NDOStrings.ResourceManager.GetString("strFail", ResourceCulture));
+            sb.Append(string.Equals(uvStatus, "pass", StringComparison.OrdinalIgnoreCase) ? NDO.Resources.NDOStrings.ResourceManager.GetString("strPass", ResourceCulture) : NDO.Resources.NDOStrings.ResourceManager.GetString("strFail", ResourceCulture));
             sb.Append("\r\n");
 
             sb.Append(NDO.Resources.NDOStrings.strVisStatus);
             sb.Append(Separator);
-            sb.Append(visStatus.Equals("pass", StringComparison.OrdinalIgnoreCase) ? NDO.Resources.NDOStrings.ResourceManager.GetString("strPass", ResourceCulture) : NDO.Resources.NDOStrings.ResourceManager.GetString("strFail", ResourceCulture));
+            sb.Append(string.Equals(visStatus, "pass", StringComparison.OrdinalIgnoreCase) ? NDO.Resources.NDOStrings.ResourceManager.GetString("strPass", ResourceCulture) : NDO.Resources.NDOStrings.ResourceManager.GetString("strFail", ResourceCulture));
             sb.Append("\r\n");
 
             sb.Append(NDO.Resources.NDOStrings.strBiasStatus);
             sb.Append(Separator);
-            sb.Append(biasStatus.Equals("pass", StringComparison.OrdinalIgnoreCase) ? NDO.Resources.NDOStrings.ResourceManager.GetString("strPass", ResourceCulture) : NDO.Resources.NDOStrings.ResourceManager.GetString("strFail", ResourceCulture));
+            sb.Append(string.Equals(biasStatus, "pass", StringComparison.OrdinalIgnoreCase) ? NDO.Resources.NDOStrings.ResourceManager.GetString("strPass", ResourceCulture) : NDO.Resources.NDOStrings.ResourceManager.GetString("strFail", ResourceCulture));
             sb.Append("\r\n");
 
             sb.Append("\r\n");

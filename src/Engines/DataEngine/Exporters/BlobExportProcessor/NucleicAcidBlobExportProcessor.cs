@@ -295,7 +295,7 @@ namespace Pegasus.Backend.Engines.DataEngine
                     sb.Append(Separator + nucDataInfo.Species);
                 }
 
-                if (nucDataInfo.Wavelength != null)
+                if (MonitorDataList.Contains("MonitorWavelength") && nucDataInfo.Wavelength != null)
                 {
                     foreach (var wavelength in nucDataInfo.Wavelength)
                     {
@@ -351,7 +351,7 @@ namespace Pegasus.Backend.Engines.DataEngine
                             }
                             else
                             {
-                                strImpurity = "NA";
+                                strImpact = "NA";
                             }
                         }
                         else

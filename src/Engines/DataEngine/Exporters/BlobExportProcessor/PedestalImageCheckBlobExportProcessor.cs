@@ -111,7 +111,7 @@ namespace Pegasus.Backend.Engines.DataEngine
             Object valueObj = "";
             //empty column detection
             blobIC.TryGetValue(blobName + ".CompletionCode", out valueObj);
-            String code = valueObj.ToString();
+            String code = Convert.ToString(valueObj);
             sb.Append(NDO.Resources.NDOStrings.ResourceManager.GetString("strEmptyColumnDetection", ResourceCulture)); //label
             sb.Append(Separator);
             sb.Append(code.Contains("BrokenColumn") ? NDO.Resources.NDOStrings.ResourceManager.GetString("strPass", ResourceCulture) : NDO.Resources.NDOStrings.ResourceManager.GetString("strFail", ResourceCulture));//value
@@ -121,28 +121,28 @@ namespace Pegasus.Backend.Engines.DataEngine
             //Sharpness
             double valueDouble;
             blobIC.TryGetValue(blobName + ".Sharpness", out valueObj);
-            Double.TryParse(valueObj.ToString(), out valueDouble);
+            Double.TryParse(Convert.ToString(valueObj), out valueDouble);
             sb.Append(NDO.Resources.NDOStrings.ResourceManager.GetString("strSharpness", ResourceCulture)); //label
             sb.Append(Separator);
             sb.Append(valueDouble.ToString("F2"));//value
             sb.Append(Separator);
             blobIC.TryGetValue(blobName + ".SharpnessMin", out valueObj);
-            Double.TryParse(valueObj.ToString(), out valueDouble);
+            Double.TryParse(Convert.ToString(valueObj), out valueDouble);
             sb.Append("> " + valueDouble.ToString());//limit
             sb.Append("\r\n");
 
             //background exposure
             blobIC.TryGetValue(blobName + ".GrayscaleBackgroundAverage", out valueObj);
-            String expire = valueObj.ToString();
+            String expire = Convert.ToString(valueObj);
             sb.Append(NDO.Resources.NDOStrings.ResourceManager.GetString("strBackgroundExp", ResourceCulture));// label
             sb.Append(Separator);
             sb.Append(expire);// value
             sb.Append(Separator);
             //get min-max from blob
             blobIC.TryGetValue(blobName + ".BackgroundExposureMax", out valueObj);
-            String exposeMax = valueObj.ToString();
+            String exposeMax = Convert.ToString(valueObj);
             blobIC.TryGetValue(blobName + ".BackgroundExposureMin", out valueObj);
-            String exposeMin = valueObj.ToString();
+            String exposeMin = Convert.ToString(valueObj);
             sb.Append(exposeMin + " - " + exposeMax);// limit
             sb.Append("\r\n");
 
@@ -152,12 +152,12 @@ namespace Pegasus.Backend.Engines.DataEngine
             sb.Append(Separator);
             blobIC.TryGetValue(blobName + ".GrayscaleBackgroundStdDev", out valueObj);
             double bQuality;
-            Double.TryParse(valueObj.ToString(), out bQuality);
+            Double.TryParse(Convert.ToString(valueObj), out bQuality);
             sb.Append(bQuality.ToString("F2"));
             sb.Append(Separator);
             blobIC.TryGetValue(blobName + ".BackgroundQualityMax", out valueObj);
             double bMax;
-            Double.TryParse(valueObj.ToString(), out bMax);
+            Double.TryParse(Convert.ToString(valueObj), out bMax);
             sb.Append("< " + bMax.ToString("F2"));//limit
             sb.Append("\r\n");
 
@@ -166,11 +166,11 @@ namespace Pegasus.Backend.Engines.DataEngine
             sb.Append(NDO.Resources.NDOStrings.ResourceManager.GetString("strEdgeDetection", ResourceCulture)); //label
             sb.Append(Separator);
             blobIC.TryGetValue(blobName + ".NumberOfDetectedHorizontalEdges", out valueObj);
-            String numberOfDetectedHorizontalEdges = valueObj.ToString();
+            String numberOfDetectedHorizontalEdges = Convert.ToString(valueObj);
             sb.Append(numberOfDetectedHorizontalEdges);//value
             sb.Append(Separator);
             blobIC.TryGetValue(blobName + ".EdgeMin", out valueObj);
-            String edgeMin = valueObj.ToString();
+            String edgeMin = Convert.ToString(valueObj);
             sb.Append(edgeMin);//limit
             sb.Append("\r\n");
 
