@@ -240,6 +240,51 @@ namespace DataEngine.Tests
             }
         }
 
+        [Theory]
+        [InlineData("DiagnosticsIntensityCheck", "PcMeasureDiagnosticsIntensityCheck.AnalyzeIntensity.AnalysisResult", "{UVStatus:pass}",
+            "UV Status\tPass\r\nVis Status\tFail\r\nBias Status\tFail\r\n")]
+        [InlineData("DiagnosticsCamera", "PcModeDiagnosticsImageCheck.ImageCapture.Sharpness", "12.345", "Sharpness\t12.35\t> 0\r\nBackground Exposure\t\t - \r\n")]
+        [InlineData("DiagnosticsPV", "PcMeasureDiagnosticsPV.AnalyzePV.AnalysisResult", "", "\r\n \t1 mm\t0.2 mm\t0.1 mm\t0.05 mm\t0.03 mm\t")]
+        public void ADiagnosticsReportMissingSomeEntriesStillListsTheOthers(string type, string key, string value, string expected)
+        {
+            using (var engine = new Engine())
+            {
+                Save(engine, "Sample", "", new Dictionary<string, object> { ["WorkflowArgs"] = Scan.Jsv(("firmwareversion", "9.9")), [key] = value });
+
+                Assert.Contains(expected, Assert.Single(Report(engine, "Diagnostics", type)));
+            }
+        }
+
+        [Fact]
+        public void UvVisSamplesWithoutWorkflowArgumentsGetTheReportWithoutMonitoredWavelengths()
+        {
+            using (var engine = new Engine())
+            {
+                Save(engine, "Sample", "S1", new Dictionary<string, object> { ["IDataVector"] = Vector("S1", "[0.5,0.25,0.125]") });
+
+                Assert.Equal(new[] { "Date & Time\tSample ID\tUsername\tAutomated Pathlength\tBaseline Correction (nm)\tLocation\tPathlength used",
+                    When + "\tS1\t\"ann\"\tOFF\tNone\tPedestal\t1 mm" }, Report(engine, "UVVis", "UVVis").Skip(2));
+            }
+        }
+
+        [Fact]
+        public void CustomFormulaLineKeepsTheHeadersColumnsWithoutResultNameAndForAMissingFormulaValue()
+        {
+            using (var engine = new Engine())
+            {
+                var method = TypeSerializer.SerializeToString(new CustomMethodParametersInfo
+                {
+                    MethodName = "Ratio", FormulaList = new List<EquationInfo> { new EquationInfo { EquationName = "Ratio" }, new EquationInfo { EquationName = "Diff" } }
+                });
+                var args = Scan.Jsv(("beampath", "Cuvette"), ("MethodParams", Scan.Jsv(("CustomMethod_Params", method))));
+                Save(engine, "Sample", "S1", Scan.Blob(Scan.Vector("S1", "[0.6,0.55,0.5]", "0.015"), args, "AnalysisResult", Scan.Jsv(("AnalysisWL", "0.55"), ("Diff", "0.05"))),
+                    null, Scan.SaveBlank(engine));
+
+                Assert.Equal(new[] { "Date & Time\tSample ID\tUsername\tLocation\tRatio () \tDiff () ", When + "\tS1\tann\tCuvette\t\t0.050" },
+                    Report(engine, "Customs", "CustomMethodWithFormula").Skip(3));
+            }
+        }
+
         private static string FileName(string sample)
         {
             return "AZ1-" + sample + "-" + Time.ToShortDateString().Replace('/', '_') + " " + Time.ToShortTimeString().Replace(':', '_');

@@ -191,6 +191,48 @@ namespace DataEngine.Tests
         }
 
         [Theory]
+        [InlineData("ProteinA280", "proteinlist")]
+        [InlineData("ProteinA205", "proteina205list")]
+        [InlineData("ProteinsAndLabels", "proteinlist")]
+        public void AnEarlierProteinSampleWithoutWorkflowArgumentsGetsItsLineAndTheOthersTheLastSamplesWavelengths(string type, string listKey)
+        {
+            using (var engine = new Engine())
+            {
+                var quant = Jsv("{Protein A280:1,Protein A280Unit:mg/mL,Protein A205:1,Proteins and Labels:1,Proteins and LabelsUnit:mg/mL,A280:0.5}");
+                Dictionary<string, object> Sample(string name, string list) => Blob(name, "[260,280]", "[1,0.5]",
+                    Jsv("{applicationtype:" + type + ",sampletype:Bsa,DynamicColumns:[A280,ExtCoeff,MonitorWavelength]" + list + "}"), quant);
+                Save(engine, "Sample", "S1", Sample("S1", ""), appType: type + "^" + type);
+                var s2 = Sample("S2", "");
+                s2.Remove("WorkflowArgs");
+                Save(engine, "Sample", "S2", s2, appType: type + "^" + type);
+                Save(engine, "Sample", "S3", Sample("S3", "," + listKey + ":[280]"), appType: type + "^" + type);
+
+                var (header, rows) = Table(engine, type, type, Report);
+
+                Assert.EndsWith("\t280 nm", header[2]);
+                Assert.Equal(new[] { "S1", "S2", "S3" }, rows.Select(r => r[0]));
+                Assert.Equal(new[] { "0.500", "0.500" }, new[] { rows[0].Last(), rows[2].Last() });
+            }
+        }
+
+        [Theory]
+        [InlineData("dsDNA")]
+        [InlineData("MicroArray")]
+        public void MonitoredWavelengthsAreLeftOutOfTheLineWhenTheColumnsDoNotListThem(string type)
+        {
+            using (var engine = new Engine())
+            {
+                Save(engine, "Sample", "S1", Blob("S1", "[260,280]", "[1,0.5]", Jsv("{applicationtype:" + type + ",nucleicacidlist:[280],DynamicColumns:[A260]}"),
+                    Jsv("{Nucleic Acid:50,Nucleic AcidUnit:ng/uL,A260:1}")), appType: type + "^" + type);
+
+                var (header, rows) = Table(engine, type == "dsDNA" ? "NucleicAcid" : type, type, Report);
+
+                Assert.EndsWith("\tng/uL\tA260", header[2]);
+                Assert.Equal("1.00", rows[0].Last());
+            }
+        }
+
+        [Theory]
         [InlineData("ssDNA", "{applicationtype:ssDNA,DynamicColumns:[260/280,260/230,A260,A280,Nucleic AcidFactor]}",
             "{Nucleic Acid:50,Nucleic AcidUnit:ng/uL,260/280:1.923,260/230:2.01,A260:1,A280:0.52,Nucleic AcidFactor:50}", "ng/uL", "50.000\t1.92\t2.01\t1.00\t0.52\t50.00")]
         [InlineData("MicroArray", "{applicationtype:MicroArray,analyticalwavelength:750,DynamicColumns:[A260,260/280,dye1,Dye1Concentration,Dye1Absorbance,dye2,"
