@@ -19,6 +19,9 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
 
         List<string> MonitorDataList { get; set; }
 
+        // the optional columns in the order ProcessBlob writes them
+        static readonly string[] RowColumns = { "260/280", "260/230", "A260", "A280", "Nucleic AcidFactor", "Baseline", "OligoSequence", "Location", "PathLength", "Species" };
+
         DeconDataInfo MaxDeconDataInfo { get; set; }
 
         public override void PreProcessMeasurements(List<Measurement> measurements)
@@ -69,7 +72,7 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
             StringBuilder stringBuilder = new StringBuilder($"Date{Separator}Sample{Separator}Username{Separator}{data.ConcUnit}");
             if (MonitorDataList != null)
             {
-                foreach (string monitor in MonitorDataList)
+                foreach (string monitor in RowColumns.Where(MonitorDataList.Contains))
                 {
                     if (monitor.Equals("Contaminants") || monitor.Equals("Corrected") || monitor.Equals("MonitorWavelength"))
                         continue;

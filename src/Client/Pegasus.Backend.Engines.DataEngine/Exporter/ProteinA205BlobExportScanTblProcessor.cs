@@ -17,6 +17,9 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
 
         List<string> MonitorDataList { get; set; }
 
+        // the optional columns in the order ProcessBlob writes them
+        static readonly string[] RowColumns = { "A205", "A280", "ProteinType", "ExtCoeff", "Baseline", "Location", "PathLength" };
+
         public override void PreProcessMeasurements(List<Measurement> measurements)
         {
             base.PreProcessMeasurements(measurements);
@@ -54,7 +57,7 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
             StringBuilder stringBuilder = new StringBuilder($"Date{Separator}Sample{Separator}Username{Separator}{data.ConcUnit}");
             if (MonitorDataList != null)
             {
-                foreach (string monitor in MonitorDataList)
+                foreach (string monitor in RowColumns.Where(MonitorDataList.Contains))
                 {
                     if (monitor.Equals("MonitorWavelength"))
                         continue;

@@ -18,6 +18,9 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
 
         List<string> MonitorDataList { get; set; }
 
+        // the optional columns in the order ProcessBlob writes them; it takes e1000 and mw in any case
+        static readonly string[] RowColumns = { "A280", "260/280", "ProteinType", "Baseline", "Location", "PathLength", "ExtCoeff", "e1000", "mw" };
+
         DeconDataInfo MaxDeconDataInfo { get; set; }
 
         public override void PreProcessMeasurements(List<Measurement> measurements)
@@ -75,7 +78,7 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
             StringBuilder stringBuilder = new StringBuilder($"Date{Separator}Sample{Separator}Username{Separator}{data.ConcUnit}");
             if (MonitorDataList != null)
             {
-                foreach (string monitor in MonitorDataList)
+                foreach (string monitor in RowColumns.Where(c => MonitorDataList.Contains(c, c == "e1000" || c == "mw" ? System.StringComparer.OrdinalIgnoreCase : System.StringComparer.Ordinal)))
                 {
                     if (monitor.Equals("Contaminants") || monitor.Equals("Corrected") || monitor.Equals("MonitorWavelength"))
                         continue;

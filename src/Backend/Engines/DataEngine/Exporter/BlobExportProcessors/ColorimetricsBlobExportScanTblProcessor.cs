@@ -29,6 +29,9 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
 
         private List<string> MonitorDataList { get; set; }
 
+        // the optional columns after the date in the order ProcessBlob writes them
+        private static readonly string[] RowColumns = { "Baseline", "Location", "MonitorWavelength", "Equation" };
+
         protected string proteinWavelengthStr { get; set; }
 
         public ColorimetricsBlobExportScanTblProcessor()
@@ -166,7 +169,7 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
 
             if (MonitorDataList != null)
             {
-                foreach (var dynamicColumns in MonitorDataList)
+                foreach (var dynamicColumns in RowColumns.Where(MonitorDataList.Contains))
                 {
                     if (dynamicColumns.Equals("Date"))
                         continue;

@@ -27,6 +27,10 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
         }
         private List<string> MonitorDataList { get; set; }
 
+        // the optional columns in the order ProcessBlob writes them
+        private static readonly string[] RowColumns = { "A260", "A280", "260/280", "dye1", "Dye1Concentration", "Dye1Absorbance", "dye2", "Dye2Concentration",
+            "Dye2Absorbance", "Nucleic AcidFactor", "OligoSequence", "AnalysisCorrection", "Location", "PathLength", "MonitorWavelength" };
+
         public override void PreProcessMeasurements(List<Measurement> measurements)
         {
             base.PreProcessMeasurements(measurements);
@@ -71,7 +75,7 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
             var sb = new StringBuilder("Date" + Separator + "Sample" + Separator + "Username" + Separator + dataInfo.ConcUnit);
             if (MonitorDataList != null)
             {
-                foreach (var dynamicColumns in MonitorDataList)
+                foreach (var dynamicColumns in RowColumns.Where(MonitorDataList.Contains))
                 {
                     if (dynamicColumns.Equals("Nucleic AcidFactor"))
                         sb.Append(Separator + "Factor");
@@ -189,7 +193,7 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
                 if (MonitorDataList.Contains("PathLength"))
                     sb.Append(Separator + dataInfo.PedestalPathLengthString);
 
-                if (dataInfo.Wavelength != null && dataInfo.Wavelength.Count() > 0)
+                if (MonitorDataList.Contains("MonitorWavelength") && dataInfo.Wavelength != null && dataInfo.Wavelength.Count() > 0)
                 {
                     foreach (var waveLength in dataInfo.Wavelength)
                     {

@@ -31,6 +31,10 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
 
         private List<string> MonitorDataList { get; set; }
 
+        // the optional columns in the order ProcessBlob writes them; it takes e1000 and mw in any case
+        private static readonly string[] RowColumns = { "A280", "260/280", "dye1", "Dye1Concentration", "Dye1Absorbance", "dye2", "Dye2Concentration", "Dye2Absorbance",
+            "ProteinType", "AnalysisCorrection", "Location", "PathLength", "ExtCoeff", "e1000", "mw", "SlopingDyeCorrection", "MonitorWavelength" };
+
         public override void PreProcessMeasurements(List<Measurement> measurements)
         {
             base.PreProcessMeasurements(measurements);
@@ -78,7 +82,7 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
             var sb = new StringBuilder("Date" + Separator + "Sample" + Separator + "Username" + Separator + dataInfo.ConcUnit);
             if (MonitorDataList != null)
             {
-                foreach (var dynamicColumns in MonitorDataList)
+                foreach (var dynamicColumns in RowColumns.Where(c => MonitorDataList.Contains(c, c == "e1000" || c == "mw" ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal)))
                 {
                     if (dynamicColumns.Equals("MonitorWavelength"))
                     {
@@ -234,17 +238,20 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
                 if (MonitorDataList.Contains("SlopingDyeCorrection"))
                     sb.Append(Separator + dataInfo.SlopingDyeCorrection);
 
-                foreach (var waveLength in dataInfo.Wavelength)
+                if (MonitorDataList.Contains("MonitorWavelength"))
                 {
-                    if (waveLength != 0)
+                    foreach (var waveLength in dataInfo.Wavelength)
                     {
-                        double absVal;
-                        VectorTools.ExtractElement(d, waveLength, out absVal);
-                        sb.Append($"{Separator}{absVal:F3}");
-                    }
-                    else
-                    {
-                        sb.Append(Separator);
+                        if (waveLength != 0)
+                        {
+                            double absVal;
+                            VectorTools.ExtractElement(d, waveLength, out absVal);
+                            sb.Append($"{Separator}{absVal:F3}");
+                        }
+                        else
+                        {
+                            sb.Append(Separator);
+                        }
                     }
                 }
             }
