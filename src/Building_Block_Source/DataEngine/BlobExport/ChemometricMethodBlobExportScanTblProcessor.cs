@@ -36,10 +36,10 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
             var quantDetailInfo = measurement.GetChemometricMethodDataInfo();
             if (quantDetailInfo?.MethodParametersInfo?.QuantComponentList != null && quantDetailInfo.MethodParametersInfo.QuantComponentList.Count != 0)
             {
-                for (var i = 0; i < quantDetailInfo.QuantComponentResultsList.Count && i < quantDetailInfo.MethodParametersInfo.QuantComponentList.Count; i++)
+                for (var i = 0; i < quantDetailInfo.MethodParametersInfo.QuantComponentList.Count; i++)
                 {
                     var format = "F" + quantDetailInfo.MethodParametersInfo.QuantComponentList[i].DecimalPoints;
-                    blobBuilder.Append(Separator + quantDetailInfo.QuantComponentResultsList[i].Result.ToString(format, ResourceCulture));
+                    blobBuilder.Append(Separator + (i < quantDetailInfo.QuantComponentResultsList.Count ? quantDetailInfo.QuantComponentResultsList[i].Result.ToString(format, ResourceCulture) : string.Empty));
                 }
             }
             for (var i = 0; i < axisArray[1].Length; i++)
