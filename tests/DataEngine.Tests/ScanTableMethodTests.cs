@@ -42,10 +42,10 @@ namespace DataEngine.Tests
         }
 
         /// <summary>A blank, two replicates of one standard (the second finishes it) and two samples with the BCA quant results.</summary>
-        internal static void SaveColorimetric(Engine engine, string type, string fitType = "Linear")
+        internal static void SaveColorimetric(Engine engine, string type, string fitType = "Linear", string columns = "[Baseline,Location,MonitorWavelength,Equation]")
         {
             (string, string)[] common = { ("applicationtype", "Colorimetrics"), ("numreplicates", "2"), ("fittype", fitType), ("baselinept1", "340"),
-                ("colorimetricslist", "[230]"), ("DynamicColumns", "[Baseline,Location,MonitorWavelength,Equation]") };
+                ("colorimetricslist", "[230]"), ("DynamicColumns", columns) };
             string Args(params (string, string)[] own) => Jsv(common.Concat(own).ToArray());
             string Standard(string replicate) => Args(("IsStandardSample", "True"), ("StandardId", "0"), ("currentloadreplicateindex", replicate));
             var blank = SaveBlank(engine);
@@ -78,6 +78,20 @@ namespace DataEngine.Tests
                     "S2\t\t2\t\t\t\t\t107.250\t0.25\t0.03 abs @ 340.00nm\tPedestal\t0.250\t\t0.300\t0.250\t0.200",
                 }, lines);
                 Assert.All(lines.Skip(3), line => Assert.Equal(lines[2].Split('\t').Length, line.Split('\t').Length));
+            }
+        }
+
+        [Fact]
+        public void ColorimetricHeaderFollowsTheRowsOrderWithoutUnwrittenColumns()
+        {
+            using (var engine = new Engine())
+            {
+                SaveColorimetric(engine, "ProteinBCA", columns: "[Equation,MonitorWavelength,Location,Username]");
+
+                var lines = ExportTests.Lines(ExportTests.Export(engine, "Colorimetrics", "ProteinBCA", "ExportAsRawScanTbl"), "ExportAsRawScanTbl");
+
+                Assert.EndsWith("\tA562\tLocation\t230 nm\tEquation\t220.0\t230.0\t240.0", lines[2]);
+                Assert.Equal("S1\t\t2\t\t\t\t\t312.500\t0.55\tPedestal\t0.550\t\t0.620\t0.550\t0.500", lines[4]);
             }
         }
 

@@ -48,6 +48,22 @@ namespace DataEngine.Tests
             }
         }
 
+        [Fact]
+        public void DsDnaHeaderFollowsTheRowsOrderWithoutUnwrittenColumns()
+        {
+            using (var engine = new Engine())
+            {
+                Save(engine, "Sample", "S1", Blob("S1", "[260,280]", "[1.012,0.532]",
+                    new Dictionary<string, string> { ["applicationtype"] = "dsDNA", ["beampath"] = "Cuvette", ["DynamicColumns"] = "[PathLength,A260,260/280,Date]" },
+                    new Dictionary<string, string> { ["Nucleic Acid"] = "50.0", ["Nucleic AcidUnit"] = "ng/uL", ["260/280"] = "1.923", ["A260"] = "1.0" }));
+
+                var (header, rows) = Table(engine, "NucleicAcid", "dsDNA");
+
+                Assert.Equal("Date\tSample\tUsername\tng/uL\tA260/A280\tA260\tPathLength\t260.0\t280.0", header[2]);
+                Assert.Equal(new[] { "S1", "", "50.000", "1.92", "1.00", "10 mm", "1.012", "0.532" }, Assert.Single(rows));
+            }
+        }
+
         /// <summary>Two UV-Vis samples: S1 monitoring 260 and 280 nm with auto pathlength and baseline correction on the pedestal, S2 260 nm in a cuvette.</summary>
         internal static void SaveUvVis(Engine engine)
         {

@@ -97,6 +97,43 @@ namespace DataEngine.Tests
             }
         }
 
+        [Theory]
+        [InlineData("ProteinA280", "A280")]
+        [InlineData("ProteinA205", "A205")]
+        public void ProteinHeaderFollowsTheRowsOrderWithoutUnwrittenColumns(string app, string absorbance)
+        {
+            using (var engine = new Engine())
+            {
+                Save(engine, "Sample", "S1", Blob("S1", "[280,340]", "[0.84,0.02]",
+                    new Dictionary<string, string> { ["applicationtype"] = app, ["beampath"] = "Cuvette", ["DynamicColumns"] = $"[PathLength,{absorbance},Date]" },
+                    new Dictionary<string, string> { ["Protein " + absorbance] = "1.254", ["Protein " + absorbance + "Unit"] = "mg/mL", [absorbance] = "0.84" }));
+
+                var (header, rows) = Table(engine, app, app);
+
+                Assert.Equal($"Date\tSample\tUsername\tmg/mL\t{absorbance}\tPathLength\t280.0\t340.0", header[2]);
+                Assert.Equal(new[] { "S1", "", "1.254", "0.84", "10 mm", "0.840", "0.020" }, Assert.Single(rows));
+            }
+        }
+
+        [Theory]
+        [InlineData("[MonitorWavelength,PathLength,E1000,A280,Date]", "A280\tPathLength\te1000\t280 nm", "0.84\t1 mm\t7.50\t0.840")]
+        [InlineData("[PathLength,A280]", "A280\tPathLength", "0.84\t1 mm")]
+        public void ProteinsAndLabelsHeaderFollowsTheRowsOrderAndTheWavelengthsOnlyWhenMonitored(string columns, string headerColumns, string rowColumns)
+        {
+            using (var engine = new Engine())
+            {
+                Save(engine, "Sample", "S1", Blob("S1", "[280,340]", "[0.84,0.02]",
+                    new Dictionary<string, string> { ["applicationtype"] = "ProteinsAndLabels", ["sampletype"] = "OtherProteinEmw", ["beampath"] = "Pedestal",
+                        ["e1000"] = "7.5", ["proteinlist"] = "[280]", ["DynamicColumns"] = columns },
+                    new Dictionary<string, string> { ["Proteins and Labels"] = "1.254", ["Proteins and LabelsUnit"] = "mg/mL", ["A280"] = "0.84" }));
+
+                var (header, rows) = Table(engine, "ProteinsAndLabels", "ProteinsAndLabels");
+
+                Assert.Equal("Date\tSample\tUsername\tmg/mL\t" + headerColumns + "\t280.0\t340.0", header[2]);
+                Assert.Equal(("S1\t\t1.254\t" + rowColumns + "\t0.840\t0.020").Split('\t'), Assert.Single(rows));
+            }
+        }
+
         [Fact]
         public void MicroarrayRowsCarryTheNucleicAcidTheTwoDyesAndTheMonitoredWavelengths()
         {
@@ -114,6 +151,23 @@ namespace DataEngine.Tests
                 Assert.Equal(new[] { "S2", "", "256.100", "5.12", "2.70", "1.90", "Cy3", "2.20 pmol/uL", "0.33", "Cy5", "1.10 pmol/uL", "0.28", "50.00",
                     "0.01 abs @ 750.00nm", "Cuvette", "10 mm", "0.341", "0.286", "5.122", "2.700", "0.341", "0.286", "0.011" }, rows[1]);
                 Assert.Equal(2, rows.Length);
+            }
+        }
+
+        [Fact]
+        public void MicroarrayHeaderFollowsTheRowsOrderWithoutUnwrittenColumnsAndTheWavelengthsOnlyWhenMonitored()
+        {
+            using (var engine = new Engine())
+            {
+                Save(engine, "Sample", "S1", Blob("S1", "[260,550]", "[10.246,0.629]",
+                    new Dictionary<string, string> { ["applicationtype"] = "MicroArray", ["beampath"] = "Pedestal", ["nucleicacidlist"] = "[550]",
+                        ["DynamicColumns"] = "[PathLength,Nucleic AcidFactor,A260,Sample Type]" },
+                    new Dictionary<string, string> { ["Nucleic Acid"] = "512.3", ["Nucleic AcidUnit"] = "ng/uL", ["A260"] = "10.246", ["Nucleic AcidFactor"] = "50" }));
+
+                var (header, rows) = Table(engine, "MicroArray", "MicroArray");
+
+                Assert.Equal("Date\tSample\tUsername\tng/uL\tA260\tFactor\tPathLength\t260.0\t550.0", header[2]);
+                Assert.Equal(new[] { "S1", "", "512.300", "10.25", "50.00", "1 mm", "10.246", "0.629" }, Assert.Single(rows));
             }
         }
     }
