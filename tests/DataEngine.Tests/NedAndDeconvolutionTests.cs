@@ -117,6 +117,33 @@ namespace DataEngine.Tests
             }
         }
 
+        [Fact]
+        public void DeconvolutionReadsTheStoredDnaRnaResultsUnderACommaDecimalCulture()
+        {
+            using (var engine = new Engine())
+            {
+                var s1 = Blob("S1", "[230,260,280,340]", "[0.512,1.012,0.532,0.012]", new Dictionary<string, string> { ["Species"] = "DNA" }, null);
+                s1["AlertMetaDataList"] = TypeSerializer.SerializeToString(new List<AnalysisAlertMetaData> { new AnalysisAlertMetaData
+                {
+                    MetaDataType = AnalysisMetaDataType.DeconvolutionDnaRnaResult,
+                    DeconvolutionResults = new List<DeconvolutionResult> { new DeconvolutionResult { Spectra = new Dictionary<string, object>(),
+                        Results = new Dictionary<string, object> { ["ContaminantRnaAbs"] = 0.25, ["DnaCorrectedCon"] = 45.5 } } }
+                } });
+                Save(engine, "Sample", "S1", s1);
+                var culture = CultureInfo.CurrentCulture;
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                try
+                {
+                    // the row's numbers are written in the culture: 45,5 and 0,25
+                    Assert.EndsWith(",45,5,NA,RNA,0,25,,,", Lines(Export(engine, "NucleicAcid", "dsDNA", "ExportAsDnaRnaDecon"), "ExportAsDnaRnaDecon")[2]);
+                }
+                finally
+                {
+                    CultureInfo.CurrentCulture = culture;
+                }
+            }
+        }
+
         private static string[] Ned(Engine engine)
         {
             return Assert.Single(Lines(Export(engine, "UVVis", "UVVis", "ExportAsNed"), "ExportAsNed")).Split("\r\n");

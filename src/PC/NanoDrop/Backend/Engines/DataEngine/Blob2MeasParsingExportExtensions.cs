@@ -149,7 +149,7 @@ namespace Pegasus.Backend.Engines.DataEngine
                     }
                     chemometricMethodDataInfo.MethodParametersInfo = methodParametersInfo;
 
-                    if (dic.ContainsKey("quant") && dic["quant"] != null)
+                    if (dic.ContainsKey("quant") && !string.IsNullOrEmpty(dic["quant"] as string))
                     {
                         IReportable quantResults = DeSerializeSpectrumResults((string)dic["quant"]);
                         chemometricMethodDataInfo = PopulateChemometricMethodDataInfo(chemometricMethodDataInfo, quantResults);
@@ -426,7 +426,7 @@ namespace Pegasus.Backend.Engines.DataEngine
         public static ChemometricMethodDataInfo PopulateChemometricMethodDataInfo(ChemometricMethodDataInfo appDataInfo, IReportable quantResults)
         {
             IReportable results = quantResults;
-            if ((results != null) && results.SubComponents != null)
+            if ((results != null) && results.SubComponents != null && appDataInfo.MethodParametersInfo?.QuantComponentList != null)
             {
                 for (int i = 0; i < appDataInfo.MethodParametersInfo.QuantComponentList.Count; i++)
                 {
@@ -535,7 +535,7 @@ namespace Pegasus.Backend.Engines.DataEngine
                     }
                 }//if (dic.ContainsKey("WorkflowArgs"))
 
-                if (dic.ContainsKey("quant"))
+                if (dic.ContainsKey("quant") && !string.IsNullOrEmpty(dic["quant"] as string))
                 {
                     string blobString = dic["quant"] as string;
                     Dictionary<string, object> analysisResult = null;
@@ -702,7 +702,7 @@ namespace Pegasus.Backend.Engines.DataEngine
             }
 
             //Get sample result
-            if (dic.ContainsKey("quant"))
+            if (dic.ContainsKey("quant") && !string.IsNullOrEmpty(dic["quant"] as string))
             {
                 string blobString = dic["quant"] as string;
                 Dictionary<string, object> analysisResult = null;
@@ -839,7 +839,7 @@ namespace Pegasus.Backend.Engines.DataEngine
             }
 
             //Get sample result
-            if (dic.ContainsKey("quant"))
+            if (dic.ContainsKey("quant") && !string.IsNullOrEmpty(dic["quant"] as string))
             {
                 string blobString = dic["quant"] as string;
                 Dictionary<string, object> analysisResult = null;
@@ -1091,7 +1091,7 @@ namespace Pegasus.Backend.Engines.DataEngine
                         prCon4 = new DeconImpurity { ImpurityComponentName = "RNA" };
                     }
 
-                    prCon4.ImpurityConcentration = Double.Parse(dnaRnaResult.Results["ContaminantRnaAbs"].ToString());
+                    prCon4.ImpurityConcentration = Double.Parse(dnaRnaResult.Results["ContaminantRnaAbs"].ToString(), CultureInfo.InvariantCulture);
                 }
 
                 if (dnaRnaResult.Spectra.ContainsKey("ContaminantRnaSpectrum"))
@@ -1106,7 +1106,7 @@ namespace Pegasus.Backend.Engines.DataEngine
 
                 if (dnaRnaResult.Results.ContainsKey("DnaCorrectedCon"))
                 {
-                    double correctedCon = Double.Parse(dnaRnaResult.Results["DnaCorrectedCon"].ToString());
+                    double correctedCon = Double.Parse(dnaRnaResult.Results["DnaCorrectedCon"].ToString(), CultureInfo.InvariantCulture);
                     ddi.PureAvrConc = correctedCon;
                 }
 
@@ -1123,7 +1123,7 @@ namespace Pegasus.Backend.Engines.DataEngine
                         prCon5 = new DeconImpurity { ImpurityComponentName = "DNA" };
                     }
 
-                    prCon5.ImpurityConcentration = Double.Parse(dnaRnaResult.Results["ContaminantDnaAbs"].ToString());
+                    prCon5.ImpurityConcentration = Double.Parse(dnaRnaResult.Results["ContaminantDnaAbs"].ToString(), CultureInfo.InvariantCulture);
                 }
 
                 if (dnaRnaResult.Spectra.ContainsKey("ContaminantDnaSpectrum"))
@@ -1138,7 +1138,7 @@ namespace Pegasus.Backend.Engines.DataEngine
 
                 if (dnaRnaResult.Results.ContainsKey("RanCorrectedCon"))
                 {
-                    double correctedCon = Double.Parse(dnaRnaResult.Results["RanCorrectedCon"].ToString());
+                    double correctedCon = Double.Parse(dnaRnaResult.Results["RanCorrectedCon"].ToString(), CultureInfo.InvariantCulture);
                     ddi.PureAvrConc = correctedCon;
                 }
 
@@ -1452,7 +1452,7 @@ namespace Pegasus.Backend.Engines.DataEngine
                     }
                 }//if (dic.ContainsKey("WorkflowArgs"))
 
-                if (dic.ContainsKey("quant"))
+                if (dic.ContainsKey("quant") && !string.IsNullOrEmpty(dic["quant"] as string))
                 {
                     string blobString = dic["quant"] as string;
                     Dictionary<string, object> analysisResult = null;
@@ -1621,7 +1621,7 @@ namespace Pegasus.Backend.Engines.DataEngine
                     }
                 }//if (dic.ContainsKey("WorkflowArgs"))
 
-                if (dic.ContainsKey("quant"))
+                if (dic.ContainsKey("quant") && !string.IsNullOrEmpty(dic["quant"] as string))
                 {
                     string blobString = dic["quant"] as string;
                     Dictionary<string, object> analysisResult = null;
