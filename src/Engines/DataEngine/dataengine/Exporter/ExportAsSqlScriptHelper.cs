@@ -1126,8 +1126,8 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
                         }
 
                         // Step 2.1 Assigns standardId
-                        if (wfaDictionary.ContainsKey("standardid"))
-                            int.TryParse(wfaDictionary["standardid"].ToString(), out standardId);
+                        if (wfaDictionary.ContainsKey("standardid") && int.TryParse(wfaDictionary["standardid"].ToString(), out int parsedStandardId))
+                            standardId = parsedStandardId;
 
                         // Step 2.2 Parse Concentration and Curve Type
                         if (wfaDictionary.TryGetValue("MethodParams",
@@ -1439,7 +1439,7 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
                 if (measurement.MeasurementType == "Standard")
                 {
                     // Add curve info into AnalysisResult
-                    if (curveType != null)
+                    if (!string.IsNullOrEmpty(curveType?.ToString()))
                     {
                         if (!quantResult.ContainsKey("Curvetype"))
                             quantResult.Add("Curvetype", curveType);
@@ -1641,9 +1641,9 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
         private static void CreateSpectrumResultGroup(ParamProperties.SpectrumResults spectrumResults, string groupName,
                                           IEnumerable<KeyValuePair<string, object>> result)
         {
-            object formatedData = string.Empty;
             foreach (KeyValuePair<string, object> item in result)
             {
+                object formatedData = string.Empty;
                 if (!string.IsNullOrEmpty(item.Value?.ToString()))
                 {
                     double number;
@@ -1771,7 +1771,7 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
 
 
                 // Create WibBubblesResult with the bubbles data and add it as a blob key
-                AnalysisAlertMetaData bubblesMetaData = mataDataList.Find(r => r.WibMetaData.AnalysisType == "Bubbles");
+                AnalysisAlertMetaData bubblesMetaData = mataDataList.Find(r => r.WibMetaData?.AnalysisType == "Bubbles");
                 if (bubblesMetaData != null)
                 {
                     WibBubblesResult wibBubblesResult = new WibBubblesResult
