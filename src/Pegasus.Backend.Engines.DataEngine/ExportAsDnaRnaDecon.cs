@@ -23,6 +23,7 @@ namespace Pegasus.Backend.Engines.DataEngine
 	public class ExportAsDnaRnaDecon : ExporterBase
 	{
 		private string separator = ",";
+		private int maxImpurities;
 
 		public ExportAsDnaRnaDecon(IRepository<Measurement> measureRepository)
 			: base(measureRepository, null)
@@ -80,7 +81,7 @@ namespace Pegasus.Backend.Engines.DataEngine
 
             // find deconvolution data with the most impurities
             int indexWithMaxImpurities = 0;
-            int maxImpurities = 0;
+            maxImpurities = 0;
             IExportBlobProcessor preProcessor = new NucleicAcidBlobExportProcessor(this.Measurements[0].AppTypeSearchable);
             preProcessor.PreProcessMeasurements(this.Measurements);
             for (int index = 0; index < this.Measurements.Count; index++)
@@ -246,9 +247,9 @@ namespace Pegasus.Backend.Engines.DataEngine
                     startIndex = nucAcidInfo.DeconvolutionData.Impurities.Count;
                 }
 
-                if (startIndex < deconData.Impurities.Count)
+                if (startIndex < maxImpurities)
                 {
-                    for (int index = startIndex; index < deconData.Impurities.Count; index++)
+                    for (int index = startIndex; index < maxImpurities; index++)
                     {
                         line.Append(string.Empty + this.separator);
                         line.Append(string.Empty + this.separator);

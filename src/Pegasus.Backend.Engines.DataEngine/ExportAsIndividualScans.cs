@@ -108,7 +108,7 @@ namespace Pegasus.Backend.Engines.DataEngine
 			}
 			catch (Exception ex)
 			{
-				strings.Add("ExportAsIndividualScans failed - " + ex.Message);
+				throw;
 			}
 
 			return strings;
@@ -147,7 +147,7 @@ namespace Pegasus.Backend.Engines.DataEngine
 				}
 
 				// this is such a hack, sample name needs duplicated cleanup logic from DataContainer.cs
-				filenames.RemoveAll(x => (x.Contains(sampleName)));
+				filenames.RemoveAll(x => x.StartsWith(this.Measurements[i].BenchSerialNumber + "-" + sampleName + "-"));
 				filenames.Add(this.Measurements[i].BenchSerialNumber + "-" + sampleName + "-" + dynamicPartOfFileName);
 			}
 
@@ -296,7 +296,7 @@ namespace Pegasus.Backend.Engines.DataEngine
 
 			if (measurement.Blob == null || !measurement.BlobDictionary.Keys.Any(i => i.StartsWith(pvKeyPrefixed)))
 			{
-				return null;
+				return new List<IDataVector>();
 			}
 
 			var keys = new List<string>
@@ -324,7 +324,7 @@ namespace Pegasus.Backend.Engines.DataEngine
 
 			if (measurement.Blob == null || !measurement.BlobDictionary.Keys.Any(i => i.StartsWith(pvKeyPrefixed)))
 			{
-				return null;
+				return new List<IDataVector>();
 			}
 
 			var key = "PcMeasureDiagnosticsIntensityCheck.MeasureIntensity.SampleUV";

@@ -117,15 +117,13 @@ namespace DataEngine.Tests
         }
 
         [Fact]
-        public void AnExperimentWithoutSamplesGivesTheFailureLine()
+        public void AnExperimentWithoutSamplesIsNotExported()
         {
             using (var engine = new Engine())
             {
                 Save(engine, "Blank", "Blank", new Dictionary<string, object> { ["IDataVector"] = Vector("Blank", "[0,0,0]") });
 
-                var line = Assert.Single(Lines(Export(engine, "UVVis", "UVVis", "ExportAsRawScan"), "ExportAsRawScan"));
-
-                Assert.Contains("failed - Can not find the measurement data of given experiment id " + ExperimentId, line);
+                Assert.False(Export(engine, "UVVis", "UVVis", "ExportAsRawScan").GetProperty("IsExported").GetBoolean());
             }
         }
 
@@ -140,6 +138,33 @@ namespace DataEngine.Tests
             }
         }
 
+        [Fact]
+        public void ColorimetricIndividualScansNameEachSampleWhoseNameIsPartOfAnother()
+        {
+            using (var engine = new Engine())
+            {
+                ScanTableMethodTests.SaveColorimetric(engine, "ProteinBCA");
+                engine.Sql("UPDATE Measurement SET Label = 'S' WHERE DateTime = (SELECT MAX(DateTime) FROM Measurement)");
+
+                var names = Export(engine, "Colorimetrics", "ProteinBCA", "ExportAsIndividualScans").GetProperty("IndividualFilenames").EnumerateArray();
+
+                Assert.Equal(new[] { "Std1", "S1", "S" }, names.Select(n => n.GetString().Split('-')[1]));
+            }
+        }
+
+        [Theory]
+        [InlineData("NucleicAcid", "dsDNA")]
+        [InlineData("ProteinA280", "ProteinA280")]
+        public void ASampleWithAnEmptyQuantEntryIsExportedWithoutItsResults(string majorType, string type)
+        {
+            using (var engine = new Engine())
+            {
+                Save(engine, "Sample", "S1", Blob("S1", "[260,280]", "[0.5,0.25]", new Dictionary<string, string>(), ""));
+
+                Assert.Equal("S1", Assert.Single(Table(engine, majorType, type).Rows)[0]);
+            }
+        }
+
         [Theory]
         [InlineData("DiagnosticsPV", "PcMeasureDiagnosticsPV.MeasurePV.1000d", "PcMeasureDiagnosticsPV.MeasurePV.200d")]
         [InlineData("DiagnosticsIntensityCheck", "PcMeasureDiagnosticsIntensityCheck.MeasureIntensity.SampleUV", "PcMeasureDiagnosticsIntensityCheck.MeasureIntensity.SampleVis")]
@@ -148,11 +173,14 @@ namespace DataEngine.Tests
             using (var engine = new Engine())
             {
                 Save(engine, "Sample", "", new Dictionary<string, object> { [firstKey] = Vector("First", "[1,1,1]"), [secondKey] = Vector("Second", "[2,2,2]") });
+                // a measurement without the diagnostics vectors adds no lines
+                Save(engine, "Sample", "", new Dictionary<string, object> { ["WorkflowArgs"] = "{samplename:S2}" });
 
                 var lines = Lines(Export(engine, "Diagnostics", type, "ExportAsRawScan"), "ExportAsRawScan");
 
-                Assert.Equal(new[] { "First", "240.0\t1.000", "Second", "240.0\t2.000" },
-                    new[] { lines[0], lines[5], lines[7], lines[12] });
+                Assert.Equal(new[] { "First", "240.0\t1.000", "Second", "240.0\t2.000", "" },
+                    new[] { lines[0], lines[5], lines[7], lines[12], lines[13] });
+                Assert.Equal(14, lines.Length);
             }
         }
     }

@@ -85,9 +85,7 @@ namespace DataEngine.Tests
                     ["WorkflowArgs"] = "{applicationtype:dsDNA,samplename:S1}", ["quant"] = "{Nucleic Acid:50,Nucleic AcidUnit:ng/uL}"
                 });
 
-                var line = Assert.Single(Lines(Export(engine, "NucleicAcid", "dsDNA", "ExportAsRawScanTbl"), "ExportAsRawScanTbl"));
-
-                Assert.Equal("ExportAsRawScanTbl failed - Error - No Data Vector found", line);
+                Assert.False(Export(engine, "NucleicAcid", "dsDNA", "ExportAsRawScanTbl").GetProperty("IsExported").GetBoolean());
             }
         }
     }

@@ -357,9 +357,7 @@ namespace DataEngine.Tests
             {
                 Save(engine, "Sample", "S1", Blob("S1", "[260,280]", "[0.5,0.25]", new Dictionary<string, string> { ["applicationtype"] = "UVVis" }, null), "UVVis", "UVVis");
 
-                var lines = Lines(Export(engine, "UVVis", "UVVis", "ExportAsSqlScript"), "ExportAsSqlScript");
-
-                Assert.Equal(new[] { "#Version:1\r\n", "ExportAsSql failed - The given key 'uvvislist' was not present in the dictionary." }, lines);
+                Assert.False(Export(engine, "UVVis", "UVVis", "ExportAsSqlScript").GetProperty("IsExported").GetBoolean());
             }
         }
     }

@@ -24,7 +24,6 @@ namespace Pegasus.Backend.Engines.DataEngine
         }
         public List<string> Export(ExportDataParameter exportDataParameter)
         {
-            var exceptionDataList = new List<string>();
             try
             {
                 ApplicationMajorType = exportDataParameter.ApplicationMajorType;
@@ -44,9 +43,8 @@ namespace Pegasus.Backend.Engines.DataEngine
             }
             catch (Exception exp)
             {
-                exceptionDataList.Add(@"ExportAsRawScanTbl failed - " + exp.Message);
+                throw new Exception(GetType().Name + " failed - " + exp.Message, exp);
             }
-            return exceptionDataList;
         }
         protected abstract List<string> ProcessExport(ExportDataParameter exportDataParameter);
 

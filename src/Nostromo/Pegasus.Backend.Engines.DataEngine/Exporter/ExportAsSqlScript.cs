@@ -109,8 +109,7 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
             }
             catch (Exception ex)
             {
-                sqlScriptFilePath.Add("ExportAsSql failed - " + ex.Message);
-                return sqlScriptFilePath;
+                throw;
             }
 
             return sqlScriptFilePath;
@@ -417,10 +416,10 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
 
             var tags = new StringBuilder();
 
-            ISession tagSession = _experimentRepository.OpenSession();
+            using ISession tagSession = _experimentRepository.OpenSession();
             var experiment = _experimentRepository.GetWithSession(tagSession, new Guid(experimentId));
 
-            var tagsList = experiment?.Tags.ToList();
+            var tagsList = experiment?.Tags.ToList() ?? new List<Tag>();
             foreach (Tag tag in tagsList)
             {
                 tags.Append(tag.Name).Append("|");

@@ -52,7 +52,7 @@ namespace Pegasus.Backend.Engines.DataEngine
             {
                 var experimentId = exportDataParameter.ExperimentId;
                 var expguid = new Guid(experimentId);
-                var expsession = _experimentRepository.OpenSession();
+                using var expsession = _experimentRepository.OpenSession();
                 var experiment = _experimentRepository.GetWithSession(expsession, expguid);
 
                 if (experiment == null)
@@ -110,17 +110,15 @@ namespace Pegasus.Backend.Engines.DataEngine
             }
             catch (Exception e)
             {
-                returnResult.Add("ExportAsNed failed - " + e.Message);
+                throw;
             }
-
-            return returnResult;
         }
 
         private string GenHashFromString(string strData)
         {
             string strTail = "HASH_SALT_PLACEHOLDER";
             string hashPlantText = strTail + strData;
-            var sha256 = SHA256.Create();
+            using var sha256 = SHA256.Create();
             var hashBytes = sha256.ComputeHash(Encoding.UTF8.GetBytes(hashPlantText));
             return Encoding.UTF8.GetString(hashBytes).Replace("\r", "_cr_").Replace("\n", "_nl_");
         }

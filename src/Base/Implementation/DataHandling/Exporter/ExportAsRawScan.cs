@@ -153,7 +153,7 @@ namespace Pegasus.Backend.Engines.DataEngine
 
             if (measurement.Blob == null || !measurement.BlobDictionary.Keys.Any(i => i.StartsWith(pvKeyPrefixed)))
             {
-                return null;
+                return new List<IDataVector>();
             }
 
             var keys = new List<string>
@@ -182,7 +182,7 @@ namespace Pegasus.Backend.Engines.DataEngine
 
             if (measurement.Blob == null || !measurement.BlobDictionary.Keys.Any(i => i.StartsWith(pvKeyPrefixed)))
             {
-                return null;
+                return new List<IDataVector>();
             }
 
             string key = "PcMeasureDiagnosticsIntensityCheck.MeasureIntensity.SampleUV";

@@ -84,8 +84,7 @@ namespace Pegasus.Backend.Engines.DataEngine
             }
             catch(Exception e)
             {
-                returnResult.Add("ExportAsRawScanTbl failed - " + e.Message);
-                return returnResult;
+                throw;
             }
 
             return returnResult;
