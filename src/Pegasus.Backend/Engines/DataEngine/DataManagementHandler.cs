@@ -315,13 +315,13 @@ namespace Pegasus.Backend.Engines.DataEngine
                 _logger.LogDebug($"Receive SamplesDeleteCommand to delete sample measurement. Measurement Id: {message.SampleIds}");
                 foreach (var sampleId in message.SampleIds)
                 {
-                    var measurement = _measurementRepository.FindBy(m => m.Id == sampleId);
+                    var measurements = _measurementRepository.FindBy(m => m.Id == sampleId);
                     var measurementSession = _measurementRepository.OpenSession();
                     using (var tx = measurementSession.BeginTransaction())
                     {
                         try
                         {
-                            foreach (var m in measurement)
+                            foreach (var m in measurements)
                             {
                                 _measurementRepository.Remove(m.Id);
                             }
@@ -368,14 +368,14 @@ namespace Pegasus.Backend.Engines.DataEngine
             try
             {
                 _logger.LogDebug($"Receive SampleNameUpdateCommand to update sample measurement. Measurement Id: {message.Id}");
-                var measurement = _measurementRepository.FindBy(m => m.Id == message.Id);
+                var measurements = _measurementRepository.FindBy(m => m.Id == message.Id);
                 var measurementSession = _measurementRepository.OpenSession();
                 String oldName = String.Empty;
                 using (var tx = measurementSession.BeginTransaction())
                 {
                     try
                     {
-                        foreach (var m in measurement)
+                        foreach (var m in measurements)
                         {
                             oldName = m.SampleName;
                             m.Label = message.SampleName;
@@ -414,23 +414,23 @@ namespace Pegasus.Backend.Engines.DataEngine
             {
                 _logger.LogDebug($"Receive IExperimentNameUpdateCommand to update experiment name. Experiment Id: {message.Id}");
                 var measurements = _measurementRepository.FindBy(m => m.ExperimentId == message.Id);
-                var measurement = _measurementRepository.OpenSession();
+                var measurementSession = _measurementRepository.OpenSession();
                 string oldName = "";
-                using (var transaction = measurement.BeginTransaction())
+                using (var transaction = measurementSession.BeginTransaction())
                 {
                     try
                     {
-                        foreach (var continuum in measurements)
+                        foreach (var measurement in measurements)
                         {
-                            oldName = continuum.ExperimentName;
-                            continuum.ExperimentName = message.NewExperimentName;
-                            _measurementRepository.AddOrUpdate(continuum);
+                            oldName = measurement.ExperimentName;
+                            measurement.ExperimentName = message.NewExperimentName;
+                            _measurementRepository.AddOrUpdate(measurement);
                         }
-                        var exp = measurement.Get<Experiment>(message.Id);
+                        var exp = measurementSession.Get<Experiment>(message.Id);
                         if (exp == null)
                             return;
                         exp.ExperimentName = message.NewExperimentName;
-                        measurement.Update(exp);
+                        measurementSession.Update(exp);
                         transaction.Commit();
                     }
                     catch (Exception e)
@@ -460,13 +460,13 @@ namespace Pegasus.Backend.Engines.DataEngine
             try
             {
                 _logger.LogDebug($"Receive IBlankDeleteCommand to delete blank measurement. Experiment Id: {message.ExperimentId}");
-                var measurement = _measurementRepository.FindBy(m => m.ExperimentId == message.ExperimentId);
+                var measurements = _measurementRepository.FindBy(m => m.ExperimentId == message.ExperimentId);
                 var currentMeasurementSession = _measurementRepository.OpenSession();
                 using (var tx = currentMeasurementSession.BeginTransaction())
                 {
                     try
                     {
-                        foreach (var m in measurement)
+                        foreach (var m in measurements)
                         {
                             _measurementRepository.Remove(m.Id);
                         }
@@ -790,9 +790,9 @@ namespace Pegasus.Backend.Engines.DataEngine
                 _logger.LogDebug("Receive MeasurementSavingRequestCommand to save measurement data.");
                 var measurement = DataConverter.CreateFrom(message.MeasurementTO);
                 measurement.UserName = message.UserName;
-                string fieldNode;
-                if (message.MeasurementTO.MeasurementType == "Sample" && message.AdditionalInfo != null && message.AdditionalInfo.TryGetValue("samplename", out fieldNode))
-                    measurement.SampleName = fieldNode;
+                string sampleName;
+                if (message.MeasurementTO.MeasurementType == "Sample" && message.AdditionalInfo != null && message.AdditionalInfo.TryGetValue("samplename", out sampleName))
+                    measurement.SampleName = sampleName;
 
                 var measurementSession = _measurementRepository.OpenSession();
 
@@ -1094,8 +1094,8 @@ namespace Pegasus.Backend.Engines.DataEngine
             try
             {
                 _logger.LogDebug("Receive AddOrUpdateMicroArrayCommand to add or update microarray.");
-                Pegasus.Backend.Core.DataObjects.MicroArray microarry = new Backend.Core.DataObjects.MicroArray();
-                microarry.Id = message.microarrayData.MicroArrayId;
+                Pegasus.Backend.Core.DataObjects.MicroArray microarray = new Backend.Core.DataObjects.MicroArray();
+                microarray.Id = message.microarrayData.MicroArrayId;
                 var mArray = _microarrayRepository.Get(message.microarrayData.MicroArrayId);
 
                 if (mArray == null)
@@ -1119,10 +1119,10 @@ namespace Pegasus.Backend.Engines.DataEngine
                     info.ExtCoeff1000 = message.microarrayData.ExtCoeff1000;
                     info.Description = message.microarrayData.Description;
 
-                    microarry.Name = info.Name;
-                    microarry.Coefficient = info.ExtCoeff;
-                    microarry.WaveLength = info.MolWeight;
-                    _microarrayRepository.AddOrUpdate(microarry);
+                    microarray.Name = info.Name;
+                    microarray.Coefficient = info.ExtCoeff;
+                    microarray.WaveLength = info.MolWeight;
+                    _microarrayRepository.AddOrUpdate(microarray);
                 }
 
                 await _publisher.Publish<IMicroArrayQueryResponseEvent>(new MicroArrayQueryResponseEvent
@@ -1146,9 +1146,9 @@ namespace Pegasus.Backend.Engines.DataEngine
             {
                 _logger.LogDebug("Receive MicroArrayQueryCommand for all.");
                 List<MicroArrayData> microarrayDatas = new List<MicroArrayData>();
-                foreach (var microarry in _microarrayRepository.GetAll())
+                foreach (var microarray in _microarrayRepository.GetAll())
                 {
-                    microarrayDatas.Add(new MicroArrayData { MicroArrayId = microarry.Id, Name = microarry.Name, ExtCoeff = microarry.Coefficient, MolWeight = microarry.WaveLength });
+                    microarrayDatas.Add(new MicroArrayData { MicroArrayId = microarray.Id, Name = microarray.Name, ExtCoeff = microarray.Coefficient, MolWeight = microarray.WaveLength });
                 }
 
                 await _publisher.Publish<IMicroArrayQueryResponseEvent>(new MicroArrayQueryResponseEvent
@@ -1910,7 +1910,7 @@ namespace Pegasus.Backend.Engines.DataEngine
             {
                 var result = new ColorimetricsStandardExperimentSetupResultEvent { CorrelationId = message.CorrelationId };
                 var standards = new List<MeasurementTO>();
-                string UserName = string.Empty;
+                string userName = string.Empty;
                 if (message.AdditionalInfo != null && message.AdditionalInfo.Count > 0)
                 {
                     var info = message.AdditionalInfo;
@@ -1947,7 +1947,7 @@ namespace Pegasus.Backend.Engines.DataEngine
                                     exp.FirstMeasurementTime = DateTime.Now;
                                 }
                             }
-                            UserName = exp.UserName;
+                            userName = exp.UserName;
 
                             session.SaveOrUpdate(exp);
                             // get standards measurements from standards experiment
@@ -2006,7 +2006,7 @@ namespace Pegasus.Backend.Engines.DataEngine
 
                 _logger.LogInformation("Ready to save back standard measurements to client," +
                     $"status:{result.IsSucceeded},\n " +
-                    $"standard measurments count is {standards.Count},username:{UserName}");
+                    $"standard measurments count is {standards.Count},username:{userName}");
                 await _publisher.Publish<IColorimetricsStandardExperimentSetupResultEvent>(result);
 
             }
