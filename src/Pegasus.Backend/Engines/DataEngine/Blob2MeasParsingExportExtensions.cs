@@ -281,7 +281,7 @@ namespace Pegasus.Backend.Engines.DataEngine
                 return null;
             }
 
-            var d = new PvSpectraDataInfo();
+            var pvSpectraDataInfo = new PvSpectraDataInfo();
 
             Guid replicateId = Guid.Empty;
             string sampleName = "";
@@ -313,13 +313,13 @@ namespace Pegasus.Backend.Engines.DataEngine
                 }
             }
 
-            d.DataBaseId = replicateId; // set replilcate id as database id.
-            d.ReplicateId = replicateId;
-            d.SampleName = sampleName;
-            d.ApplicationType = "Diagnostics";
-            d.ApplicationSubType = "DiagnosticsPV";
+            pvSpectraDataInfo.DataBaseId = replicateId; // set replilcate id as database id.
+            pvSpectraDataInfo.ReplicateId = replicateId;
+            pvSpectraDataInfo.SampleName = sampleName;
+            pvSpectraDataInfo.ApplicationType = "Diagnostics";
+            pvSpectraDataInfo.ApplicationSubType = "DiagnosticsPV";
 
-            return d;
+            return pvSpectraDataInfo;
         }
 
         public static List<PvResultsInfo> GetPvResultList(this Pegasus.Backend.Core.DataObjects.Measurement measurement)
@@ -473,7 +473,7 @@ namespace Pegasus.Backend.Engines.DataEngine
                 var appDataInfo = new Exporter.NucleicAcidDataInfoEx();
 
                 Dictionary<string, object> dic = measurement.BlobDictionary;
-                List<int> EdtaWaves;
+                List<int> nucleicAcidWaves;
                 appDataInfo.AutoPathlength = false;
                 appDataInfo.UseAnalyticalWavelength = true;
                 appDataInfo.AnalyticalWavelength = 260;
@@ -529,8 +529,8 @@ namespace Pegasus.Backend.Engines.DataEngine
 
                         if (dicWfa.ContainsKey("nucleicacidlist"))
                         {
-                            EdtaWaves = TypeSerializer.DeserializeFromString<List<int>>(dicWfa["nucleicacidlist"]);
-                            appDataInfo.Wavelength = EdtaWaves;
+                            nucleicAcidWaves = TypeSerializer.DeserializeFromString<List<int>>(dicWfa["nucleicacidlist"]);
+                            appDataInfo.Wavelength = nucleicAcidWaves;
                         }
                     }
                 }//if (dic.ContainsKey("WorkflowArgs"))
@@ -623,7 +623,7 @@ namespace Pegasus.Backend.Engines.DataEngine
             var appDataInfo = new Exporter.ProteinDataInfoEx();
 
             Dictionary<string, object> dic = measurement.BlobDictionary;
-            List<int> EdtaWaves;
+            List<int> proteinWaves;
             appDataInfo.AutoPathlength = false;
             appDataInfo.UseAnalyticalWavelength = true;
             appDataInfo.AnalyticalWavelength = 280;
@@ -695,8 +695,8 @@ namespace Pegasus.Backend.Engines.DataEngine
 
                     if (dicWfa.ContainsKey("proteinlist"))
                     {
-                        EdtaWaves = TypeSerializer.DeserializeFromString<List<int>>(dicWfa["proteinlist"]);
-                        appDataInfo.Wavelength = EdtaWaves;
+                        proteinWaves = TypeSerializer.DeserializeFromString<List<int>>(dicWfa["proteinlist"]);
+                        appDataInfo.Wavelength = proteinWaves;
                     }
                 }
             }
@@ -760,7 +760,7 @@ namespace Pegasus.Backend.Engines.DataEngine
             var appDataInfo = new Exporter.ProteinDataInfoEx();
 
             Dictionary<string, object> dic = measurement.BlobDictionary;
-            List<int> EdtaWaves;
+            List<int> proteinA205Waves;
 
             appDataInfo.AutoPathlength = false;
             appDataInfo.UseAnalyticalWavelength = true;
@@ -832,8 +832,8 @@ namespace Pegasus.Backend.Engines.DataEngine
 
                     if (dicWfa.ContainsKey("proteina205list"))
                     {
-                        EdtaWaves = TypeSerializer.DeserializeFromString<List<int>>(dicWfa["proteina205list"]);
-                        appDataInfo.Wavelength = EdtaWaves;
+                        proteinA205Waves = TypeSerializer.DeserializeFromString<List<int>>(dicWfa["proteina205list"]);
+                        appDataInfo.Wavelength = proteinA205Waves;
                     }
                 }
             }
@@ -876,12 +876,12 @@ namespace Pegasus.Backend.Engines.DataEngine
 
         public static void ExtractNucleicAcidWibDeconvolution(DeconvolutionResult deconvolutionResult, DeconvolutionResult dnaRnaResult, Exporter.NucleicAcidDataInfoEx dataInfo)
         {
-            DeconImpurity prCon = null;
-            DeconImpurity prCon1 = null;
-            DeconImpurity prCon2 = null;
-            DeconImpurity prCon3 = null;
-            DeconImpurity prCon4 = null;
-            DeconImpurity prCon5 = null;
+            DeconImpurity protein = null;
+            DeconImpurity phenol = null;
+            DeconImpurity guhcl = null;
+            DeconImpurity guitc = null;
+            DeconImpurity rna = null;
+            DeconImpurity dna = null;
 
 
             DeconDataInfo ddi = dataInfo.DeconvolutionData;
@@ -934,150 +934,150 @@ namespace Pegasus.Backend.Engines.DataEngine
 
                 if (deconvolutionResult.Results.ContainsKey("ProteinConcentration"))
                 {
-                    prCon = new DeconImpurity { ImpurityComponentName = NDO.Resources.NDOStrings.deconImpurityProtein };
+                    protein = new DeconImpurity { ImpurityComponentName = NDO.Resources.NDOStrings.deconImpurityProtein };
                     double valueDouble;
                     double.TryParse(deconvolutionResult.Results["ProteinConcentration"].ToString(), NumberStyles.Any,
                                      CultureInfo.InvariantCulture, out valueDouble);
-                    prCon.ImpurityConcentration = valueDouble;
+                    protein.ImpurityConcentration = valueDouble;
                 }
 
                 if (deconvolutionResult.Results.ContainsKey("ProteinConfidenceLevel"))
                 {
-                    if (prCon == null)
+                    if (protein == null)
                     {
-                        prCon = new DeconImpurity { ImpurityComponentName = NDO.Resources.NDOStrings.deconImpurityProtein };
+                        protein = new DeconImpurity { ImpurityComponentName = NDO.Resources.NDOStrings.deconImpurityProtein };
                     }
 
-                    prCon.ImpurityConfidenceLevel = deconvolutionResult.Results["ProteinConfidenceLevel"].ToString();
+                    protein.ImpurityConfidenceLevel = deconvolutionResult.Results["ProteinConfidenceLevel"].ToString();
                 }
 
                 if (deconvolutionResult.Spectra.ContainsKey("ProteinSpectrum"))
                 {
-                    if (prCon == null)
+                    if (protein == null)
                     {
-                        prCon = new DeconImpurity { ImpurityComponentName = NDO.Resources.NDOStrings.deconImpurityProtein };
+                        protein = new DeconImpurity { ImpurityComponentName = NDO.Resources.NDOStrings.deconImpurityProtein };
                     }
 
-                    prCon.ImpuritySpectrum =
+                    protein.ImpuritySpectrum =
                          SerializationExtension.DeserializeDVFromString(
                              deconvolutionResult.Spectra["ProteinSpectrum"].ToString());
                 }
 
-                if (prCon != null)
+                if (protein != null)
                 {
-                    ddi.Impurities.Add(prCon);
+                    ddi.Impurities.Add(protein);
                 }
 
                 if (deconvolutionResult.Results.ContainsKey("PhenolConcentration"))
                 {
-                    prCon1 = new DeconImpurity { ImpurityComponentName = NDO.Resources.NDOStrings.deconImpurityPhenol };
+                    phenol = new DeconImpurity { ImpurityComponentName = NDO.Resources.NDOStrings.deconImpurityPhenol };
                     double valueDouble;
                     double.TryParse(deconvolutionResult.Results["PhenolConcentration"].ToString(), NumberStyles.Any,
                                      CultureInfo.InvariantCulture, out valueDouble);
-                    prCon1.ImpurityConcentration = valueDouble;
+                    phenol.ImpurityConcentration = valueDouble;
                 }
 
 
                 if (deconvolutionResult.Results.ContainsKey("PhenolConfidenceLevel"))
                 {
-                    if (prCon1 == null)
+                    if (phenol == null)
                     {
-                        prCon1 = new DeconImpurity { ImpurityComponentName = NDO.Resources.NDOStrings.deconImpurityPhenol };
+                        phenol = new DeconImpurity { ImpurityComponentName = NDO.Resources.NDOStrings.deconImpurityPhenol };
                     }
 
-                    prCon1.ImpurityConfidenceLevel = deconvolutionResult.Results["PhenolConfidenceLevel"].ToString();
+                    phenol.ImpurityConfidenceLevel = deconvolutionResult.Results["PhenolConfidenceLevel"].ToString();
                 }
 
                 if (deconvolutionResult.Spectra.ContainsKey("PhenolSpectrum"))
                 {
-                    if (prCon1 == null)
+                    if (phenol == null)
                     {
-                        prCon1 = new DeconImpurity { ImpurityComponentName = NDO.Resources.NDOStrings.deconImpurityPhenol };
+                        phenol = new DeconImpurity { ImpurityComponentName = NDO.Resources.NDOStrings.deconImpurityPhenol };
                     }
 
-                    prCon1.ImpuritySpectrum =
+                    phenol.ImpuritySpectrum =
                         SerializationExtension.DeserializeDVFromString(
                            deconvolutionResult.Spectra["PhenolSpectrum"].ToString());
                 }
 
-                if (prCon1 != null)
+                if (phenol != null)
                 {
-                    ddi.Impurities.Add(prCon1);
+                    ddi.Impurities.Add(phenol);
                 }
 
 
                 if (deconvolutionResult.Results.ContainsKey("GuanadineHClConcentration"))
                 {
-                    prCon2 = new DeconImpurity { ImpurityComponentName = NDO.Resources.NDOStrings.deconImpurityGUHCL };
+                    guhcl = new DeconImpurity { ImpurityComponentName = NDO.Resources.NDOStrings.deconImpurityGUHCL };
                     double valueDouble;
                     double.TryParse(deconvolutionResult.Results["GuanadineHClConcentration"].ToString(), NumberStyles.Any,
                                      CultureInfo.InvariantCulture, out valueDouble);
-                    prCon2.ImpurityConcentration = valueDouble;
+                    guhcl.ImpurityConcentration = valueDouble;
                 }
 
 
                 if (deconvolutionResult.Results.ContainsKey("GuanadineConfidenceLevel"))
                 {
-                    if (prCon2 == null)
+                    if (guhcl == null)
                     {
-                        prCon2 = new DeconImpurity { ImpurityComponentName = NDO.Resources.NDOStrings.deconImpurityGUHCL };
+                        guhcl = new DeconImpurity { ImpurityComponentName = NDO.Resources.NDOStrings.deconImpurityGUHCL };
                     }
 
-                    prCon2.ImpurityConfidenceLevel = deconvolutionResult.Results["GuanadineConfidenceLevel"].ToString();
+                    guhcl.ImpurityConfidenceLevel = deconvolutionResult.Results["GuanadineConfidenceLevel"].ToString();
                 }
 
                 if (deconvolutionResult.Spectra.ContainsKey("GuanadineHCl_Spectrum"))
                 {
-                    if (prCon2 == null)
+                    if (guhcl == null)
                     {
-                        prCon2 = new DeconImpurity { ImpurityComponentName = NDO.Resources.NDOStrings.deconImpurityGUHCL };
+                        guhcl = new DeconImpurity { ImpurityComponentName = NDO.Resources.NDOStrings.deconImpurityGUHCL };
                     }
 
-                    prCon2.ImpuritySpectrum =
+                    guhcl.ImpuritySpectrum =
                         SerializationExtension.DeserializeDVFromString(
                             deconvolutionResult.Spectra["GuanadineHCl_Spectrum"].ToString());
                 }
 
-                if (prCon2 != null)
+                if (guhcl != null)
                 {
-                    ddi.Impurities.Add(prCon2);
+                    ddi.Impurities.Add(guhcl);
                 }
 
                 if (deconvolutionResult.Results.ContainsKey("GuanadineITCConcentration"))
                 {
-                    prCon3 = new DeconImpurity { ImpurityComponentName = NDO.Resources.NDOStrings.deconImpurityGUITC };
+                    guitc = new DeconImpurity { ImpurityComponentName = NDO.Resources.NDOStrings.deconImpurityGUITC };
                     double valueDouble;
                     double.TryParse(deconvolutionResult.Results["GuanadineITCConcentration"].ToString(), NumberStyles.Any,
                                      CultureInfo.InvariantCulture, out valueDouble);
-                    prCon3.ImpurityConcentration = valueDouble;
+                    guitc.ImpurityConcentration = valueDouble;
                 }
 
 
                 if (deconvolutionResult.Results.ContainsKey("GuanadineITCConfidenceLevel"))
                 {
-                    if (prCon3 == null)
+                    if (guitc == null)
                     {
-                        prCon3 = new DeconImpurity { ImpurityComponentName = NDO.Resources.NDOStrings.deconImpurityGUITC };
+                        guitc = new DeconImpurity { ImpurityComponentName = NDO.Resources.NDOStrings.deconImpurityGUITC };
                     }
 
-                    prCon3.ImpurityConfidenceLevel = deconvolutionResult.Results["GuanadineITCConfidenceLevel"].ToString();
+                    guitc.ImpurityConfidenceLevel = deconvolutionResult.Results["GuanadineITCConfidenceLevel"].ToString();
                 }
 
                 if (deconvolutionResult.Spectra.ContainsKey("GuanadineITC_Spectrum"))
                 {
-                    if (prCon3 == null)
+                    if (guitc == null)
                     {
-                        prCon3 = new DeconImpurity { ImpurityComponentName = NDO.Resources.NDOStrings.deconImpurityGUITC };
+                        guitc = new DeconImpurity { ImpurityComponentName = NDO.Resources.NDOStrings.deconImpurityGUITC };
                     }
 
-                    prCon3.ImpuritySpectrum =
+                    guitc.ImpuritySpectrum =
                         SerializationExtension.DeserializeDVFromString(
                             deconvolutionResult.Spectra["GuanadineITC_Spectrum"].ToString());
                 }
 
-                if (prCon3 != null)
+                if (guitc != null)
                 {
-                    ddi.Impurities.Add(prCon3);
+                    ddi.Impurities.Add(guitc);
                 }
 
             }//DeconvolutionResult
@@ -1086,22 +1086,22 @@ namespace Pegasus.Backend.Engines.DataEngine
             {
                 if (dnaRnaResult.Results.ContainsKey("ContaminantRnaAbs"))
                 {
-                    if (prCon4 == null)
+                    if (rna == null)
                     {
-                        prCon4 = new DeconImpurity { ImpurityComponentName = "RNA" };
+                        rna = new DeconImpurity { ImpurityComponentName = "RNA" };
                     }
 
-                    prCon4.ImpurityConcentration = Double.Parse(dnaRnaResult.Results["ContaminantRnaAbs"].ToString(), CultureInfo.InvariantCulture);
+                    rna.ImpurityConcentration = Double.Parse(dnaRnaResult.Results["ContaminantRnaAbs"].ToString(), CultureInfo.InvariantCulture);
                 }
 
                 if (dnaRnaResult.Spectra.ContainsKey("ContaminantRnaSpectrum"))
                 {
-                    if (prCon4 == null)
+                    if (rna == null)
                     {
-                        prCon4 = new DeconImpurity { ImpurityComponentName = "RNA" };
+                        rna = new DeconImpurity { ImpurityComponentName = "RNA" };
                     }
 
-                    prCon4.ImpuritySpectrum = SerializationExtension.DeserializeDVFromString(dnaRnaResult.Spectra["ContaminantRnaSpectrum"].ToString());
+                    rna.ImpuritySpectrum = SerializationExtension.DeserializeDVFromString(dnaRnaResult.Spectra["ContaminantRnaSpectrum"].ToString());
                 }
 
                 if (dnaRnaResult.Results.ContainsKey("DnaCorrectedCon"))
@@ -1118,22 +1118,22 @@ namespace Pegasus.Backend.Engines.DataEngine
 
                 if (dnaRnaResult.Results.ContainsKey("ContaminantDnaAbs"))
                 {
-                    if (prCon5 == null)
+                    if (dna == null)
                     {
-                        prCon5 = new DeconImpurity { ImpurityComponentName = "DNA" };
+                        dna = new DeconImpurity { ImpurityComponentName = "DNA" };
                     }
 
-                    prCon5.ImpurityConcentration = Double.Parse(dnaRnaResult.Results["ContaminantDnaAbs"].ToString(), CultureInfo.InvariantCulture);
+                    dna.ImpurityConcentration = Double.Parse(dnaRnaResult.Results["ContaminantDnaAbs"].ToString(), CultureInfo.InvariantCulture);
                 }
 
                 if (dnaRnaResult.Spectra.ContainsKey("ContaminantDnaSpectrum"))
                 {
-                    if (prCon5 == null)
+                    if (dna == null)
                     {
-                        prCon5 = new DeconImpurity { ImpurityComponentName = "DNA" };
+                        dna = new DeconImpurity { ImpurityComponentName = "DNA" };
                     }
 
-                    prCon5.ImpuritySpectrum = SerializationExtension.DeserializeDVFromString(dnaRnaResult.Spectra["ContaminantDnaSpectrum"].ToString());
+                    dna.ImpuritySpectrum = SerializationExtension.DeserializeDVFromString(dnaRnaResult.Spectra["ContaminantDnaSpectrum"].ToString());
                 }
 
                 if (dnaRnaResult.Results.ContainsKey("RanCorrectedCon"))
@@ -1148,13 +1148,13 @@ namespace Pegasus.Backend.Engines.DataEngine
                     ddi.PureSpectrum = dv;
                 }
 
-                if (prCon4 != null && ddi.Impurities != null)
+                if (rna != null && ddi.Impurities != null)
                 {
-                    ddi.Impurities.Add(prCon4);
+                    ddi.Impurities.Add(rna);
                 }
-                if (prCon5 != null && ddi.Impurities != null)
+                if (dna != null && ddi.Impurities != null)
                 {
-                    ddi.Impurities.Add(prCon5);
+                    ddi.Impurities.Add(dna);
                 }
             }//DnaRnaResult
         }
@@ -1377,11 +1377,11 @@ namespace Pegasus.Backend.Engines.DataEngine
         {
             if (dictionary.ContainsKey(key))
             {
-                object obj = dictionary[key];
-                double temp;
-                if (obj != null && double.TryParse(obj.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out temp))
+                object value = dictionary[key];
+                double parsedValue;
+                if (value != null && double.TryParse(value.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out parsedValue))
                 {
-                    return temp;
+                    return parsedValue;
                 }
             }
             return 0;
@@ -1839,11 +1839,11 @@ namespace Pegasus.Backend.Engines.DataEngine
                     {
                         case "ProteinBCA":
 
-                            string strResultConcentration = "ProteinBCA";
+                            string resultKey = "ProteinBCA";
 
-                            if (appDataInfo.QuantResults.ContainsKey(strResultConcentration))
+                            if (appDataInfo.QuantResults.ContainsKey(resultKey))
                             {
-                                object objConc = appDataInfo.QuantResults[strResultConcentration];
+                                object objConc = appDataInfo.QuantResults[resultKey];
                                 if (objConc != null)
                                 {
                                     string resultStr = objConc.ToString();
@@ -1859,17 +1859,17 @@ namespace Pegasus.Backend.Engines.DataEngine
                                 }
                             }
 
-                            strResultConcentration = "ProteinBCAUnit";
-                            if (appDataInfo.QuantResults.ContainsKey(strResultConcentration))
+                            resultKey = "ProteinBCAUnit";
+                            if (appDataInfo.QuantResults.ContainsKey(resultKey))
                             {
-                                appDataInfo.ProteinUnit = appDataInfo.QuantResults[strResultConcentration].ToString();
+                                appDataInfo.ProteinUnit = appDataInfo.QuantResults[resultKey].ToString();
                             }
 
-                            strResultConcentration = "A562";
-                            if (appDataInfo.QuantResults.ContainsKey(strResultConcentration))
+                            resultKey = "A562";
+                            if (appDataInfo.QuantResults.ContainsKey(resultKey))
                             {
                                 
-                                object objAbs = appDataInfo.QuantResults[strResultConcentration];
+                                object objAbs = appDataInfo.QuantResults[resultKey];
                                 if (objAbs != null)
                                 {
                                     double resultValue;
@@ -1907,7 +1907,7 @@ namespace Pegasus.Backend.Engines.DataEngine
                         XmlNodeList nodes = doc.GetElementsByTagName("PARAM");
                         SpectrumResults spectrumResults = new SpectrumResults();
                         spectrumResults.LoadObject((XmlElement)nodes.Item(0));
-                        quantResults = (Dictionary<string, object>)DataAnalysisHelper.GetQuantResultDictionary(spectrumResults);
+                        quantResults = DataAnalysisHelper.GetQuantResultDictionary(spectrumResults);
                     }
                     else
                     {
@@ -1961,7 +1961,7 @@ namespace Pegasus.Backend.Engines.DataEngine
                 tempValue += correctionPolynomialList[i];
                 if (i % replicateNum == (replicateNum - 1))
                 {
-                    curveParams.Add( (double)tempValue / replicateNum );
+                    curveParams.Add( tempValue / replicateNum );
                     tempValue = 0;
                 }
             }
@@ -2057,14 +2057,14 @@ namespace Pegasus.Backend.Engines.DataEngine
                         count = i % replicateNum;
                         if (count == (replicateNum - 1))
                         {
-                            absorbanceList.Add((double)tempValue / replicateNum);
+                            absorbanceList.Add(tempValue / replicateNum);
                             tempValue = 0;
                         }
                     }
 
                     if (count != (replicateNum - 1))
                     {
-                        absorbanceList.Add((double)tempValue / (count + 1));
+                        absorbanceList.Add(tempValue / (count + 1));
                     }
                 }
 
@@ -2084,13 +2084,13 @@ namespace Pegasus.Backend.Engines.DataEngine
                             count = i % replicateNum;
                             if (count == (replicateNum - 1))
                             {
-                                concentrationList.Add((double)tempValue / replicateNum);
+                                concentrationList.Add(tempValue / replicateNum);
                                 tempValue = 0;
                             }
                         }
                         if (tempValue > 0)
                         {
-                            concentrationList.Add((double)tempValue / (count + 1));
+                            concentrationList.Add(tempValue / (count + 1));
                         }
                     }
                 }
