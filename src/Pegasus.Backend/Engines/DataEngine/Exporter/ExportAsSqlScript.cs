@@ -35,75 +35,75 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
 
         protected override List<string> ProcessExport(ExportDataParameter exportDataParameter)
         {
-            var sqlScriptFilePath = new List<string>();
+            var sqlScriptLines = new List<string>();
 
             try
             {
-                sqlScriptFilePath.Add(String.Format("#Version:{0}{1}", _sqlVersion, "\r\n"));
+                sqlScriptLines.Add(String.Format("#Version:{0}{1}", _sqlVersion, "\r\n"));
 
                 switch (ApplicationMajorType)
                 {
                     case "NucleicAcid":
-                        sqlScriptFilePath.AddRange(SaveNucleicAcidMeasurementsAsSqlScript());
-                        sqlScriptFilePath.AddRange(SaveTagsAsSqlScript(exportDataParameter.ExperimentId));
+                        sqlScriptLines.AddRange(SaveNucleicAcidMeasurementsAsSqlScript());
+                        sqlScriptLines.AddRange(SaveTagsAsSqlScript(exportDataParameter.ExperimentId));
                         break;
                     case "MicroArray":
-                        sqlScriptFilePath.AddRange(SaveMicroArrayMeasurementsAsSqlScript());
-                        sqlScriptFilePath.AddRange(SaveTagsAsSqlScript(exportDataParameter.ExperimentId));
+                        sqlScriptLines.AddRange(SaveMicroArrayMeasurementsAsSqlScript());
+                        sqlScriptLines.AddRange(SaveTagsAsSqlScript(exportDataParameter.ExperimentId));
                         break;
                     case "ProteinA205":
                     case "ProteinA280":
-                        sqlScriptFilePath.AddRange(SaveProteinMeasurementsAsSqlScript());
-                        sqlScriptFilePath.AddRange(SaveTagsAsSqlScript(exportDataParameter.ExperimentId));
+                        sqlScriptLines.AddRange(SaveProteinMeasurementsAsSqlScript());
+                        sqlScriptLines.AddRange(SaveTagsAsSqlScript(exportDataParameter.ExperimentId));
                         break;
                     case "ProteinsAndLabels":
-                        sqlScriptFilePath.AddRange(SaveProteinsLabelsMeasurementsAsSqlScript());
-                        sqlScriptFilePath.AddRange(SaveTagsAsSqlScript(exportDataParameter.ExperimentId));
+                        sqlScriptLines.AddRange(SaveProteinsLabelsMeasurementsAsSqlScript());
+                        sqlScriptLines.AddRange(SaveTagsAsSqlScript(exportDataParameter.ExperimentId));
                         break;
                     case "Diagnostics":
                         if (ApplicationType == "DiagnosticsCamera")
                         {
-                            sqlScriptFilePath.AddRange(SaveDiagnosticsCameraMeasurementsAsSqlScript());
-                            sqlScriptFilePath.AddRange(SaveTagsAsSqlScript(exportDataParameter.ExperimentId));
+                            sqlScriptLines.AddRange(SaveDiagnosticsCameraMeasurementsAsSqlScript());
+                            sqlScriptLines.AddRange(SaveTagsAsSqlScript(exportDataParameter.ExperimentId));
                         }
                         else if (ApplicationType == "DiagnosticsIntensityCheck")
                         {
-                            sqlScriptFilePath.AddRange(SaveDiagnosticsIntensityMeasurementAsSqlScript());
-                            sqlScriptFilePath.AddRange(SaveTagsAsSqlScript(exportDataParameter.ExperimentId));
-                            sqlScriptFilePath.AddRange(SaveGroupsAsSqlScript("DIAGNOSTICSINTENSITY"));
-                            sqlScriptFilePath.AddRange(SaveGroupDataAsSqlScript());
+                            sqlScriptLines.AddRange(SaveDiagnosticsIntensityMeasurementAsSqlScript());
+                            sqlScriptLines.AddRange(SaveTagsAsSqlScript(exportDataParameter.ExperimentId));
+                            sqlScriptLines.AddRange(SaveGroupsAsSqlScript("DIAGNOSTICSINTENSITY"));
+                            sqlScriptLines.AddRange(SaveGroupDataAsSqlScript());
                         }
                         else if (ApplicationType == "DiagnosticsPV")
                         {
-                            sqlScriptFilePath.AddRange(SaveDiagnosticsPvMeasurementAsSqlScript());
-                            sqlScriptFilePath.AddRange(SaveTagsAsSqlScript(exportDataParameter.ExperimentId));
-                            sqlScriptFilePath.AddRange(SaveGroupsAsSqlScript("DIAGNOSTICSPV"));
-                            sqlScriptFilePath.AddRange(SaveGroupDataAsSqlScript());
+                            sqlScriptLines.AddRange(SaveDiagnosticsPvMeasurementAsSqlScript());
+                            sqlScriptLines.AddRange(SaveTagsAsSqlScript(exportDataParameter.ExperimentId));
+                            sqlScriptLines.AddRange(SaveGroupsAsSqlScript("DIAGNOSTICSPV"));
+                            sqlScriptLines.AddRange(SaveGroupDataAsSqlScript());
                         }
                         break;
                     case "UVVis":
-                        sqlScriptFilePath.AddRange(SaveUVvisMeasurementsAsSqlScript());
-                        sqlScriptFilePath.AddRange(SaveTagsAsSqlScript(exportDataParameter.ExperimentId));
-                        sqlScriptFilePath.AddRange(SaveGroupsAsSqlScript("UVVIS"));
-                        sqlScriptFilePath.AddRange(SaveGroupDataAsSqlScript());
+                        sqlScriptLines.AddRange(SaveUVvisMeasurementsAsSqlScript());
+                        sqlScriptLines.AddRange(SaveTagsAsSqlScript(exportDataParameter.ExperimentId));
+                        sqlScriptLines.AddRange(SaveGroupsAsSqlScript("UVVIS"));
+                        sqlScriptLines.AddRange(SaveGroupDataAsSqlScript());
                         break;
                     case "Customs":
                         //Ignore the app specific quant 
                         if (ApplicationType == "CustomMethodWithFormula") ApplicationType = "Customs";
-                        sqlScriptFilePath.AddRange(SaveCustomMethodMeasurementAsSqlScript());
-                        sqlScriptFilePath.AddRange(SaveTagsAsSqlScript(exportDataParameter.ExperimentId));
-                        sqlScriptFilePath.AddRange(SaveCustomGroupsAsSqlScript());
-                        sqlScriptFilePath.AddRange(SaveCustomMethodGroupDataAsSqlScript());
+                        sqlScriptLines.AddRange(SaveCustomMethodMeasurementAsSqlScript());
+                        sqlScriptLines.AddRange(SaveTagsAsSqlScript(exportDataParameter.ExperimentId));
+                        sqlScriptLines.AddRange(SaveCustomGroupsAsSqlScript());
+                        sqlScriptLines.AddRange(SaveCustomMethodGroupDataAsSqlScript());
                         break;
                     case "Colorimetrics":
-                        sqlScriptFilePath.AddRange(SaveColorimetricsMeasurementAsSqlScript());
-                        sqlScriptFilePath.AddRange(SaveTagsAsSqlScript(exportDataParameter.ExperimentId));
-                        sqlScriptFilePath.AddRange(SaveCustomGroupsAsSqlScript());
-                        sqlScriptFilePath.AddRange(SaveCustomMethodGroupDataAsSqlScript());
+                        sqlScriptLines.AddRange(SaveColorimetricsMeasurementAsSqlScript());
+                        sqlScriptLines.AddRange(SaveTagsAsSqlScript(exportDataParameter.ExperimentId));
+                        sqlScriptLines.AddRange(SaveCustomGroupsAsSqlScript());
+                        sqlScriptLines.AddRange(SaveCustomMethodGroupDataAsSqlScript());
                         break;
                     default:
-                        sqlScriptFilePath.AddRange(SaveMeasurementsAsSqlScript());
-                        sqlScriptFilePath.AddRange(SaveTagsAsSqlScript(exportDataParameter.ExperimentId));
+                        sqlScriptLines.AddRange(SaveMeasurementsAsSqlScript());
+                        sqlScriptLines.AddRange(SaveTagsAsSqlScript(exportDataParameter.ExperimentId));
                         break;
                 }
             }
@@ -112,7 +112,7 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
                 throw;
             }
 
-            return sqlScriptFilePath;
+            return sqlScriptLines;
         }
 
         private IEnumerable<string> SaveColorimetricsMeasurementAsSqlScript()
@@ -338,7 +338,7 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
 
             foreach (var measurement in FullMeasurements.Distinct())
             {
-                var diagMeasurementRow = ExportAsSqlScriptHelper.DignosticsCameraTableRowFromMeasurement(measurement, appString);
+                var diagMeasurementRow = ExportAsSqlScriptHelper.DiagnosticsCameraTableRowFromMeasurement(measurement, appString);
                 if (diagMeasurementRow == null) continue;
 
                 measurementTableRows.Add(diagMeasurementRow);
@@ -358,11 +358,11 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
 
             foreach (var measurement in FullMeasurements)
             {
-                var diagMeasurementRow = ExportAsSqlScriptHelper.DignosticsIntenstentyTableRowsFromMeasurement(measurement, appString);
+                var diagMeasurementRows = ExportAsSqlScriptHelper.DiagnosticsIntensityTableRowsFromMeasurement(measurement, appString);
 
-                if (diagMeasurementRow == null) continue;
+                if (diagMeasurementRows == null) continue;
 
-                measurementTableRows.AddRange(diagMeasurementRow);
+                measurementTableRows.AddRange(diagMeasurementRows);
             }
 
             _measurementTableRows = ExportAsSqlScriptHelper.MeasurementTableRowsWithGroupData(measurementTableRows);
@@ -379,10 +379,10 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
 
             foreach (var measurement in FullMeasurements)
             {
-                var diagMeasurementRow = ExportAsSqlScriptHelper.DignosticsPvTableRowsFromMeasurement(measurement, appString);
-                if (diagMeasurementRow == null) continue;
+                var diagMeasurementRows = ExportAsSqlScriptHelper.DiagnosticsPvTableRowsFromMeasurement(measurement, appString);
+                if (diagMeasurementRows == null) continue;
 
-                measurementTableRows.AddRange(diagMeasurementRow);
+                measurementTableRows.AddRange(diagMeasurementRows);
             }
 
             _measurementTableRows = ExportAsSqlScriptHelper.MeasurementTableRowsWithGroupData(measurementTableRows);
@@ -484,16 +484,16 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
                 if (!measurement.Blob.ContainsKey("WorkflowArgs")) continue;
 
                 var itemArgs = measurement.Blob["WorkflowArgs"] as string;
-                var itemOfInterst = TypeSerializer.DeserializeFromString<Dictionary<string, string>>(itemArgs);
+                var measurementWorkflowArgs = TypeSerializer.DeserializeFromString<Dictionary<string, string>>(itemArgs);
 
-                if (itemOfInterst.ContainsKey("standardgroupid"))
+                if (measurementWorkflowArgs.ContainsKey("standardgroupid"))
                 {
-                    itemOfInterst.TryGetValue("concentration", out string concentration);
+                    measurementWorkflowArgs.TryGetValue("concentration", out string concentration);
 
                     groupTableRows.Add(new GroupsTableRow
                     {
                         Id = Guid.NewGuid(),
-                        GroupId = new Guid(itemOfInterst["standardgroupid"]),
+                        GroupId = new Guid(measurementWorkflowArgs["standardgroupid"]),
                         GroupDataId = standardGroupId,
                         MeasurementId = measurement.Id,
                         GroupKey = "STANDARD",
@@ -501,12 +501,12 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
                     });
                 }
 
-                if (itemOfInterst.ContainsKey("replicategroupid"))
+                if (measurementWorkflowArgs.ContainsKey("replicategroupid"))
                 {
                     groupTableRows.Add(new GroupsTableRow
                     {
                         Id = Guid.NewGuid(),
-                        GroupId = new Guid(itemOfInterst["replicategroupid"]),
+                        GroupId = new Guid(measurementWorkflowArgs["replicategroupid"]),
                         GroupDataId = Guid.Empty,
                         MeasurementId = measurement.Id,
                         GroupKey = "REPLICATE",

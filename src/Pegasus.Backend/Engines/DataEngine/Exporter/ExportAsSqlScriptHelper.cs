@@ -311,7 +311,7 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
             return new List<string>();
         }
 
-        private static double GetColorimetricsProteinwave(string applyType)
+        private static double GetColorimetricsProteinwave(string appTypeSearchable)
         {
             const string AppType_Label_ProteinBCA = "ProteinBCA";
             const string AppType_Label_ProteinBradford = "ProteinBradford";
@@ -319,7 +319,7 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
             const string AppType_Label_ProteinPierce660nm = "ProteinPierce660nm";
 
             double protein_wave = 0.0f;
-            switch (applyType)
+            switch (appTypeSearchable)
             {
                 case AppType_Label_ProteinBCA:
                     protein_wave = 562;
@@ -566,7 +566,7 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
             return DataConverter.TableRowFromMeasurement(measurement, experimentAppType);
         }
 
-        public static MeasurementTableRow DignosticsCameraTableRowFromMeasurement(Measurement measurement, string experimentAppType)
+        public static MeasurementTableRow DiagnosticsCameraTableRowFromMeasurement(Measurement measurement, string experimentAppType)
         {
             string HeaterTarget = "PcModeDiagnosticsImageCheck.MeasureDiagCamera.PcModeDiagnosticsImageCheck.heatertarget";
             if (measurement.BlobDictionary.TryGetValue(HeaterTarget, out object keyHeaterTargetValue))
@@ -655,7 +655,7 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
             return DataConverter.TableRowFromMeasurement(measurement, experimentAppType);
         }
 
-        public static List<MeasurementTableRow> DignosticsIntenstentyTableRowsFromMeasurement(Measurement measurement,
+        public static List<MeasurementTableRow> DiagnosticsIntensityTableRowsFromMeasurement(Measurement measurement,
                                                                                               string experimentAppType)
         {
             var measurementTableRows = new List<MeasurementTableRow>();
@@ -725,12 +725,12 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
             // Remove state in PcMeasureDiagnosticsIntensityCheck.AnalyzeIntensity.AnalysisResult
             // Move it into new key "Diagnostics_Intensity"
             // Move UVStatus, BiasStatus and VisStatus into new key "DiagnosticsPassFailStatus"
-            Dictionary<string, object> DignosticsStatus = new Dictionary<string, object>();
+            Dictionary<string, object> diagnosticsStatus = new Dictionary<string, object>();
             const string keyAnalyzeIntensityResults = "PcMeasureDiagnosticsIntensityCheck.AnalyzeIntensity.AnalysisResult";
             if (measurement.BlobDictionary.ContainsKey(keyAnalyzeIntensityResults))
             {
                 var analyzeIntensity = measurement.BlobDictionary[keyAnalyzeIntensityResults] as string;
-                DignosticsStatus = analyzeIntensity.DeserializeFromString<Dictionary<string, object>>()
+                diagnosticsStatus = analyzeIntensity.DeserializeFromString<Dictionary<string, object>>()
                     .Where(x => x.Key.Equals("UVStatus") || x.Key.Equals("BiasStatus") || x.Key.Equals("VisStatus"))
                     .ToDictionary(x => x.Key, y => y.Value);
                 
@@ -739,8 +739,8 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
                 measurement.BlobDictionary.Remove(keyAnalyzeIntensityResults);
             }
 
-            if (DignosticsStatus != null && DignosticsStatus.Count > 0 && !measurement.BlobDictionary.ContainsKey("DiagnosticsPassFailStatus"))
-                measurement.BlobDictionary.Add("DiagnosticsPassFailStatus", DignosticsStatus.SerializeToString()); 
+            if (diagnosticsStatus != null && diagnosticsStatus.Count > 0 && !measurement.BlobDictionary.ContainsKey("DiagnosticsPassFailStatus"))
+                measurement.BlobDictionary.Add("DiagnosticsPassFailStatus", diagnosticsStatus.SerializeToString()); 
 
             foreach (var burstMeasurement in burstMeasurements)
             {
@@ -769,29 +769,29 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
                     burstMeasurement.BlobDictionary.Add("stirspeed", keyStirSpeedValue ?? string.Empty);
 
                 // Handle original "WorkflowArgs"
-                var volLoadConfigRef = string.Empty;
+                var workflowArgs = string.Empty;
                 if (measurement.BlobDictionary.ContainsKey("WorkflowArgs"))
                 {
-                    volLoadConfigRef = measurement.BlobDictionary["WorkflowArgs"] as string;
+                    workflowArgs = measurement.BlobDictionary["WorkflowArgs"] as string;
                     if (!burstMeasurement.BlobDictionary.ContainsKey("WorkflowArgs"))
-                        burstMeasurement.BlobDictionary.Add("WorkflowArgs", volLoadConfigRef ?? string.Empty);
+                        burstMeasurement.BlobDictionary.Add("WorkflowArgs", workflowArgs ?? string.Empty);
                 }
 
                 // Handle Diagnostics 
-                var volLoadStatus = string.Empty;
+                var passFailStatus = string.Empty;
                 if (measurement.BlobDictionary.ContainsKey("DiagnosticsPassFailStatus"))
                 {
-                    volLoadStatus = measurement.BlobDictionary["DiagnosticsPassFailStatus"] as string;
+                    passFailStatus = measurement.BlobDictionary["DiagnosticsPassFailStatus"] as string;
                     if (!burstMeasurement.BlobDictionary.ContainsKey("DiagnosticsPassFailStatus"))
-                        burstMeasurement.BlobDictionary.Add("DiagnosticsPassFailStatus", volLoadStatus);
+                        burstMeasurement.BlobDictionary.Add("DiagnosticsPassFailStatus", passFailStatus);
                 }
 
-                var volLoadStatusIntensity = string.Empty;
+                var intensityAnalysisResult = string.Empty;
                 if (measurement.BlobDictionary.ContainsKey("Diagnostics_Intensity"))
                 {
-                    volLoadStatusIntensity = measurement.BlobDictionary["Diagnostics_Intensity"] as string;
+                    intensityAnalysisResult = measurement.BlobDictionary["Diagnostics_Intensity"] as string;
                     if (!burstMeasurement.BlobDictionary.ContainsKey("Diagnostics_Intensity"))
-                        burstMeasurement.BlobDictionary.Add("Diagnostics_Intensity", volLoadStatusIntensity);
+                        burstMeasurement.BlobDictionary.Add("Diagnostics_Intensity", intensityAnalysisResult);
                 }
             }
 
@@ -850,7 +850,7 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
             return measurementTableRows;
         }
 
-        public static List<MeasurementTableRow> DignosticsPvTableRowsFromMeasurement(
+        public static List<MeasurementTableRow> DiagnosticsPvTableRowsFromMeasurement(
             Measurement measurement, string experimentAppType)
         {
             var measurementTableRows = new List<MeasurementTableRow>();
@@ -937,12 +937,12 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
 
             // Remove state in PcMeasureDiagnosticsPV.AnalyzePV.AnalysisResult
             // Move it into "Diagnostics_Pv"
-            Dictionary<string, object> DignosticsStatusPass = new Dictionary<string, object>();
+            Dictionary<string, object> diagnosticsStatus = new Dictionary<string, object>();
             const string keyAnalyzePvResults = "PcMeasureDiagnosticsPV.AnalyzePV.AnalysisResult";
             if (measurement.BlobDictionary.ContainsKey(keyAnalyzePvResults))
             {
                 var analyzePv = measurement.BlobDictionary[keyAnalyzePvResults] as string;
-                DignosticsStatusPass = analyzePv.DeserializeFromString<Dictionary<string, object>>()
+                diagnosticsStatus = analyzePv.DeserializeFromString<Dictionary<string, object>>()
                     .Where(x => x.Key.Equals("PVState"))
                     .ToDictionary(x => x.Key, y => y.Value);
 
@@ -951,8 +951,8 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
                 measurement.BlobDictionary.Remove("PcMeasureDiagnosticsPV.AnalyzePV.AnalysisResult");
             }
 
-            if (DignosticsStatusPass != null && DignosticsStatusPass.Count > 0 && !measurement.BlobDictionary.ContainsKey("DiagnosticsPassFailStatus"))
-                measurement.BlobDictionary.Add("DiagnosticsPassFailStatus", DignosticsStatusPass.SerializeToString()); 
+            if (diagnosticsStatus != null && diagnosticsStatus.Count > 0 && !measurement.BlobDictionary.ContainsKey("DiagnosticsPassFailStatus"))
+                measurement.BlobDictionary.Add("DiagnosticsPassFailStatus", diagnosticsStatus.SerializeToString()); 
 
             if (measurement.MeasurementType == "Blank")
             {
@@ -988,10 +988,10 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
                         measurement.BlobDictionary["DiagnosticsPassFailStatus"]);
             }
 
-            var blob200Mm = burstMeasurements[0];
-            var blob100Mm = burstMeasurements[1];
-            var blob50Mm  = burstMeasurements[2];
-            var blob30Mm  = burstMeasurements[3];
+            var measurement200Mm = burstMeasurements[0];
+            var measurement100Mm = burstMeasurements[1];
+            var measurement50Mm  = burstMeasurements[2];
+            var measurement30Mm  = burstMeasurements[3];
             const string key1000Mm = "PcMeasureDiagnosticsPV.MeasurePV.1000d";
             const string key200Mm  = "PcMeasureDiagnosticsPV.MeasurePV.200d";
             const string key100Mm  = "PcMeasureDiagnosticsPV.MeasurePV.100d";
@@ -1019,8 +1019,8 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
                 if (!string.IsNullOrEmpty(propertyValueDictionalry) && 
                     (propertyValueDictionalry.Contains(",5:.2 mm,") || propertyValueDictionalry.Contains(",5:200d,6")))
                 {
-                    if (!blob200Mm.BlobDictionary.ContainsKey("IDataVector"))
-                        blob200Mm.BlobDictionary.Add("IDataVector", propertyValueDictionalry);
+                    if (!measurement200Mm.BlobDictionary.ContainsKey("IDataVector"))
+                        measurement200Mm.BlobDictionary.Add("IDataVector", propertyValueDictionalry);
                 }
                 measurement.BlobDictionary.Remove(key200Mm);
             }
@@ -1031,8 +1031,8 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
                 if (!string.IsNullOrEmpty(propertyValueDictionalry) &&
                     (propertyValueDictionalry.Contains(",5:.1 mm,") || propertyValueDictionalry.Contains(",5:100d,6")))
                 {
-                    if (!blob100Mm.BlobDictionary.ContainsKey("IDataVector"))
-                        blob100Mm.BlobDictionary.Add("IDataVector", propertyValueDictionalry);
+                    if (!measurement100Mm.BlobDictionary.ContainsKey("IDataVector"))
+                        measurement100Mm.BlobDictionary.Add("IDataVector", propertyValueDictionalry);
                 }
                 measurement.BlobDictionary.Remove(key100Mm);
             }
@@ -1043,8 +1043,8 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
                 if (!string.IsNullOrEmpty(propertyValueDictionalry) &&
                     (propertyValueDictionalry.Contains(",5:.05 mm") || propertyValueDictionalry.Contains(",5:50d,6")))
                 {
-                    if (!blob50Mm.BlobDictionary.ContainsKey("IDataVector"))
-                        blob50Mm.BlobDictionary.Add("IDataVector", propertyValueDictionalry);
+                    if (!measurement50Mm.BlobDictionary.ContainsKey("IDataVector"))
+                        measurement50Mm.BlobDictionary.Add("IDataVector", propertyValueDictionalry);
                 }
                 measurement.BlobDictionary.Remove(key50Mm);
             }
@@ -1055,8 +1055,8 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
                 if (!string.IsNullOrEmpty(propertyValueDictionalry) &&
                     (propertyValueDictionalry.Contains(",5:.03 mm") || propertyValueDictionalry.Contains(",5:30d,6")))
                 {
-                    if (!blob30Mm.BlobDictionary.ContainsKey("IDataVector"))
-                        blob30Mm.BlobDictionary.Add("IDataVector", propertyValueDictionalry);
+                    if (!measurement30Mm.BlobDictionary.ContainsKey("IDataVector"))
+                        measurement30Mm.BlobDictionary.Add("IDataVector", propertyValueDictionalry);
                 }
                 measurement.BlobDictionary.Remove(key30Mm);
             }
@@ -1064,21 +1064,21 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
             // Handle Original WorkFlow
             if (measurement.BlobDictionary.ContainsKey("WorkflowArgs"))
             {
-                var volLoadConfigRef = measurement.BlobDictionary["WorkflowArgs"] as string;
+                var workflowArgs = measurement.BlobDictionary["WorkflowArgs"] as string;
                 foreach (var burstMeasurement in burstMeasurements)
                 {
                     if (!burstMeasurement.BlobDictionary.ContainsKey("WorkflowArgs"))
-                        burstMeasurement.BlobDictionary.Add("WorkflowArgs", volLoadConfigRef);
+                        burstMeasurement.BlobDictionary.Add("WorkflowArgs", workflowArgs);
                 }
             }
 
             if (measurement.BlobDictionary.ContainsKey("Diagnostics_Pv"))
             {
-                var volLoadStatus = measurement.BlobDictionary["Diagnostics_Pv"] as string;
+                var pvAnalysisResult = measurement.BlobDictionary["Diagnostics_Pv"] as string;
                 foreach (var burstMeasurement in burstMeasurements)
                 {
                     if (!burstMeasurement.BlobDictionary.ContainsKey("Diagnostics_Pv"))
-                        burstMeasurement.BlobDictionary.Add("Diagnostics_Pv", volLoadStatus);
+                        burstMeasurement.BlobDictionary.Add("Diagnostics_Pv", pvAnalysisResult);
                 }
             }
 
@@ -1514,41 +1514,41 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
         }
 
         public static List<MeasurementTableRow> MeasurementTableRowsWithGroupData(
-            List<MeasurementTableRow> orignalMeasurementTabeRows)
+            List<MeasurementTableRow> originalMeasurementTableRows)
         {
             var newMeasurementTableRows = new List<MeasurementTableRow>();
-            foreach (var MeasurementTableRow in orignalMeasurementTabeRows)
+            foreach (var measurementTableRow in originalMeasurementTableRows)
             {
-                var newMeasurementTableRow = DataConverter.CopyFromMeasurementTableRowWithoutBlob(MeasurementTableRow);
+                var newMeasurementTableRow = DataConverter.CopyFromMeasurementTableRowWithoutBlob(measurementTableRow);
 
                 // Move WIB result into MeasurementTableRow.Blob that will be stored in Measurement.Blob
-                if (MeasurementTableRow.Blob.ContainsKey("AnalysisResult"))
+                if (measurementTableRow.Blob.ContainsKey("AnalysisResult"))
                 {
                     newMeasurementTableRow.Blob.Add("AnalysisResult",
-                                                    MeasurementTableRow.Blob["AnalysisResult"]);
-                    MeasurementTableRow.Blob.Remove("AnalysisResult");
+                                                    measurementTableRow.Blob["AnalysisResult"]);
+                    measurementTableRow.Blob.Remove("AnalysisResult");
                 }
-                else if (MeasurementTableRow.Blob.ContainsKey("Diagnostics_Intensity"))
+                else if (measurementTableRow.Blob.ContainsKey("Diagnostics_Intensity"))
                 {
                     newMeasurementTableRow.Blob.Add("Diagnostics_Intensity",
-                        MeasurementTableRow.Blob["Diagnostics_Intensity"]);
-                    MeasurementTableRow.Blob.Remove("Diagnostics_Intensity");
+                        measurementTableRow.Blob["Diagnostics_Intensity"]);
+                    measurementTableRow.Blob.Remove("Diagnostics_Intensity");
                 }
-                else if (MeasurementTableRow.Blob.ContainsKey("Diagnostics_Pv"))
+                else if (measurementTableRow.Blob.ContainsKey("Diagnostics_Pv"))
                 {
                     newMeasurementTableRow.Blob.Add("Diagnostics_Pv",
-                        MeasurementTableRow.Blob["Diagnostics_Pv"]);
-                    MeasurementTableRow.Blob.Remove("Diagnostics_Pv");
+                        measurementTableRow.Blob["Diagnostics_Pv"]);
+                    measurementTableRow.Blob.Remove("Diagnostics_Pv");
                 }
-                else if (MeasurementTableRow.Blob.ContainsKey("UVVisWavelengths"))
+                else if (measurementTableRow.Blob.ContainsKey("UVVisWavelengths"))
                 {
                     newMeasurementTableRow.Blob.Add("UVVisWavelengths",
-                        MeasurementTableRow.Blob["UVVisWavelengths"]);
-                    MeasurementTableRow.Blob.Remove("UVVisWavelengths");
+                        measurementTableRow.Blob["UVVisWavelengths"]);
+                    measurementTableRow.Blob.Remove("UVVisWavelengths");
                 }
                 else
                 {
-                    newMeasurementTableRow.Blob = MeasurementTableRow.Blob;
+                    newMeasurementTableRow.Blob = measurementTableRow.Blob;
                 }
 
                 newMeasurementTableRows.Add(newMeasurementTableRow);
@@ -1718,8 +1718,8 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
             xmlDocument.AppendChild(rootElement);
             XmlElement objectsElement = xmlDocument.CreateElement("OBJECTS");
             rootElement.AppendChild(objectsElement);
-            XmlElement PlateSetupElement = result.SaveObject(xmlDocument);
-            objectsElement.AppendChild(PlateSetupElement);
+            XmlElement resultElement = result.SaveObject(xmlDocument);
+            objectsElement.AppendChild(resultElement);
             return xmlDocument.OuterXml;
         }
 
@@ -1795,7 +1795,7 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
                     AnalysisAlertMetaData _260_230MetaData = purityRatioMetaData.FirstOrDefault(r => r.WibMetaData.ComponentName == "A260A230");
                     if (_260_230MetaData != null)
                     {
-                        WibPurityRatioResult wibPuritySetting = new WibPurityRatioResult
+                        WibPurityRatioResult wibPurityRatioResult = new WibPurityRatioResult
                         {
                             MeasurementId = _260_230MetaData.WibMetaData.MeasurementId,
                             ComponentName = _260_230MetaData.WibMetaData.ComponentName,
@@ -1803,17 +1803,17 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
                         };
                         if (blobDictionary.ContainsKey("WibAnalysisResults_Purity_260_230"))
                             blobDictionary["WibAnalysisResults_Purity_260_230"] =
-                                wibPuritySetting;
+                                wibPurityRatioResult;
                         else
                             blobDictionary.Add("WibAnalysisResults_Purity_260_230",
-                                               wibPuritySetting);
+                                               wibPurityRatioResult);
                     }
 
                     // Checks 260/280 results
                     AnalysisAlertMetaData _260_280MetaData = purityRatioMetaData.FirstOrDefault(r => r.WibMetaData.ComponentName == "A260A280");
                     if (_260_280MetaData != null)
                     {
-                        WibPurityRatioResult wibPuritySetting = new WibPurityRatioResult
+                        WibPurityRatioResult wibPurityRatioResult = new WibPurityRatioResult
                         {
                             MeasurementId = _260_280MetaData.WibMetaData.MeasurementId,
                             ComponentName = _260_280MetaData.WibMetaData.ComponentName,
@@ -1822,10 +1822,10 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
 
                         if (blobDictionary.ContainsKey("WibAnalysisResults_Purity_260_280"))
                             blobDictionary["WibAnalysisResults_Purity_260_280"] =
-                                wibPuritySetting;
+                                wibPurityRatioResult;
                         else
                             blobDictionary.Add("WibAnalysisResults_Purity_260_280",
-                                               wibPuritySetting);
+                                               wibPurityRatioResult);
                     }
                 }                
             }
