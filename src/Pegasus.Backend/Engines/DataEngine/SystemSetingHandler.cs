@@ -16,10 +16,10 @@ namespace Pegasus.Backend.Engines.DataEngine
 		private readonly IRepository<Setting> _systemSettingRepository;
 		private readonly ILogger _logger;
 
-		public SystemSetingHandler(IPublishEndpoint publisher, IRepository<Setting> experimentSetupRepository)
+		public SystemSetingHandler(IPublishEndpoint publisher, IRepository<Setting> systemSettingRepository)
 		{
 			_publishEndpoint = publisher;
-			_systemSettingRepository = experimentSetupRepository;
+			_systemSettingRepository = systemSettingRepository;
 			_logger = CommonLogger.GetCurrent<SystemSetingHandler>();
 		}
 
@@ -66,10 +66,10 @@ namespace Pegasus.Backend.Engines.DataEngine
 			try
 			{
 				_logger.LogDebug("[ExperimentSetupQuery] start to handle IExperimentSetupQueryCommand");
-				List<SystemSettingData> list = new List<SystemSettingData>();
+				List<SystemSettingData> settingDataList = new List<SystemSettingData>();
 				foreach (Setting item in _systemSettingRepository.GetAll())
 				{
-					list.Add(new SystemSettingData
+					settingDataList.Add(new SystemSettingData
 					{
 						Key = item.Name,
 						Value = item.Value
@@ -80,7 +80,7 @@ namespace Pegasus.Backend.Engines.DataEngine
 				 {
 					 CorrelationId = message.CorrelationId,
 					 IsSucceeded = true,
-					 SettingDataList = list
+					 SettingDataList = settingDataList
 				 });
 			}
 			catch (Exception e)
