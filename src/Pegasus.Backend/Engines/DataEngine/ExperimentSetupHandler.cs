@@ -30,11 +30,11 @@ namespace Pegasus.Backend.Engines.DataEngine
             {
                 if (message.SetupData!=null)
                 {
-                    var setupData = _experimentSetupRepository.FindBy(i => i.AppType == message.SetupData.AppType)
+                    var experimentSetup = _experimentSetupRepository.FindBy(i => i.AppType == message.SetupData.AppType)
                         .FirstOrDefault() ?? new ExperimentSetup { AppType = message.SetupData.AppType };
 
-                    setupData.BlobData = message.SetupData.Settings;
-                    _experimentSetupRepository.AddOrUpdate(setupData);
+                    experimentSetup.BlobData = message.SetupData.Settings;
+                    _experimentSetupRepository.AddOrUpdate(experimentSetup);
                 }
 
                 await _publishEndpoint.Publish<IExperimentSetupSaveReturnEvent>(new ExperimentSetupSaveReturnEvent
@@ -64,15 +64,15 @@ namespace Pegasus.Backend.Engines.DataEngine
                 ExperimentSetupData setupData = null;
                 if (message.SetupData !=null)
                 {
-                    var setting = _experimentSetupRepository.FindBy(i => i.AppType == message.SetupData.AppType)
+                    var experimentSetup = _experimentSetupRepository.FindBy(i => i.AppType == message.SetupData.AppType)
                         .FirstOrDefault();
-                    if (setting!=null)
+                    if (experimentSetup!=null)
                     {
                         setupData = new ExperimentSetupData()
                         {
-                            AppType = setting.AppType,
-                            Settings = (Dictionary<string, object>)setting.BlobData,
-                            Id = setting.Id
+                            AppType = experimentSetup.AppType,
+                            Settings = experimentSetup.BlobData,
+                            Id = experimentSetup.Id
                         };
                     }
                 }
