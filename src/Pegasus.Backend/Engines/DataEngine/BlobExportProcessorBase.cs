@@ -31,9 +31,7 @@ namespace Pegasus.Backend.Engines.DataEngine
 
             dataObject.GetData(out var dataArray);
             axisObject.GetData(out var axisArray);
-            var list = new[] { dataArray, axisArray };
-
-            return list;
+            return new[] { dataArray, axisArray };
         }
 
         public virtual void PreProcessMeasurements(List<Measurement> measurements)
@@ -48,8 +46,7 @@ namespace Pegasus.Backend.Engines.DataEngine
                 throw new ArgumentNullException(nameof(measurement));
             if (measurement.Blob == null || !measurement.BlobDictionary.ContainsKey("IDataVector"))
                 return null;
-            var ret = ((string)measurement.BlobDictionary["IDataVector"]).DeserializeDVFromString();
-            return ret;
+            return ((string)measurement.BlobDictionary["IDataVector"]).DeserializeDVFromString();
         }
     }
 }

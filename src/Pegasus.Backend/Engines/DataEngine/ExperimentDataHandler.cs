@@ -324,11 +324,11 @@ namespace Pegasus.Backend.Engines.DataEngine
                 var inputTagsLowerNames = message.Tags.Select(i => i.ToLower()).ToList();
                 var existingTags = _tagRepository.FindBy(t => inputTagsLowerNames.Contains(t.Name.ToLower())).ToList();
                 var filteredExistingTags = new Dictionary<string, Tag>();
-                foreach (var e in existingTags)
+                foreach (var tag in existingTags)
                 {
-                    if (!filteredExistingTags.ContainsKey(e.Name.ToLower()))
+                    if (!filteredExistingTags.ContainsKey(tag.Name.ToLower()))
                     {
-                        filteredExistingTags[e.Name.ToLower()] = e;
+                        filteredExistingTags[tag.Name.ToLower()] = tag;
                     }
                 }
 
@@ -473,9 +473,9 @@ namespace Pegasus.Backend.Engines.DataEngine
 
                                 #region  delete all signatures
                                 var signList = session.Query<DigitalSignature>().Where(x => x.ParentId == experiment.Id).ToList();
-                                foreach (var a in signList)
+                                foreach (var signature in signList)
                                 {
-                                    session.Delete(a);
+                                    session.Delete(signature);
                                 }
                                 #endregion
                             }

@@ -50,11 +50,11 @@ namespace Pegasus.Backend.Engines.DataEngine
 
         protected virtual List<Measurement> GetMeasurementsInExperiment(Guid expirimentIdAsGuid)
         {
-            var orderdedM = MeasurementRepository
+            var orderedMeasurements = MeasurementRepository
                 .FindBy(m => m.ExperimentId == expirimentIdAsGuid)
                 .OrderBy(m => m.DateTime);
 
-            return orderdedM?.ToList();
+            return orderedMeasurements?.ToList();
         }
         protected string ApplicationMajorType { get; set; }
         protected string ApplicationType { get; set; }
