@@ -45,7 +45,7 @@ namespace Pegasus.Backend.Engines.DataEngine
             //浓度数据计算
             //Get the protein standard result from BlobDictionary
             var blobDictionary = measurements.Last().BlobDictionary;
-            ColorimetricsDataInfoEx firstStandardMeasurement = null;
+            ColorimetricsDataInfoEx lastStandardMeasurement = null;
             List<double> standardProteinConcentration;
             List<double> standardAverageAb;
             int calculateStandardIndex;
@@ -55,8 +55,8 @@ namespace Pegasus.Backend.Engines.DataEngine
                 var argDictionary = TypeSerializer.DeserializeFromString<Dictionary<string, string>>((string)blobDictionary["WorkflowArgs"]);
                 if (argDictionary.ContainsKey("DynamicColumns"))
                 {
-                    var list = argDictionary["DynamicColumns"];
-                    MonitorDataList = TypeSerializer.DeserializeFromString<List<string>>(list);
+                    var dynamicColumns = argDictionary["DynamicColumns"];
+                    MonitorDataList = TypeSerializer.DeserializeFromString<List<string>>(dynamicColumns);
                 }
                 if (argDictionary.ContainsKey("colorimetricslist"))
                 {
@@ -71,18 +71,18 @@ namespace Pegasus.Backend.Engines.DataEngine
                 colorimetricsDataInfoEx.Wavelength = TypeSerializer.DeserializeFromString<List<int>>(wavelengths);
                 return colorimetricsDataInfoEx;
             }));
-            firstStandardMeasurement = _colorimetricsDataList.Where(x => x.IsStandard).LastOrDefault();
-            if (firstStandardMeasurement == null)
+            lastStandardMeasurement = _colorimetricsDataList.Where(x => x.IsStandard).LastOrDefault();
+            if (lastStandardMeasurement == null)
                 return;
             standardProteinConcentration = new List<double>();
             standardAverageAb = new List<double>();
             calculateStandardIndex = 0;
             //Merge same data and recalc Average abs
-            firstStandardMeasurement.QuantResults.GetColorimetricsAnalysisResult(1, standardProteinConcentration, standardAverageAb);
+            lastStandardMeasurement.QuantResults.GetColorimetricsAnalysisResult(1, standardProteinConcentration, standardAverageAb);
             var standardMeasurements = _colorimetricsDataList.Where(x => x.IsStandard)
                                                              .GroupBy(y => y.StandardIndex);
 
-            if (firstStandardMeasurement.CurveType == ColorimetricsCurveType.Custom.ToString())
+            if (lastStandardMeasurement.CurveType == ColorimetricsCurveType.Custom.ToString())
             {
                 foreach (var datalist in standardMeasurements)
                 {
@@ -282,13 +282,13 @@ namespace Pegasus.Backend.Engines.DataEngine
                 }
                 if (MonitorDataList.Contains("MonitorWavelength"))
                 {
-                    foreach (var t in dataInfo.Wavelength)
+                    foreach (var wavelength in dataInfo.Wavelength)
                     {
-                        if (t != 0 && dataInfo.IsSample)
+                        if (wavelength != 0 && dataInfo.IsSample)
                         {
-                            double a260val;
-                            VectorTools.ExtractElement(vector, t, out a260val);
-                            blob.Append($"{Separator}{a260val:F3}");
+                            double absorbance;
+                            VectorTools.ExtractElement(vector, wavelength, out absorbance);
+                            blob.Append($"{Separator}{absorbance:F3}");
                         }
                         else
                         {

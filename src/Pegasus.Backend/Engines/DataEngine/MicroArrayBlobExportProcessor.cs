@@ -32,8 +32,8 @@ namespace Pegasus.Backend.Engines.DataEngine
                 var argDictionary = TypeSerializer.DeserializeFromString<Dictionary<string, string>>(arg);
                 if (argDictionary.ContainsKey("DynamicColumns"))
                 {
-                    var list = argDictionary["DynamicColumns"];
-                    MonitorDataList = TypeSerializer.DeserializeFromString<List<string>>(list);
+                    var dynamicColumns = argDictionary["DynamicColumns"];
+                    MonitorDataList = TypeSerializer.DeserializeFromString<List<string>>(dynamicColumns);
                 }
                 if (argDictionary.ContainsKey("nucleicacidlist"))
                 {
@@ -212,14 +212,14 @@ namespace Pegasus.Backend.Engines.DataEngine
 
                 if (MonitorDataList.Contains("MonitorWavelength") && blobInfo.Wavelength != null && blobInfo.Wavelength.Count() > 0)
                 {
-                    foreach (var t in blobInfo.Wavelength)
+                    foreach (var wavelength in blobInfo.Wavelength)
                     {
-                        if (t != 0)
+                        if (wavelength != 0)
                         {
-                            double a260val;
-                            VectorTools.ExtractElement(vector, t, out a260val);
+                            double absorbance;
+                            VectorTools.ExtractElement(vector, wavelength, out absorbance);
 
-                            blob.Append($"{Separator}{a260val:F3}");
+                            blob.Append($"{Separator}{absorbance:F3}");
                         }
                         else
                         {
