@@ -54,8 +54,8 @@ namespace Pegasus.Backend.Engines.DataEngine
                 var dict = TypeSerializer.DeserializeFromString<Dictionary<string, string>>((string)workflowArgs);
                 if (dict.ContainsKey("DynamicColumns"))
                 {
-                    var obj = dict["DynamicColumns"];
-                    this.MonitorDataList = TypeSerializer.DeserializeFromString<List<string>>(obj);
+                    var dynamicColumns = dict["DynamicColumns"];
+                    this.MonitorDataList = TypeSerializer.DeserializeFromString<List<string>>(dynamicColumns);
                 }
 
                 if (dict.ContainsKey("proteina205list"))

@@ -52,8 +52,8 @@ namespace Pegasus.Backend.Engines.DataEngine
                 var dict = TypeSerializer.DeserializeFromString<Dictionary<string, string>>((string)workflowArgs);
                 if (dict.ContainsKey("DynamicColumns"))
                 {
-                    var obj = dict["DynamicColumns"];
-                    this.MonitorDataList = TypeSerializer.DeserializeFromString<List<String>>(obj);
+                    var dynamicColumns = dict["DynamicColumns"];
+                    this.MonitorDataList = TypeSerializer.DeserializeFromString<List<String>>(dynamicColumns);
                 }
 
                 if (dict.ContainsKey("proteinlist"))
@@ -286,8 +286,8 @@ namespace Pegasus.Backend.Engines.DataEngine
             {
                 var deconInfo = dataInfo.DeconvolutionData;
                 strBuilder.Append(this.Separator + deconInfo.PureAvrConc.ToString("F1"));
-                var cl = deconInfo.PurityConfidenceLevel > 0 ? deconInfo.PurityConfidenceLevel.ToString("F1") : "NA";
-                strBuilder.Append(this.Separator + cl);
+                var purityConfidenceLevel = deconInfo.PurityConfidenceLevel > 0 ? deconInfo.PurityConfidenceLevel.ToString("F1") : "NA";
+                strBuilder.Append(this.Separator + purityConfidenceLevel);
 
                 if (dataInfo.DeconvolutionData.Impurities.Any())
                 {
@@ -302,15 +302,15 @@ namespace Pegasus.Backend.Engines.DataEngine
                     }
                 }
 
-                int num = 0;
+                int impurityCount = 0;
                 if (dataInfo.DeconvolutionData.Impurities != null && dataInfo.DeconvolutionData.Impurities.Count > 0)
                 {
-                    num = dataInfo.DeconvolutionData.Impurities.Count;
+                    impurityCount = dataInfo.DeconvolutionData.Impurities.Count;
                 }
 
-                if (num < this.MaxDeconDataInfo.Impurities.Count)
+                if (impurityCount < this.MaxDeconDataInfo.Impurities.Count)
                 {
-                    for (int i = num; i < this.MaxDeconDataInfo.Impurities.Count; i++)
+                    for (int i = impurityCount; i < this.MaxDeconDataInfo.Impurities.Count; i++)
                     {
                         strBuilder.Append(this.Separator + string.Empty);
                         strBuilder.Append(this.Separator + string.Empty);

@@ -50,8 +50,8 @@ namespace Pegasus.Backend.Engines.DataEngine
                 var dict = TypeSerializer.DeserializeFromString<Dictionary<string, string>>((string)workflowArgs);
                 if (dict.ContainsKey("DynamicColumns"))
                 {
-                    var obj = dict["DynamicColumns"];
-                    this.MonitorDataList = TypeSerializer.DeserializeFromString<List<string>>(obj);
+                    var dynamicColumns = dict["DynamicColumns"];
+                    this.MonitorDataList = TypeSerializer.DeserializeFromString<List<string>>(dynamicColumns);
                 }
 
                 if (dict.ContainsKey("proteinlist"))
@@ -200,7 +200,7 @@ namespace Pegasus.Backend.Engines.DataEngine
             ExportHelper.SetPedestalPathLength(dataVector, dataInfo);
 
             // update analysis correction abs
-            int wl = (int)dataInfo.AnalyticalWavelength;
+            int wl = dataInfo.AnalyticalWavelength;
             double abs;
             if (dataInfo.AnalysisCorrectionWavelengthAbs == 0 && VectorTools.ExtractElement(dataVector, wl, out abs))
             {
