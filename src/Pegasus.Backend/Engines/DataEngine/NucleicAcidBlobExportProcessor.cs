@@ -70,15 +70,15 @@ namespace Pegasus.Backend.Engines.DataEngine
 
                 if (workflowArgs.ContainsKey("nucleicacidlist"))
                 {
-                    var acidDataInfo = workflowArgs["nucleicacidlist"];
+                    var nucleicAcidList = workflowArgs["nucleicacidlist"];
                     for (var i = 0; i < measurements.Count - 1; i++)
                     {
                         var blobDictionary = measurements[i].BlobDictionary;
                         if (blobDictionary.ContainsKey("WorkflowArgs"))
                         {
-                            var workflowArgs2 = TypeSerializer.DeserializeFromString<Dictionary<string, string>>((string)blobDictionary["WorkflowArgs"]);
-                            workflowArgs2["nucleicacidlist"] = acidDataInfo;
-                            blobDictionary["WorkflowArgs"] = TypeSerializer.SerializeToString(workflowArgs2);
+                            var measurementWorkflowArgs = TypeSerializer.DeserializeFromString<Dictionary<string, string>>((string)blobDictionary["WorkflowArgs"]);
+                            measurementWorkflowArgs["nucleicacidlist"] = nucleicAcidList;
+                            blobDictionary["WorkflowArgs"] = TypeSerializer.SerializeToString(measurementWorkflowArgs);
                         }
                     }
                 }
@@ -89,12 +89,12 @@ namespace Pegasus.Backend.Engines.DataEngine
                 var nucDataInfo = measurement.GetNucleicAcidDataInfo();
                 if (MaxDeconDataInfo == null)
                 {
-                    MaxDeconDataInfo = nucDataInfo.DeconvolutionData as DeconDataInfo;
+                    MaxDeconDataInfo = nucDataInfo.DeconvolutionData;
                 }
                 else if (nucDataInfo.DeconvolutionData != null && nucDataInfo.DeconvolutionData.Impurities != null
                          && nucDataInfo.DeconvolutionData.Impurities.Count > MaxDeconDataInfo.Impurities.Count)
                 {
-                    MaxDeconDataInfo = nucDataInfo.DeconvolutionData as DeconDataInfo;
+                    MaxDeconDataInfo = nucDataInfo.DeconvolutionData;
                 }
             }
         }
