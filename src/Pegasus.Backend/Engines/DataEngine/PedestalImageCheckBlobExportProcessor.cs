@@ -133,10 +133,10 @@ namespace Pegasus.Backend.Engines.DataEngine
 
             //background exposure
             blobIC.TryGetValue(blobName + ".GrayscaleBackgroundAverage", out valueObj);
-            String expire = Convert.ToString(valueObj);
+            String backgroundExposure = Convert.ToString(valueObj);
             sb.Append(NDO.Resources.NDOStrings.ResourceManager.GetString("strBackgroundExp", ResourceCulture));// label
             sb.Append(Separator);
-            sb.Append(expire);// value
+            sb.Append(backgroundExposure);// value
             sb.Append(Separator);
             //get min-max from blob
             blobIC.TryGetValue(blobName + ".BackgroundExposureMax", out valueObj);

@@ -88,19 +88,19 @@ namespace Pegasus.Backend.Engines.DataEngine
             }
 
             var pvResultInfo = _pvResultsInfoList.Last();
-            string Label = new DateTime(measurement.DateTime).ToShortDateString() + " " + new DateTime(measurement.DateTime).ToShortTimeString();
+            string sampleTime = new DateTime(measurement.DateTime).ToShortDateString() + " " + new DateTime(measurement.DateTime).ToShortTimeString();
 
             //获得版本号
             var firmwareVersion = _workflowArgs["firmwareversion"];
-            string _softwareVersion = "2.3.0";
+            string softwareVersion = "2.3.0";
 
             List<string> csvHeaders = new List<string>() 
             {
                 "Performance Verification" + Separator + "Pedestal",
-                "Sample Time" + Separator + Label,
+                "Sample Time" + Separator + sampleTime,
                 "Serial number" + Separator + measurement.BenchSerialNumber,
                 $"Firmware Version{Separator}{firmwareVersion}",
-                "Software Version" + Separator + _softwareVersion,
+                "Software Version" + Separator + softwareVersion,
                 $"Number of measurements complete{Separator}{pvResultInfo.NumMeasurementsComplete}",
                 "Status" + Separator +  pvResultInfo.PassFailMessage,
             };
