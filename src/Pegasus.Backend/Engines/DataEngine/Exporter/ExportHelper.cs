@@ -10,20 +10,20 @@ public static class ExportHelper
 {
     public static double GetBaselineCorrectionAbs(IDataVector dvSample)
     {
-        var list = dvSample as IParamObjectList;
-        double num = double.NaN;
-        if (list == null)
+        var paramObjectList = dvSample as IParamObjectList;
+        double baselineValue = double.NaN;
+        if (paramObjectList == null)
         {
-            return num;
+            return baselineValue;
         }
 
-        var uvCollectStatus = list.GetParamObjectByName("UVCollectParameters.UVCollectStatus") as UVCollectStatus;
+        var uvCollectStatus = paramObjectList.GetParamObjectByName("UVCollectParameters.UVCollectStatus") as UVCollectStatus;
         if (uvCollectStatus != null)
         {
-            num = uvCollectStatus.BaselineValue1;
+            baselineValue = uvCollectStatus.BaselineValue1;
         }
 
-        return num;
+        return baselineValue;
     }
 
     public static string? GetActualApplicationTypeName(string? appType)
