@@ -149,7 +149,7 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
 
         public override List<string> GetHeader(Measurement measurement)
         {
-            var lastMeasurement = _colorimetricsDataList.Last();
+            var lastDataInfo = _colorimetricsDataList.Last();
 
             var header = new List<string>
                 {
@@ -165,7 +165,7 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
                      "Average " + proteinWavelengthStr + Separator +
                      "#1 " + proteinWavelengthStr + Separator +
                      "#2 " + proteinWavelengthStr + Separator +
-                     "#3 " + proteinWavelengthStr + Separator + lastMeasurement.ProteinUnit + Separator + proteinWavelengthStr);
+                     "#3 " + proteinWavelengthStr + Separator + lastDataInfo.ProteinUnit + Separator + proteinWavelengthStr);
 
             if (MonitorDataList != null)
             {
@@ -175,17 +175,17 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
                         continue;
                     else if (dynamicColumns.Equals("MonitorWavelength"))
                     {
-                        for (var i = 0; i < lastMeasurement.Wavelength.Count; i++)
+                        for (var i = 0; i < lastDataInfo.Wavelength.Count; i++)
                         {
-                            sb.Append($"{Separator}{lastMeasurement.Wavelength[i]} nm");
+                            sb.Append($"{Separator}{lastDataInfo.Wavelength[i]} nm");
                         }
                     }
                     else sb.Append(Separator + dynamicColumns);
                 }
             }
 
-            var dataTmp = GetDataVector(measurement);
-            var axisData = ExtractAxisData(dataTmp);
+            var dataVector = GetDataVector(measurement);
+            var axisData = ExtractAxisData(dataVector);
             for (int i = 0; i < axisData[0].Length; ++i)
             {
                 sb.Append($"\t{axisData[0][i]:F1}");
@@ -221,12 +221,12 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
             var username = measurement.UserName;
             var sLocation = dataInfo.UseCuvette ? "Cuvette" : "Pedestal";
 
-            var d = GetDataVector(measurement);
-            double[][] axisData = ExtractAxisData(d);
+            var dataVector = GetDataVector(measurement);
+            double[][] axisData = ExtractAxisData(dataVector);
             string titleString = string.Empty;
-            if (d != null)
+            if (dataVector != null)
             {
-                titleString = d.Title;
+                titleString = dataVector.Title;
             }
 
             if (!string.IsNullOrEmpty(measurement.Label))
@@ -288,7 +288,7 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
                         if (waveLength != 0 && dataInfo.IsSample)
                         {
                             double absVal;
-                            VectorTools.ExtractElement(d, waveLength, out absVal);
+                            VectorTools.ExtractElement(dataVector, waveLength, out absVal);
                             sb.Append($"{Separator}{absVal:F3}");
                         }
                         else

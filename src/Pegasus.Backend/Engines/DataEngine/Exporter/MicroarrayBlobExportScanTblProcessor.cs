@@ -48,16 +48,16 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
                 }
                 if (relatedinfodictionary.ContainsKey("nucleicacidlist"))
                 {
-                    var str = relatedinfodictionary["nucleicacidlist"];
+                    var nucleicAcidList = relatedinfodictionary["nucleicacidlist"];
                     for (var i = 0; i < measurements.Count - 1; ++i)
                     {
                         Dictionary<string, object> dictionary = measurements[i].BlobDictionary;
                         if (dictionary.ContainsKey("WorkflowArgs"))
                         {
                             var workFlowsArgs = dictionary["WorkflowArgs"] as string;
-                            var dicrelatedinfodictionary = TypeSerializer.DeserializeFromString<Dictionary<string, string>>(workFlowsArgs);
-                            dicrelatedinfodictionary["nucleicacidlist"] = str;
-                            dictionary["WorkflowArgs"] = dicrelatedinfodictionary.SerializeToString<Dictionary<string, string>>();
+                            var workFlowsArgsDictionary = TypeSerializer.DeserializeFromString<Dictionary<string, string>>(workFlowsArgs);
+                            workFlowsArgsDictionary["nucleicacidlist"] = nucleicAcidList;
+                            dictionary["WorkflowArgs"] = workFlowsArgsDictionary.SerializeToString<Dictionary<string, string>>();
                         }
                     }
                 }
@@ -105,8 +105,8 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
                 }
             }
 
-            var dataTmp = GetDataVector(measurement);
-            var axisData = ExtractAxisData(dataTmp);
+            var dataVector = GetDataVector(measurement);
+            var axisData = ExtractAxisData(dataVector);
             for (int i = 0; i < axisData[0].Length; ++i)
             {
                 sb.Append($"\t{axisData[0][i]:F1}");
@@ -121,11 +121,11 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
             var sb = new StringBuilder();
             var titleString = string.Empty;
 
-            var d = GetDataVector(measurement);
-            double[][] axisData = ExtractAxisData(d);
-            if (d != null)
+            var dataVector = GetDataVector(measurement);
+            double[][] axisData = ExtractAxisData(dataVector);
+            if (dataVector != null)
             {
-                titleString = d.Title;
+                titleString = dataVector.Title;
             }
 
             if (!string.IsNullOrEmpty(measurement.Label))
@@ -143,7 +143,7 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
             sb.Append(Separator + titleString + Separator + username);
 
             //Pedestal path length string setting
-            ExportHelper.SetPedestalPathLength(d, dataInfo);
+            ExportHelper.SetPedestalPathLength(dataVector, dataInfo);
 
             sb.Append($"{Separator}{dataInfo.AvgConc:F3}");
 
@@ -200,7 +200,7 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
                         if (waveLength != 0)
                         {
                             double absVal;
-                            VectorTools.ExtractElement(d, waveLength, out absVal);
+                            VectorTools.ExtractElement(dataVector, waveLength, out absVal);
                             sb.Append($"{Separator}{absVal:F3}");
                         }
                         else

@@ -52,19 +52,19 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
                 }
                 if (relatedinfodictionary.ContainsKey("proteinlist"))
                 {
-                    var str = relatedinfodictionary["proteinlist"];
+                    var proteinList = relatedinfodictionary["proteinlist"];
                     for (var i = 0; i < measurements.Count - 1; ++i)
                     {
                         Dictionary<string, object> dictionary = measurements[i].BlobDictionary;
                         if (dictionary.ContainsKey("WorkflowArgs"))
                         {
                             var workFlowsArgs = dictionary["WorkflowArgs"] as string;
-                            var dicrelatedinfodictionary = TypeSerializer.DeserializeFromString<Dictionary<string, string>>(workFlowsArgs);
-                            if (dicrelatedinfodictionary.ContainsKey("proteinlist"))
-                                dicrelatedinfodictionary["proteinlist"] = str;
+                            var workFlowsArgsDictionary = TypeSerializer.DeserializeFromString<Dictionary<string, string>>(workFlowsArgs);
+                            if (workFlowsArgsDictionary.ContainsKey("proteinlist"))
+                                workFlowsArgsDictionary["proteinlist"] = proteinList;
                             else
-                                dicrelatedinfodictionary.Add("proteinlist", str);
-                            dictionary["WorkflowArgs"] = dicrelatedinfodictionary.SerializeToString<Dictionary<string, string>>();
+                                workFlowsArgsDictionary.Add("proteinlist", proteinList);
+                            dictionary["WorkflowArgs"] = workFlowsArgsDictionary.SerializeToString<Dictionary<string, string>>();
                         }
                     }
                 }
@@ -116,8 +116,8 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
                 }
             }
 
-            var dataTmp = GetDataVector(measurement);
-            var axisData = ExtractAxisData(dataTmp);
+            var dataVector = GetDataVector(measurement);
+            var axisData = ExtractAxisData(dataVector);
             for (int i = 0; i < axisData[0].Length; ++i)
             {
                 sb.Append($"\t{axisData[0][i]:F1}");
@@ -132,11 +132,11 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
             var sb = new StringBuilder();
             var titleString = string.Empty;
 
-            var d = GetDataVector(measurement);
-            double[][] axisData = ExtractAxisData(d);
-            if (d != null)
+            var dataVector = GetDataVector(measurement);
+            double[][] axisData = ExtractAxisData(dataVector);
+            if (dataVector != null)
             {
-                titleString = d.Title;
+                titleString = dataVector.Title;
             }
 
             if (!string.IsNullOrEmpty(measurement.Label))
@@ -154,10 +154,10 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
             sb.Append(Separator + titleString + Separator + username);
 
             //Pedestal path length string setting
-            ExportHelper.SetPedestalPathLength(d, dataInfo);
+            ExportHelper.SetPedestalPathLength(dataVector, dataInfo);
 
             var analysisWavelength = dataInfo.AnalyticalWavelength;
-            if (dataInfo.AnalysisCorrectionWavelengthAbs == 0 && VectorTools.ExtractElement(d, analysisWavelength, out var val))
+            if (dataInfo.AnalysisCorrectionWavelengthAbs == 0 && VectorTools.ExtractElement(dataVector, analysisWavelength, out var val))
             {
                 dataInfo.AnalysisCorrectionWavelengthAbs = val;
             }
@@ -245,7 +245,7 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
                         if (waveLength != 0)
                         {
                             double absVal;
-                            VectorTools.ExtractElement(d, waveLength, out absVal);
+                            VectorTools.ExtractElement(dataVector, waveLength, out absVal);
                             sb.Append($"{Separator}{absVal:F3}");
                         }
                         else
