@@ -56,7 +56,7 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
             var absorbanceAt = 0.0;
             var concentration = 0.0;
             var concentrationUnit = "";
-            var isSample = false;
+            var isStandardSample = false;
             var isSampleMeasurement = measurement.MeasurementType == "Sample";
             var baselineCorrection = false;
             var baselineWavelength = string.Empty;
@@ -70,7 +70,7 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
                     para.TryGetValue("sampletype", out var sampletype);
                     para.TryGetValue("IsStandardSample", out var isStandardString);
                     bool.TryParse(isStandardString, out var isStandard);
-                    isSample = isStandard;
+                    isStandardSample = isStandard;
                     if (para.TryGetValue("MethodParams", out var methodParams))
                     {
                         var methodParameter =
@@ -92,7 +92,7 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
             {
                 var analysisResultDict = valueDic["AnalysisResult"].ToString()
                     .DeserializeFromString<Dictionary<string, object>>();
-                if (isSample)
+                if (isStandardSample)
                 {
                     var concCurveDataVector = analysisResultDict["absconcpairs"].ToString().DeserializeDVFromString();
                     if (concCurveDataVector != null)

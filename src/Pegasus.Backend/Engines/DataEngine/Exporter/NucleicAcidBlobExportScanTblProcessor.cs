@@ -110,8 +110,8 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
                 }
             }
             // Export axis desc
-            IDataVector data_ = GetDataVector(measurement);
-            double[][] axis = ExtractAxisData(data_);
+            IDataVector dataVector = GetDataVector(measurement);
+            double[][] axis = ExtractAxisData(dataVector);
             for (int i = 0; i < axis[0].Length; i++)
             {
                 stringBuilder.Append($"\t{axis[0][i]:F1}");
@@ -220,7 +220,7 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
                     {
                         DeconImpurity deconImpurity = nucAcidInfo.DeconvolutionData.Impurities[i];
                         sb.Append($"{Separator}{deconImpurity.ImpurityComponentName}");
-                        string guimlPrePath = string.Empty;
+                        string impurityMillimolar = string.Empty;
                         string impurityConcentration = string.Empty;
 
                         if (deconImpurity.ImpurityComponentName.Contains(NDOStrings.deconImpurityGUHCL)
@@ -228,7 +228,7 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
                         {
                             if (deconImpurity.ImpurityConcentration > 0)
                             {
-                                guimlPrePath = deconImpurity.ImpurityConcentration.ToString("F2");
+                                impurityMillimolar = deconImpurity.ImpurityConcentration.ToString("F2");
                             }
                             else
                             {
@@ -241,7 +241,7 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
                         }
                         sb.Append($"{Separator}{impurityConcentration}");
                         sb.Append($"{Separator}{deconImpurity.ImpurityConfidenceLevel}");
-                        sb.Append($"{Separator}{guimlPrePath}");
+                        sb.Append($"{Separator}{impurityMillimolar}");
                     }
                 }
                 impCount = 0;

@@ -107,8 +107,8 @@ namespace Pegasus.Backend.Engines.DataEngine.Exporter
                 }
             }
             // Export axis desc
-            IDataVector data_ = GetDataVector(measurement);
-            double[][] axis = ExtractAxisData(data_);
+            IDataVector dataVector = GetDataVector(measurement);
+            double[][] axis = ExtractAxisData(dataVector);
             for (int i = 0; i < axis[0].Length; i++)
             {
                 stringBuilder.Append($"\t{axis[0][i]:F1}");
