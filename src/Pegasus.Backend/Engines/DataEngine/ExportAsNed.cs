@@ -116,10 +116,10 @@ namespace Pegasus.Backend.Engines.DataEngine
 
         private string GenHashFromString(string strData)
         {
-            string strTail = "HASH_SALT_PLACEHOLDER";
-            string hashPlantText = strTail + strData;
+            string salt = "HASH_SALT_PLACEHOLDER";
+            string saltedText = salt + strData;
             using var sha256 = SHA256.Create();
-            var hashBytes = sha256.ComputeHash(Encoding.UTF8.GetBytes(hashPlantText));
+            var hashBytes = sha256.ComputeHash(Encoding.UTF8.GetBytes(saltedText));
             return Encoding.UTF8.GetString(hashBytes).Replace("\r", "_cr_").Replace("\n", "_nl_");
         }
     }
