@@ -19,9 +19,9 @@ namespace Pegasus.Backend.Engines.DataEngine
         /// <summary>
         /// ctor of ExportAsRawScan
         /// </summary>
-        /// <param name="measurementRepositor"></param>
-        public ExportAsRawScanTbl(IRepository<Measurement> measurementRepositor) :
-            base(measurementRepositor,
+        /// <param name="measurementRepository"></param>
+        public ExportAsRawScanTbl(IRepository<Measurement> measurementRepository) :
+            base(measurementRepository,
                 () =>
                 new Dictionary<string, Func<IExportBlobProcessor>>
                     {
@@ -103,19 +103,19 @@ namespace Pegasus.Backend.Engines.DataEngine
             // Handle MicroArray application types
             if (exportDataParameter.ApplicationMajorType.Equals("MicroArray"))
             {
-                var microArratProcessor = BlobProcessors[exportDataParameter.ApplicationMajorType].Invoke();
+                var microArrayProcessor = BlobProcessors[exportDataParameter.ApplicationMajorType].Invoke();
 
-                microArratProcessor.PreProcessMeasurements(Measurements);
+                microArrayProcessor.PreProcessMeasurements(Measurements);
                 for (int i = 0; i < Measurements.Count; i++)
                 {
                     var measurement = Measurements[i];
 
                     if (0 == i)
                     {
-                        result.AddRange(microArratProcessor.GetHeader(measurement));
+                        result.AddRange(microArrayProcessor.GetHeader(measurement));
                     }
 
-                    result.Add(microArratProcessor.ProcessBlob(measurement));
+                    result.Add(microArrayProcessor.ProcessBlob(measurement));
                 }
 
                 return result;
@@ -147,16 +147,16 @@ namespace Pegasus.Backend.Engines.DataEngine
 
             else
             {
-                var expor = BlobProcessors[exportDataParameter.ApplicationType].Invoke();
+                var blobProcessor = BlobProcessors[exportDataParameter.ApplicationType].Invoke();
                     for (int i = 0; i < Measurements.Count; i++)
                     {
                         var measurement = Measurements[i];
                         if (0 == i)
                         {
-                            result.AddRange(expor.GetHeader(measurement));
+                            result.AddRange(blobProcessor.GetHeader(measurement));
                         }
 
-                        result.Add(expor.ProcessBlob(measurement));
+                        result.Add(blobProcessor.ProcessBlob(measurement));
                     }
 
                     return result;
