@@ -174,8 +174,8 @@ namespace Pegasus.Backend.Engines.DataEngine
             var yhatValue2 = string.Empty;
             try
             {
-                double yhatValue22 = modelInterpreter.results.getVar("yhat")[0, 1];
-                yhatValue2 = string.Format("{0}", yhatValue22);
+                double secondYhatValue = modelInterpreter.results.getVar("yhat")[0, 1];
+                yhatValue2 = string.Format("{0}", secondYhatValue);
             }
             catch
             {

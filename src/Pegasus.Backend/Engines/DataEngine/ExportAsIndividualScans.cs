@@ -17,8 +17,8 @@ namespace Pegasus.Backend.Engines.DataEngine
 {
     public class ExportAsIndividualScans : ExporterBase
 	{
-        public ExportAsIndividualScans(IRepository<Measurement> measurementRepositor)
-            : base(measurementRepositor, () => new Dictionary<string, Func<IExportBlobProcessor>>
+        public ExportAsIndividualScans(IRepository<Measurement> measurementRepository)
+            : base(measurementRepository, () => new Dictionary<string, Func<IExportBlobProcessor>>
             {
                 { "Chemometrics", () => new ChemometricMethodBlobExportProcessor()},
                 { "UVVis", () => new UvVisBlobExportProcessor() },
@@ -245,8 +245,8 @@ namespace Pegasus.Backend.Engines.DataEngine
 				IVectorAxis axisX;
 				IVectorAxis axisY;
 				VectorTools.GetPointers(dv, out axisX, out axisY);
-				double[] xUnits;
-				axisX.GetData(out xUnits);
+				double[] xValues;
+				axisX.GetData(out xValues);
 				double[] yValues;
 				axisY.GetData(out yValues);
 
@@ -261,9 +261,9 @@ namespace Pegasus.Backend.Engines.DataEngine
 					}
 				}
 
-				for (var i = 0; i < xUnits.Length; i++)
+				for (var i = 0; i < xValues.Length; i++)
 				{
-					dataVectorString.Add(xUnits[i].ToString("F1") + "\t" + yValues[i].ToString("F3"));
+					dataVectorString.Add(xValues[i].ToString("F1") + "\t" + yValues[i].ToString("F3"));
 				}
 				dataVectorString.Add("\r\n");
 			}

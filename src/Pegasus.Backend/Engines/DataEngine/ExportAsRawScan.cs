@@ -21,8 +21,8 @@ namespace Pegasus.Backend.Engines.DataEngine
         /// <summary>
         /// ctor of ExportAsRawScan
         /// </summary>
-        /// <param name="measurementRepositor"></param>
-        public ExportAsRawScan(IRepository<Measurement> measurementRepositor) : base(measurementRepositor, null)
+        /// <param name="measurementRepository"></param>
+        public ExportAsRawScan(IRepository<Measurement> measurementRepository) : base(measurementRepository, null)
         {
         }
 
