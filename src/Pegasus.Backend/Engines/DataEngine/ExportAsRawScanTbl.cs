@@ -12,12 +12,12 @@ namespace Pegasus.Backend.Engines.DataEngine
     using System.Collections.Generic;
 
     /// <summary>
-    /// ExportAsRawScan is used exporting data as CSV
+    /// ExportAsRawScanTbl is used exporting data as CSV
     /// </summary>
     public class ExportAsRawScanTbl : ExporterBase
     {
         /// <summary>
-        /// ctor of ExportAsRawScan
+        /// ctor of ExportAsRawScanTbl
         /// </summary>
         /// <param name="measurementRepository"></param>
         public ExportAsRawScanTbl(IRepository<Measurement> measurementRepository) :
